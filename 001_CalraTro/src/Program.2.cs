@@ -12,105 +12,6 @@ namespace CalraTro
 {
     partial class Program
     {
-        // v2 timing budgets (ms)
-        // Reader acquire budget and minimum detection window of a read pass
-        const int V2_GOOGLE_WATCHDOG_MS = 2000;
-        // <= 500 ms drain after a gentle non-success cleanup
-        const int V2_SUCCESS_DRAIN_MS = 500;
-        const int V2_REMOVAL_HOLD_MS = 5000;
-        // <= 1.5 s drain after a protocol failure that does not recreate VAS
-        const int V2_STALE_REDETECT_MS = 1500; // ms
-        // Smart Card API declarations for reader listing
-        [DllImport("winscard.dll")]
-        private static extern int SCardEstablishContext(uint dwScope, IntPtr pvReserved1, IntPtr pvReserved2, out IntPtr phContext);
-
-        [DllImport("winscard.dll")]
-        private static extern int SCardReleaseContext(IntPtr hContext);
-
-        [DllImport("winscard.dll", CharSet = CharSet.Unicode)]
-        private static extern int SCardListReaders(IntPtr hContext, byte[] mszGroups, byte[] mszReaders, ref int pcchReaders);
-
-        private static GoogleVas? _googleVas;
-        private static CSAppleVas? _appleVas;
-        private static bool _running = false;
-        private static string? _currentReader = null;
-
-        // Apple VAS configuration
-        private static string? _applePassId1 = null;
-        private static string? _applePrivateKey1 = null;
-        private static string? _applePassId2 = null;
-        private static string? _applePrivateKey2 = null;
-
-        // Google VAS configuration
-        private static uint _googleCollectorId = 0;
-        private static ushort _googleLocationId = 0;
-        private static ushort _googleTerminalId = 0;
-        private static string _googleMerchantName = "";
-        private static ushort _googleMerchantCategory = 0;
-
-        // LTPK NVM-wear guard: the LTPK is written to the reader's secure element, so the write
-        // is skipped when the persisted provisioning record already matches
-        // {collectorId, LTPK version, LTPK hash, reader unit}.
-        private static byte[]? _googleStoredLtpkBytes = null;   // last applied LTPK
-        /// <summary>
-        /// Updated together with _googleStoredLtpkBytes, and only when a write succeeds or the skip
-        /// guard matches.
-        /// </summary>
-        private static uint _googleStoredLtpkVersion = 0;      // paired with _googleStoredLtpkBytes
-        private static uint _googleStoredCollectorIdForLtpk = 0; // paired with _googleStoredLtpkBytes
-        // true once the LTPK has been written to the secure element (or confirmed present).
-        private static bool _googleLtpkWrittenToHardware = false;
-        /// <summary>
-        /// These counters are process-wide and start at zero on each start. Restart behaviour comes
-        /// from the provisioning record, not from them.
-        /// </summary>
-        private static int _ltpkNvmWrites = 0; // secure-element writes performed this process
-        private static int _ltpkNvmSkips = 0;  // set_ltpk calls served from the provisioning state
-        private static readonly LtpkSelfHeal _ltpkSelfHeal = new LtpkSelfHeal();
-        private static readonly LtpkRewrite _ltpkRewrite = new LtpkRewrite();
-
-        // Background VAS task tracking - keeps instances alive until tasks complete
-        private static Task? _googleGetDataTask = null;
-
-        // Feedback sound type for the NEXT read pass (queued by the host between passes)
-        private static string? _pendingFeedbackType = null;
-        /// <summary>
-        /// Guards _pendingFeedbackType, which the host sets between passes while reader work runs
-        /// on other threads.
-        /// </summary>
-        private static readonly object _pendingFeedbackLock = new object();
-        
-        // Reader lock - only ONE operation may drive the reader at a time
-        private static readonly SemaphoreSlim _readerSemaphore = new SemaphoreSlim(1, 1);
-        /// <summary>
-        /// Cleared on every exit path of a read pass, including the busy return.
-        /// </summary>
-        private static bool _isReadingPass = false;
-        
-        // Track if reader has ever been found
-        private static bool _readerEverFound = false;
-        
-        // VAS usage tracking for watchdog timer
-        private static DateTime _lastVasUsage = DateTime.Now;
-
-        // Consecutive "protocol failure" exits from a read cycle, per VAS.
-        // Once the count reaches two (and VAS was not recently recreated), the
-        // instance is recreated to clear its state.
-        private static int _consecutiveAppleProtocolFailures = 0;
-        /// <summary>
-        /// Each counter is reset on a full read success or after its VAS has been recreated.
-        /// </summary>
-        private static int _consecutiveGoogleProtocolFailures = 0;
-
-        // Set when a read pass is aborted; blocking waits check it and return early.
-        private static volatile bool _readPassAborted = false;
-        // Legacy timing: opt-out for the v2 scheduler.
-        private static bool _legacyTiming;
-        // Current read cycle's instrumentation. null between cycles.
-        private static volatile ReadCycle? _currentCycle;
-        // Expected end of the current read pass.
-        private static DateTime _readPassExpectedEndUtc;
-
         private static void HandleSetActiveReader(JsonElement root)
         {
             if (!root.TryGetProperty("reader", out var readerEl) || readerEl.ValueKind != JsonValueKind.String)
@@ -940,8 +841,6 @@ namespace CalraTro
         // WaitForCardV2 waits on the presence monitor for a present, reachable card
         // (ATR known, not mute), aborting on read-pass abort or shutdown.
         // ----------------------------------------------------------------------
-        private enum CardWait { Present, TimedOut, Aborted, Unobservable, Unreachable }
-
         private static CardWait WaitForCardV2(PresenceMonitor? monitor, ReadCycle cycle, DateTime untilUtc, out PresenceSnapshot? present)
         {
             present = null;

@@ -152,7 +152,7 @@ namespace CalraTro
             if (kind == CleanupKind.Protocol)
             {
                 PresenceSnapshot settled = SettledSnapshot(monitor, 300);
-                bool phoneStayed = StateOf(s0) != PresenceState.Unknown && StateOf(settled) != PresenceState.Unknown;
+                bool phoneStayed = StateOf(s0) != SlotState.Unknown && StateOf(settled) != SlotState.Unknown;
                 // A phone that left and re-entered the field during the read counts as RF loss.
                 // Nothing is counted, so it never pushes towards a recreation.
                 if (phoneStayed && ReaderLogic.IsRfDropout(s0.Present, s0.PresenceSeq, settled.Present, settled.Empty, settled.PresenceSeq))

@@ -22,7 +22,7 @@ namespace CalraTro
             // ReportStaleCycleV2 runs inside the field switch, not after this method returns.
             bool goneOff = FieldOffBrieflyV2(SwitchFieldOffOnCardV2(out goneRc, out readers, true),
                 goneRc, StaleCycleBy, "to clear a stale presence",
-                trigger == StaleTrigger.Eviction ? string.Format("tried again in {0}s if it stays", 5) : "the card is read by its UID",
+                trigger == StaleTrigger.Unanswered ? string.Format("tried again in {0}s if it stays", 5) : "the card is read by its UID",
                 (fieldOn) => ReportStaleCycleV2(fieldOn, seq, atr));
             string Ago(DateTime utc) { return utc == DateTime.MinValue ? "never" : string.Format("{0:F1}s ago", (DateTime.UtcNow - utc).TotalSeconds); }
             // When the field never went off, there is no off time, so the attempt is stamped with
@@ -60,11 +60,11 @@ namespace CalraTro
                     monV2.WaitForUpdate(s.Version, Math.Min(left, 50));
                 }
             }
-            string why = trigger == StaleTrigger.Eviction
+            string why = trigger == StaleTrigger.Unanswered
                 ? string.Format("answered none of {0} SELECT OSE ({1} after a good connect, ", attempts, PcscInterop.FormatRc(rc)) + (cycle.CardArrivalUtc == DateTime.MinValue ? "?" : (now - cycle.CardArrivalUtc).TotalSeconds.ToString("F1")) + "s on the reader)"
                 : "is a card (SELECT OSE 6A81, UID " + (string.IsNullOrEmpty(uid) ? "unread" : uid) + ") behind a stale phone ATR — not reported as a phone";
             // An eviction carries its position in the episode.
-            string episode = trigger == StaleTrigger.Eviction ? string.Format("cycle {0}/{1}, ", _stale.Episode, 2) : "";
+            string episode = trigger == StaleTrigger.Unanswered ? string.Format("cycle {0}/{1}, ", _stale.Episode, 2) : "";
             Console.Error.WriteLine(string.Format("[CLI] Presence gate: presence #{0} (ATR: {1}) {2} — field off for {3}ms to clear a stale presence ", seq, atr, why, 300)
                 + string.Format("({0}{1}/{2} this minute); {3}; ", episode, _stale.AttemptsInLastMinute(DateTime.UtcNow), 4, slot)
                 + "last field-on " + Ago(_fieldOnUtc) + (_fieldOnBy.Length > 0 ? " (" + _fieldOnBy + ")" : "")

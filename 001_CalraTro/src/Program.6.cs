@@ -5,17 +5,13 @@ using System.Text.Json;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using CSGoogleVasAPI;
+using GoogleVasAPI;
 using CSAppleVasAPI;
 
 namespace CalraTro
 {
     partial class Program
     {
-        // PC/SC context kept for the feedback connections; released and
-        // recreated when the reader reports it stale.
-        private static IntPtr _feedbackContext = IntPtr.Zero;
-
         /// <summary>
         /// Reads the UID for a tap and returns a physical result or an error. A non-null preReadUid
         /// skips the reader entirely, and an empty one counts as a failed read. isPhoneFromUidOnly

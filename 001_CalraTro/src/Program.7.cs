@@ -373,7 +373,7 @@ namespace CalraTro
             int stallSeq = atStall != null && atStall.Healthy && atStall.Present ? atStall.PresenceSeq : -1;
             int nowSeq = now != null && now.Healthy ? now.PresenceSeq : -1;
             var verdict = ReaderLogic.DecideGoogleStall(isRetry, ReadCancelled(cycle), stallSeq, atStall?.Atr, StateOf(now), nowSeq, now?.Atr);
-            if (verdict != GoogleStallVerdict.Retry)
+            if (verdict != GoogleStallVerdict.RetrySamePhone)
             {
                 Console.Error.WriteLine($"[CLI] WARNING: Google Smart Tap stall: instance replaced (Dispose {disposeMs}ms), no retry ({verdict}); slot: {DescribeSlot(now)}");
                 return (false, null, null, "timeout", $"Google Smart Tap stalled ({verdict})");
@@ -409,7 +409,7 @@ namespace CalraTro
 
             if (!ReaderLogic.ShouldReactivateAfterGoogleStall(verdict, _googleReactivatedUtc, DateTime.UtcNow, V2_GOOGLE_REACTIVATE_COOLDOWN_MS))
             {
-                string reason = verdict == GoogleStallVerdict.Retry
+                string reason = verdict == GoogleStallVerdict.RetrySamePhone
                     ? $"the last one was {(DateTime.UtcNow - _googleReactivatedUtc).TotalSeconds:F1}s ago"
                     : verdict.ToString();
                 Console.Error.WriteLine("[CLI] WARNING: Google Smart Tap stall: " + instanceState + ", no re-activation (" + reason + "); slot: " + DescribeSlot(now));

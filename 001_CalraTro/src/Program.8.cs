@@ -8,8 +8,7 @@ using System.Linq;
 using System.Text;
 using System.Security.Cryptography;
 using System.Numerics;
-using VasApiScm;
-using GoogleVasApi;
+using GoogleVasAPI;
 using CSAppleVasAPI;
 
 namespace CalraTro

@@ -1602,4 +1602,48 @@ namespace CalraTro
         NewPresence,
         PresenceUnknown,
     }
+
+    internal enum StaleTrigger
+    {
+        Unanswered,
+        CardBehindPhoneAtr,
+    }
+
+    internal enum StaleCycleVerdict
+    {
+        Cycle,
+        StaleMarked,
+        PresenceUnknown,
+        FieldBusy,
+        TooSoon,
+        MinuteBudget,
+        AlreadyCycled,
+        EpisodeCap,
+    }
+
+    internal enum StaleCycleOutcome
+    {
+        NoEffect,
+        Cleared,
+        Replaced,
+        FieldStillOff,
+        Unknown,
+    }
+
+    internal sealed class StalePresenceGuard
+    {
+        public int Episode { get; private set; }
+        public bool IsStale(int seq, string atr) { throw new NotImplementedException(); }
+        public void NoteAnswer(DateTime nowUtc) { throw new NotImplementedException(); }
+        public void NoteFieldOn(DateTime fieldOnUtc) { throw new NotImplementedException(); }
+        public StaleCycleVerdict Decide(StaleTrigger trigger, int seq, string atr, DateTime cardArrivalUtc, DateTime nowUtc, bool fieldOffPending) { throw new NotImplementedException(); }
+        public bool NoteStalePoll(DateTime nowUtc, out int pollsInMinute, out double secondsSinceCycle) { throw new NotImplementedException(); }
+        public bool TakeLogOnce(int seq, StaleCycleVerdict verdict) { throw new NotImplementedException(); }
+        public double LastAttemptAgeSeconds(DateTime nowUtc) { throw new NotImplementedException(); }
+        public void NoteAttempt(StaleTrigger trigger, int seq, string atr, DateTime cardArrivalUtc, DateTime offUtc, bool fieldWentOff) { throw new NotImplementedException(); }
+        public int AttemptsInLastMinute(DateTime nowUtc) { throw new NotImplementedException(); }
+        public void NoteOutcome(int seq, string atr, StaleCycleOutcome outcome, DateTime nowUtc) { throw new NotImplementedException(); }
+        public bool AnsweredSince(DateTime utc) { throw new NotImplementedException(); }
+        public bool TakeEnded(SlotState now, int seqNow, string atrNow, DateTime nowUtc, out int staleSeq, out string staleAtr, out double ageSeconds, out int unanswered) { throw new NotImplementedException(); }
+    }
 }
