@@ -34,6 +34,7 @@ namespace CalraTro
         public const uint SCARD_SCOPE_SYSTEM = 0x00000002;
         public const uint SCARD_SHARE_SHARED = 0x00000002;
         public const uint SCARD_SHARE_DIRECT = 0x00000003;
+        public const uint SCARD_PROTOCOL_UNDEFINED = 0x00000000;
         public const uint SCARD_PROTOCOL_T0 = 0x00000001;
         public const uint SCARD_PROTOCOL_T1 = 0x00000002;
         public const int SCARD_LEAVE_CARD = 0;
@@ -104,11 +105,19 @@ namespace CalraTro
         /// </summary>
         public static byte[][] Escape(string reader, byte[][] commands, out int rc)
         {
-            var results = new byte[commands.Length][];
             IntPtr context;
             rc = SCardEstablishContext(SCARD_SCOPE_SYSTEM, IntPtr.Zero, IntPtr.Zero, out context);
-            if (rc != SCARD_S_SUCCESS) return results;
-            try
+            if (rc != SCARD_S_SUCCESS) return new byte[commands.Length][];
+            try { return Escape(context, reader, commands, out rc); }
+            finally { SCardReleaseContext(context); }
+        }
+
+        /// <summary>
+        /// Escape on the caller's context, which stays open.
+        /// </summary>
+        public static byte[][] Escape(IntPtr context, string reader, byte[][] commands, out int rc)
+        {
+            var results = new byte[commands.Length][];
             {
                 IntPtr card; uint active;
                 // Direct share with no protocol opens the reader itself, so escape commands work
@@ -119,20 +128,30 @@ namespace CalraTro
                 {
                     for (int i = 0; i < commands.Length; i++)
                     {
-                        var output = new byte[258];
-                        int outLen;
-                        int crc = SCardControl(card, IOCTL_ACS_ESCAPE, commands[i], commands[i].Length, output, output.Length, out outLen);
+                        int crc;
+                        results[i] = Control(card, commands[i], out crc);
                         // Keeps going after a failure. rc ends up as the code of the last failed
                         // command, or success if none failed.
-                        if (crc != SCARD_S_SUCCESS) { rc = crc; continue; }
-                        results[i] = new byte[outLen];
-                        Array.Copy(output, results[i], outLen);
+                        if (crc != SCARD_S_SUCCESS) rc = crc;
                     }
                 }
                 finally { SCardDisconnect(card, SCARD_LEAVE_CARD); }
             }
-            finally { SCardReleaseContext(context); }
             return results;
+        }
+
+        /// <summary>
+        /// One escape command on an open handle. null when it fails, its code in rc.
+        /// </summary>
+        public static byte[] Control(IntPtr card, byte[] command, out int rc)
+        {
+            var output = new byte[258];
+            int outLen;
+            rc = SCardControl(card, IOCTL_ACS_ESCAPE, command, command.Length, output, output.Length, out outLen);
+            if (rc != SCARD_S_SUCCESS) return null;
+            var result = new byte[outLen];
+            Array.Copy(output, result, outLen);
+            return result;
         }
 
         public static string FormatRc(int rc) { return "rc=" + ((uint)rc).ToString("X8"); }
