@@ -22,23 +22,17 @@ namespace CalraTro
             _currentCycle = cycle;
             _readPassAborted = false;
             _readPassExpectedEndUtc = fallbackDeadlineUtc.AddMilliseconds(1000);
-            bool responded = false;
-            ReadPassInternalResult result = null;
             // Every poll gets exactly one JSON line: the first call wins and later ones are
             // dropped. So an early answer (reader_busy, card_parked) is never followed by the
             // fallback read_pass_error from the finally blocks.
-            Action<object> Respond = data =>
-            {
-                if (responded)
-                    return;
-                responded = true;
-                Console.WriteLine(JsonSerializer.Serialize(data));
-            };
+            var latch = new ResponseLatch { cycle = cycle, timeout = timeout };
+            Action<object> Respond = latch.Respond;
 
             try
             {
                 // --- Pre-invocation presence gate ---
                 PresenceMonitor monitor = EnsurePresenceMonitor();
+                var parkedCheck = new ParkedCheck { monitor = monitor, latch = latch };
                 NoteStalePresenceGoneV2(monitor?.Snapshot(), "by the next poll");
 
                 bool CycleAbortedBeforeInvocation()
@@ -53,6 +47,10 @@ namespace CalraTro
 
                 // Sequence re-check right before the first invocation
                 if (CycleAbortedBeforeInvocation())
+                    return;
+
+                // A parked item found by an earlier poll is reported once, before any wait.
+                if (parkedCheck.TryReportParked())
                     return;
 
                 bool parkedProbe = false;
@@ -87,8 +85,8 @@ namespace CalraTro
                     }
                     else if (parkedWait == PresenceWait.Aborted || DateTime.UtcNow >= fallbackDeadlineUtc)
                     {
-                        result = ReadPassInternalResult.Error("timeout", "parked item still on the reader");
-                        Respond(ReplyShapeV2());
+                        latch.result = ReadPassInternalResult.Error("timeout", "parked item still on the reader");
+                        Respond(latch.TimeoutResponse());
                         return;
                     }
                     else
@@ -117,8 +115,8 @@ namespace CalraTro
                     if (holdWait == PresenceWait.Aborted ||
                         (holdWait == PresenceWait.TimedOut && DateTime.UtcNow < _awaitRemovalUntilUtc))
                     {
-                        result = ReadPassInternalResult.Error("timeout", "read card still on the reader");
-                        Respond(ReplyShapeV2());
+                        latch.result = ReadPassInternalResult.Error("timeout", "read card still on the reader");
+                        Respond(latch.TimeoutResponse());
                         return;
                     }
                     if (_heldCheck && holdWait == PresenceWait.Changed)
@@ -144,7 +142,7 @@ namespace CalraTro
                             Console.Error.WriteLine(
                                 $"[CLI] Parked item: the card or phone read {(DateTime.UtcNow - _awaitRemovalSinceUtc).TotalSeconds:F0}s ago " +
                                 "(ATR: " + _awaitRemovalAtr + ") is still on the reader — not reading it again until it is lifted");
-                            result = ReadPassInternalResult.Error("card_parked", "Card or phone left on the reader");
+                            latch.result = ReadPassInternalResult.Error("card_parked", "Card or phone left on the reader");
                             Respond(new
                             {
                                 status = "error",
@@ -155,8 +153,8 @@ namespace CalraTro
                         }
                         else
                         {
-                            result = ReadPassInternalResult.Error("timeout", "read card still on the reader");
-                            Respond(ReplyShapeV2());
+                            latch.result = ReadPassInternalResult.Error("timeout", "read card still on the reader");
+                            Respond(latch.TimeoutResponse());
                         }
                         return;
                     }
@@ -192,8 +190,8 @@ namespace CalraTro
                 // here; the poll waits for it within its own deadline instead.
                 if (_fieldOffPending && !WaitForFieldBackV2(cycle, fallbackDeadlineUtc))
                 {
-                    result = ReadPassInternalResult.Error("timeout", "the field is off for a moment");
-                    Respond(ReplyShapeV2());
+                    latch.result = ReadPassInternalResult.Error("timeout", "the field is off for a moment");
+                    Respond(latch.TimeoutResponse());
                     return;
                 }
 
@@ -226,8 +224,8 @@ namespace CalraTro
                         string gateError = wait == CardWait.Aborted
                             ? "Operation aborted"
                             : $"No card detected within {timeout}ms";
-                        result = ReadPassInternalResult.Error("timeout", gateError);
-                        Respond(ReplyShapeV2());
+                        latch.result = ReadPassInternalResult.Error("timeout", gateError);
+                        Respond(latch.TimeoutResponse());
                         return;
                     }
                     if (wait == CardWait.Unobservable)
@@ -264,8 +262,8 @@ namespace CalraTro
                 // Below 100ms left, no read is started.
                 if (remainingMs < 100)
                 {
-                    result = ReadPassInternalResult.Error("timeout", "poll budget spent waiting");
-                    Respond(ReplyShapeV2());
+                    latch.result = ReadPassInternalResult.Error("timeout", "poll budget spent waiting");
+                    Respond(latch.TimeoutResponse());
                     return;
                 }
 
@@ -293,9 +291,9 @@ namespace CalraTro
                     // up to 2500ms.
                     if (cycle.IsAborted)
                     {
-                        result = ReadPassInternalResult.Error("timeout", "Operation aborted");
+                        latch.result = ReadPassInternalResult.Error("timeout", "Operation aborted");
                         cleanup = CleanupKind.Gentle;
-                        Respond(ReplyShapeV2());
+                        Respond(latch.TimeoutResponse());
                         return;
                     }
 
@@ -308,26 +306,26 @@ namespace CalraTro
                     // Item still on the reader: no VAS read at all — report it again and move on.
                     if ((_parked.Parked && !parkedProbe) || _awaitRemovalActive)
                     {
-                        result = ReadPassInternalResult.Error("timeout", _awaitRemovalActive ? "read card still on the reader" : "parked item still on the reader");
+                        latch.result = ReadPassInternalResult.Error("timeout", _awaitRemovalActive ? "read card still on the reader" : "parked item still on the reader");
                         cleanup = CleanupKind.Gentle;
-                        Respond(ReplyShapeV2());
+                        Respond(latch.TimeoutResponse());
                         return;
                     }
 
                     // Previous cycle's read task still running.
                     if (!AwaitStaleReadWorkV2(fallbackDeadlineUtc))
                     {
-                        result = ReadPassInternalResult.Error("timeout", "previous read still running");
+                        latch.result = ReadPassInternalResult.Error("timeout", "previous read still running");
                         cleanup = CleanupKind.Timeout;
                         releaseAfterCleanup = false;
-                        Respond(ReplyShapeV2());
+                        Respond(latch.TimeoutResponse());
                         return;
                     }
                     if (FieldRestoreInFlightV2())
                     {
-                        result = ReadPassInternalResult.Error("timeout", "the field is off for a moment");
+                        latch.result = ReadPassInternalResult.Error("timeout", "the field is off for a moment");
                         cleanup = CleanupKind.Gentle;
-                        Respond(ReplyShapeV2());
+                        Respond(latch.TimeoutResponse());
                         return;
                     }
 
@@ -368,7 +366,7 @@ namespace CalraTro
                         // they are at this point.
                         string gatedAtr = card.Atr;
                         int gatedSeq = card.PresenceSeq;
-                        readTask = Task.Run(() => ExecutePassCore(timeout, gatedAtr, gatedSeq, cycle));
+                        readTask = Task.Run(new GatedRunner { gatedAtr = gatedAtr, gatedSeq = gatedSeq, parkedCheck = parkedCheck }.Run);
                     }
                     else
                     {
@@ -409,7 +407,7 @@ namespace CalraTro
                         cycle.WaitOpenedUtc = DateTime.UtcNow;
 
                         // Execute the pass (solo, no detector)
-                        readTask = Task.Run(() => ExecutePassCore(timeout, fastPathAtr, knownAndroidAtr, cycle));
+                        readTask = Task.Run(new UngatedRunner { fastPathAtr = fastPathAtr, knownAndroidAtr = knownAndroidAtr, parkedCheck = parkedCheck }.Run);
                     }
 
                     // --- Wait for completion, post-card gate, or cycle abort ---
@@ -463,7 +461,7 @@ namespace CalraTro
                                 Console.Error.WriteLine(salvaged.IsSuccess
                                     ? "[CLI] HandleReadPass: RECOVERED late scan result during abort — sending it instead of timeout"
                                     : $"[CLI] HandleReadPass: late result during abort ({salvaged.ErrorCode}: {salvaged.ErrorMessage}) — sending it instead of timeout");
-                                result = salvaged;
+                                latch.result = salvaged;
                             }
                         }
                         else
@@ -473,12 +471,12 @@ namespace CalraTro
                                 $"after abort — answering now; the reader stays locked until it finishes (≤{3000}ms more)");
                         }
 
-                        if (result == null)
-                            result = ReadPassInternalResult.Error("timeout", $"No card detected within {timeout}ms");
+                        if (latch.result == null)
+                            latch.result = ReadPassInternalResult.Error("timeout", $"No card detected within {timeout}ms");
                     }
                     else
                     {
-                        result = ReadTaskResult(readTask);
+                        latch.result = ReadTaskResult(readTask);
                     }
 
                     // The post-read snapshot only fills arrival time and ATR when the read itself
@@ -496,16 +494,16 @@ namespace CalraTro
                     // substitution below, so a substituted reply never changes how the reader is
                     // cleaned up.
                     cleanup = ReaderLogic.CleanupKindFor(
-                        result.IsSuccess, result.IsUserIntervention, result.ErrorCode, result.ErrorMessage, out cleanupReason);
+                        latch.result.IsSuccess, latch.result.IsUserIntervention, latch.result.ErrorCode, latch.result.ErrorMessage, out cleanupReason);
 
                     if (cycle.HeldPayload != null)
-                        result = HeldItemReadAgainV2(cycle, result, postInvoke, ReplyShapeV2()) ?? result;
+                        latch.result = HeldItemReadAgainV2(cycle, latch.result, postInvoke, latch.TimeoutResponse()) ?? latch.result;
 
-                    if (result.IsSuccess)
+                    if (latch.result.IsSuccess)
                     {
                         // A success needing user intervention still counts as an interaction, but
                         // it does not reset the protocol failure counters or the parked report.
-                        bool realRead = !result.IsUserIntervention;
+                        bool realRead = !latch.result.IsUserIntervention;
                         NoteReaderInteraction(realRead);
                         _parked.Clear();
                         if (realRead)
@@ -515,15 +513,15 @@ namespace CalraTro
                             _awaitRemovalParkedReported = false;
                             _heldCheck = false;
                         }
-                        Respond(result.ResponseData);
+                        Respond(latch.result.ResponseData);
                     }
                     else
                     {
-                        string errorCode = result.ErrorCode ?? "";
-                        string errorMessage = result.ErrorMessage ?? "";
+                        string errorCode = latch.result.ErrorCode ?? "";
+                        string errorMessage = latch.result.ErrorMessage ?? "";
                         // Reply precedence is ErrorData first, then the error code with "Unknown
                         // error" as the default message. An empty code becomes no_pass.
-                        Respond(result.ErrorData ?? (errorCode.Length > 0
+                        Respond(latch.result.ErrorData ?? (errorCode.Length > 0
                             ? (object)new { status = "error", errorCode, message = errorMessage.Length > 0 ? errorMessage : "Unknown error" }
                             : new { status = "error", errorCode = "no_pass", message = "No mobile wallet pass detected" }));
                     }
@@ -531,7 +529,7 @@ namespace CalraTro
                 finally
                 {
                     // Exception before the result exists: still answer the poll
-                    if (!responded)
+                    if (!latch.responded)
                         Respond(new { status = "error", errorCode = "read_pass_error", message = "read_pass ended without a result" });
 
                     // Stale read task diagnostics
@@ -572,7 +570,7 @@ namespace CalraTro
 
                     try
                     {
-                        AfterReadPresenceBookkeepingV2(monitor, cycle, result, preInvoke, postInvoke, releaseAfterCleanup);
+                        AfterReadPresenceBookkeepingV2(monitor, cycle, latch.result, preInvoke, postInvoke, releaseAfterCleanup);
                     }
                     catch (Exception presenceEx)
                     {
@@ -592,10 +590,10 @@ namespace CalraTro
             finally
             {
                 // Answer if nothing else did
-                if (!responded)
+                if (!latch.responded)
                     Respond(new { status = "error", errorCode = "read_pass_error", message = "read_pass ended without a result" });
 
-                LogReadTimings(cycle, result);
+                LogReadTimings(cycle, latch.result);
 
                 if (cycle.AppleCode.HasValue || cycle.GoogleMs >= 0)
                     _pollingCheckUtc = DateTime.MinValue;
