@@ -557,7 +557,7 @@ namespace CalraTro
                 : V2_TRANSACTION_BUDGET_MS + ((_googleWatchdogMs > 0 || _presenceGate) ? 2500 : 0) + 1000;
             // This is the first line written to stdout, before any command is read, so no response
             // can come before it.
-            _stdout.WriteLine(JsonSerializer.Serialize(new { type = "ready", version = _cliVersion, git_sha = _cliGitSha, legacy_timing = _legacyTiming, presence_gate = _presenceGate, client_timeout_ms = clientTimeoutMs }));
+            _stdout.WriteLine(JsonSerializer.Serialize(new { status = "ready", version = _cliVersion, git_sha = _cliGitSha, legacy_timing = _legacyTiming, presence_gate = _presenceGate, client_timeout_ms = clientTimeoutMs }));
             _stderr.WriteLine($"[CLI] RalriVik CLI {_cliVersion} (git {_cliGitSha}), read timing: {(_legacyTiming ? "legacy (--legacy-timing)" : "v2")}{(_legacyTiming ? "" : $", Google watchdog: {(_googleWatchdogMs > 0 ? _googleWatchdogMs + "ms" : "off")}")}{(_legacyTiming ? "" : $", Presence gate: {(_presenceGate ? "on" : "off")}")}");
             _stderr.WriteLine("[CLI] Ready message sent, entering main loop");
             _stderr.Flush();
@@ -654,7 +654,7 @@ namespace CalraTro
                 switch (cmd)
                 {
                     case "init":
-                        SendResponse(new { type = "ok", message = "initialized" });
+                        SendResponse(new { status = "ok", message = "initialized" });
                         break;
 
                     case "find_reader":
@@ -690,7 +690,7 @@ namespace CalraTro
                         {
                             // busy retry_after_ms = remaining expected v2 cycle
                             // when one is known.
-                            SendResponse(new { type = "error", error = "reader_busy", message = "Reader is busy with another operation", retry_after_ms = ReaderLogic.RetryAfterMs(_readPassExpectedEndUtc, DateTime.UtcNow, 200, V2_REMOVAL_HOLD_MS) });
+                            SendResponse(new { status = "error", error = "reader_busy", message = "Reader is busy with another operation", retry_after_ms = ReaderLogic.RetryAfterMs(_readPassExpectedEndUtc, DateTime.UtcNow, 200, V2_REMOVAL_HOLD_MS) });
                         }
                         else
                         {
@@ -752,7 +752,7 @@ namespace CalraTro
                         break;
 
                     case "ping":
-                        SendResponse(new { type = "ok", message = "pong", timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() });
+                        SendResponse(new { status = "ok", message = "pong", timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() });
                         break;
 
                     case "heartbeat":
@@ -792,7 +792,7 @@ namespace CalraTro
                         // the last one sent and cleanup follows. The watchdog thread stops as
                         // well.
                         _running = false;
-                        SendResponse(new { type = "ok", message = "goodbye" });
+                        SendResponse(new { status = "ok", message = "goodbye" });
                         break;
 
                     default:
@@ -821,7 +821,7 @@ namespace CalraTro
                     // Disconnect after successful read to allow native CLI to access reader
                     // VAS doesn't release PC/SC connection in same process, so we must disconnect
                     GetAppleVas().Disconnect();
-                    SendResponse(new { type = "ok", reader = _currentReader });
+                    SendResponse(new { status = "ok", reader = _currentReader });
                 }
                 else
                 {
@@ -857,7 +857,7 @@ namespace CalraTro
                 // emulation supported; an unknown name gives false.
                 bool supportsFallback = readerNameUpper.Contains("1552") || readerNameUpper.Contains("RALRIVIK II");
                 SendResponse(new {
-                    type = "ok",
+                    status = "ok",
                     firmware = "",
                     reader = _currentReader ?? "",
                     supports_emulation = supportsFallback
@@ -882,7 +882,7 @@ namespace CalraTro
                     bool supportsFallback = readerNameUpperFallback.Contains("1552") || readerNameUpperFallback.Contains("RALRIVIK II");
                     Console.Error.WriteLine($"[CLI] HandleGetReaderInfo - fallback: reader='{_currentReader}', supportsEmulation={supportsFallback}");
                     SendResponse(new {
-                        type = "ok",
+                        status = "ok",
                         firmware = "",
                         reader = _currentReader ?? "",
                         supports_emulation = supportsFallback
@@ -953,7 +953,7 @@ namespace CalraTro
 
                 SendResponse(new
                 {
-                    type = "ok",
+                    status = "ok",
                     firmware = firmware,
                     reader = _currentReader ?? "",
                     supports_emulation = supportsEmulation
@@ -1006,7 +1006,7 @@ namespace CalraTro
 
             SendResponse(new
             {
-                type = "ok",
+                status = "ok",
                 reader = _currentReader,
                 reader_found = _readerEverFound,
                 reader_present = presencePositive,
@@ -1083,7 +1083,7 @@ namespace CalraTro
             if (!_readerSemaphore.Wait(V2_SUCCESS_DRAIN_MS))
             {
                 Console.Error.WriteLine("[CLI] HandleRefresh - reader busy, skipping");
-                SendResponse(new { type = "ok", response = "reader_busy", reader_connected = false });
+                SendResponse(new { status = "ok", response = "reader_busy", reader_connected = false });
                 return;
             }
             
@@ -1094,7 +1094,7 @@ namespace CalraTro
                 if (StaleReadHoldsReaderV2())
                 {
                     Console.Error.WriteLine("[CLI] HandleRefresh - previous read task still using the reader, skipping");
-                    SendResponse(new { type = "ok", response = "reader_busy", reader_connected = false });
+                    SendResponse(new { status = "ok", response = "reader_busy", reader_connected = false });
                     return;
                 }
                 bool apiGateStalled = _appleGetDataTask != null && !_appleGetDataTask.IsCompleted
@@ -1108,7 +1108,7 @@ namespace CalraTro
                     // instance: keep the instances, a fresh Apple instance misses
                     // the first phone.
                     Console.Error.WriteLine("[CLI] HandleRefresh - presence gate: no VAS call running and the Apple instance answered last time — keeping the instances (a fresh Apple instance misses the first phone)");
-                    SendResponse(new { type = "ok", response = "refreshed", reader_connected = true });
+                    SendResponse(new { status = "ok", response = "refreshed", reader_connected = true });
                     return;
                 }
                 // Cleared before recreation so the new instances start unmarked.
@@ -1123,19 +1123,19 @@ namespace CalraTro
                     GetAppleVas().Disconnect();
                     _lastReaderSuccess = DateTime.Now;
                     Console.Error.WriteLine("[CLI] HandleRefresh - VAS objects refreshed, reader connected");
-                    SendResponse(new { type = "ok", response = "refreshed", reader_connected = true });
+                    SendResponse(new { status = "ok", response = "refreshed", reader_connected = true });
                 }
                 else
                 {
                     Console.Error.WriteLine("[CLI] HandleRefresh - VAS objects refreshed but reader not connected");
-                    SendResponse(new { type = "ok", response = "refreshed_no_reader", reader_connected = true });
+                    SendResponse(new { status = "ok", response = "refreshed_no_reader", reader_connected = true });
                 }
             }
             catch (Exception ex)
             {
                 Console.Error.WriteLine($"[CLI] HandleRefresh EXCEPTION: {ex.Message}");
                 // Every outcome uses type "ok"; the host tells them apart by "response".
-                SendResponse(new { type = "ok", response = "refresh_error", reader_connected = false, error = ex.Message });
+                SendResponse(new { status = "ok", response = "refresh_error", reader_connected = false, error = ex.Message });
             }
             finally
             {
