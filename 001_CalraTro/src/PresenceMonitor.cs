@@ -106,6 +106,7 @@ namespace CalraTro
                 _snap.RawState = eventState;
                 _confirmedUtc = nowUtc;
 
+                changed |= _snap.Unavailable != unavailable;
                 if (unavailable)
                 {
                     // Don't wipe the last known present/ATR across a transient

@@ -32,7 +32,7 @@ namespace CalraTro
             _currentReader = reader;
             _readerEverFound = true;
             Console.Error.WriteLine("[CLI] set_active_reader -> '" + reader + "' (slot=" + ClassifyReaderSlot(reader) + ")");
-            SendResponse(new { status = "ok", activeReader = _currentReader, readerSlot = ClassifyReaderSlot(reader) });
+            SendResponse(new { status = "ok", reader = _currentReader, slot = ClassifyReaderSlot(reader) });
         }
 
         private static void HandleListReaders()
@@ -521,7 +521,7 @@ namespace CalraTro
             if (!_readerSemaphore.Wait(V2_GOOGLE_WATCHDOG_MS))
             {
                 _isReadingPass = false;
-                SendResponse(new { status = "error", code = "reader_busy", message = "Reader is busy with another operation", ledOffDrainMs = V2_SUCCESS_DRAIN_MS });
+                SendResponse(new { status = "error", code = "reader_busy", message = "Reader is busy with another operation", retry_after_ms = V2_SUCCESS_DRAIN_MS });
                 return;
             }
 

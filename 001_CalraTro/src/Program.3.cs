@@ -146,7 +146,7 @@ namespace CalraTro
                             Respond(new
                             {
                                 status = "error",
-                                errorCode = "card_parked",
+                                error = "card_parked",
                                 atr = _awaitRemovalAtr,
                                 message = "Card or phone left on the reader — remove it to continue scanning"
                             });
@@ -273,7 +273,7 @@ namespace CalraTro
                     // This returns before the inner try because Wait failed and the semaphore is
                     // not held; the inner finally releases it and must only run once Wait
                     // succeeded.
-                    Respond(new { status = "error", errorCode = "reader_busy", message = "Reader is busy with another operation", retryIn = V2_SUCCESS_DRAIN_MS });
+                    Respond(new { status = "error", error = "reader_busy", message = "Reader is busy with another operation", retry_after_ms = V2_SUCCESS_DRAIN_MS });
                     return;
                 }
 
@@ -522,15 +522,15 @@ namespace CalraTro
                         // Reply precedence is ErrorData first, then the error code with "Unknown
                         // error" as the default message. An empty code becomes no_pass.
                         Respond(latch.result.ErrorData ?? (errorCode.Length > 0
-                            ? (object)new { status = "error", errorCode, message = errorMessage.Length > 0 ? errorMessage : "Unknown error" }
-                            : new { status = "error", errorCode = "no_pass", message = "No mobile wallet pass detected" }));
+                            ? (object)new { status = "error", error = errorCode, message = errorMessage.Length > 0 ? errorMessage : "Unknown error" }
+                            : new { status = "error", error = "no_pass", message = "No mobile wallet pass detected" }));
                     }
                 }
                 finally
                 {
                     // Exception before the result exists: still answer the poll
                     if (!latch.responded)
-                        Respond(new { status = "error", errorCode = "read_pass_error", message = "read_pass ended without a result" });
+                        Respond(new { status = "error", error = "read_pass_error", message = "read_pass ended without a result" });
 
                     // Stale read task diagnostics
                     if (readTask != null && !readTask.IsCompleted)
@@ -585,13 +585,13 @@ namespace CalraTro
             catch (Exception ex)
             {
                 Console.Error.WriteLine($"[CLI] HandleReadPassV2 EXCEPTION: {ex.Message}");
-                Respond(new { status = "error", errorCode = "read_pass_error", message = ex.Message });
+                Respond(new { status = "error", error = "read_pass_error", message = ex.Message });
             }
             finally
             {
                 // Answer if nothing else did
                 if (!latch.responded)
-                    Respond(new { status = "error", errorCode = "read_pass_error", message = "read_pass ended without a result" });
+                    Respond(new { status = "error", error = "read_pass_error", message = "read_pass ended without a result" });
 
                 LogReadTimings(cycle, latch.result);
 

@@ -204,13 +204,13 @@ namespace CalraTro
                 + string.Format("through stale presence #{0} (ATR: {1})", armed, armedAtr)
                 + (freshPresence ? string.Format(", now presence #{0}", _awaitRemovalPresenceId) : "")
                 + " — it is still on the reader; not reporting it again until it is lifted");
-            // parked_atr is the ATR after any move to a fresh presence, not the one that was
+            // atr is the ATR after any move to a fresh presence, not the one that was
             // armed.
             return ReadPassInternalResult.ErrorWithData("card_parked", "Card or phone left on the reader", new
             {
                 status = "error",
                 error = "card_parked",
-                parked_atr = _awaitRemovalAtr,
+                atr = _awaitRemovalAtr,
                 message = "Card or phone left on the reader — remove it to continue scanning"
             });
         }

@@ -583,11 +583,15 @@ namespace CalraTro
                     // This is a plain substring test on the raw line, so any command whose text
                     // contains "read_pass" in quotes counts as quiet.
                     bool quietCommand = line.Contains("\"read_pass\"");
+                    // Keys, LTPK and KEK are not logged: any line naming one of these commands is
+                    // logged as redacted.
+                    bool carriesSecrets = line.Contains("\"set_ltpk\"") || line.Contains("\"gen_encrypted_ltpk\"")
+                        || line.Contains("\"configure_apple\"") || line.Contains("\"configure_google\"");
                     // With reduced logging, quiet commands are logged only when the running count
                     // of all commands is a multiple of 100.
                     if (!_reducedLogging || !quietCommand || commandCount % 100 == 0)
                     {
-                        LogDebug($"[CLI] cmd #{commandCount}: {line}");
+                        LogDebug($"[CLI] cmd #{commandCount}: {(carriesSecrets ? "(payload redacted)" : line)}");
                     }
 
                     ProcessCommand(line);
@@ -860,7 +864,7 @@ namespace CalraTro
                     status = "ok",
                     firmware = "",
                     reader = _currentReader ?? "",
-                    supports_emulation = supportsFallback
+                    supportsEmulation = supportsFallback
                 });
                 return;
             }
@@ -885,7 +889,7 @@ namespace CalraTro
                         status = "ok",
                         firmware = "",
                         reader = _currentReader ?? "",
-                        supports_emulation = supportsFallback
+                        supportsEmulation = supportsFallback
                     });
                     return;
                 }
@@ -956,7 +960,7 @@ namespace CalraTro
                     status = "ok",
                     firmware = firmware,
                     reader = _currentReader ?? "",
-                    supports_emulation = supportsEmulation
+                    supportsEmulation = supportsEmulation
                 });
             }
             catch (Exception ex)
@@ -1083,7 +1087,7 @@ namespace CalraTro
             if (!_readerSemaphore.Wait(V2_SUCCESS_DRAIN_MS))
             {
                 Console.Error.WriteLine("[CLI] HandleRefresh - reader busy, skipping");
-                SendResponse(new { status = "ok", response = "reader_busy", reader_connected = false });
+                SendResponse(new { status = "ok", message = "reader_busy", success = false });
                 return;
             }
             
@@ -1094,7 +1098,7 @@ namespace CalraTro
                 if (StaleReadHoldsReaderV2())
                 {
                     Console.Error.WriteLine("[CLI] HandleRefresh - previous read task still using the reader, skipping");
-                    SendResponse(new { status = "ok", response = "reader_busy", reader_connected = false });
+                    SendResponse(new { status = "ok", message = "reader_busy", success = false });
                     return;
                 }
                 bool apiGateStalled = _appleGetDataTask != null && !_appleGetDataTask.IsCompleted
@@ -1108,7 +1112,7 @@ namespace CalraTro
                     // instance: keep the instances, a fresh Apple instance misses
                     // the first phone.
                     Console.Error.WriteLine("[CLI] HandleRefresh - presence gate: no VAS call running and the Apple instance answered last time — keeping the instances (a fresh Apple instance misses the first phone)");
-                    SendResponse(new { status = "ok", response = "refreshed", reader_connected = true });
+                    SendResponse(new { status = "ok", message = "refreshed", success = true });
                     return;
                 }
                 // Cleared before recreation so the new instances start unmarked.
@@ -1123,19 +1127,19 @@ namespace CalraTro
                     GetAppleVas().Disconnect();
                     _lastReaderSuccess = DateTime.Now;
                     Console.Error.WriteLine("[CLI] HandleRefresh - VAS objects refreshed, reader connected");
-                    SendResponse(new { status = "ok", response = "refreshed", reader_connected = true });
+                    SendResponse(new { status = "ok", message = "refreshed", success = true });
                 }
                 else
                 {
                     Console.Error.WriteLine("[CLI] HandleRefresh - VAS objects refreshed but reader not connected");
-                    SendResponse(new { status = "ok", response = "refreshed_no_reader", reader_connected = true });
+                    SendResponse(new { status = "ok", message = "refreshed_no_reader", success = true });
                 }
             }
             catch (Exception ex)
             {
                 Console.Error.WriteLine($"[CLI] HandleRefresh EXCEPTION: {ex.Message}");
-                // Every outcome uses type "ok"; the host tells them apart by "response".
-                SendResponse(new { status = "ok", response = "refresh_error", reader_connected = false, error = ex.Message });
+                // Every outcome uses status "ok"; the host tells them apart by "message".
+                SendResponse(new { status = "ok", message = "refresh_error", success = false, error = ex.Message });
             }
             finally
             {
