@@ -13,7 +13,7 @@ namespace CalraTro.Tests
             byte[] atr = { 0x3B, 0x80, 0x80, 0x01, 0x01 };
             uint present = PcscInterop.SCARD_STATE_PRESENT;
             monitor.Apply("PICC", present, atr, 5, DateTime.UtcNow);
-            foreach (uint state in new[] { present | PcscInterop.SCARD_STATE_UNAVAILABLE, present })
+            foreach (uint state in new[] { PcscInterop.SCARD_STATE_UNAVAILABLE, present })
             {
                 long version = monitor.Snapshot().Version;
                 var waiter = Task.Run(() => monitor.WaitForUpdate(version, 5000));
