@@ -89,6 +89,15 @@ namespace CalraTro
         }
 
         /// <summary>
+        /// The phone ATR answering SELECT OSE with 6A81: a card behind a stale phone ATR, read by
+        /// its UID.
+        /// </summary>
+        public static bool IsCardBehindPhoneAtr(string atr, string selectSw)
+        {
+            return NormalizeHex(atr) == PhoneAtr && NormalizeHex(selectSw) == "6A81";
+        }
+
+        /// <summary>
         /// Walks the ATR interface bytes to find where the historical bytes start. The low nibble
         /// of T0 gives the historical count, and each high nibble flags TA/TB/TC/TD; TD carries the
         /// next high nibble. Example: 3B 8F 80 01 … gives count 15 and TD1=80, which flags only
@@ -565,6 +574,33 @@ namespace CalraTro
         }
 
         /// <summary>
+        /// What a field cycle on presence (seq, atr) did, seen once the field is back: the field
+        /// still off, the same presence still there (NoEffect), the slot empty (Cleared), another
+        /// presence (Replaced), or a slot that cannot be observed (Unknown).
+        /// </summary>
+        public static StaleCycleOutcome ClassifyStaleCycle(bool fieldOn, SlotState now, int seqNow, string atrNow, int seq, string atr)
+        {
+            if (!fieldOn)
+            {
+                return StaleCycleOutcome.FieldStillOff;
+            }
+
+            if (now == SlotState.Empty)
+            {
+                return StaleCycleOutcome.Cleared;
+            }
+
+            if (now != SlotState.Present)
+            {
+                return StaleCycleOutcome.Unknown;
+            }
+
+            return seqNow == seq && NormalizeHex(atrNow) == NormalizeHex(atr)
+                ? StaleCycleOutcome.NoEffect
+                : StaleCycleOutcome.Replaced;
+        }
+
+        /// <summary>
         /// The same card (ATR) was read within windowMs and, when both
         /// presence ids are known and the card is present, at the same
         /// presence.
@@ -631,16 +667,41 @@ namespace CalraTro
         }
 
         /// <summary>
+        /// The Apple VAS call was aborted.
+        /// </summary>
+        public static bool IsAppleAborted(CSAppleVasAPI.CSAppleVas.ErrorCode code)
+        {
+            return code == CSAppleVasAPI.CSAppleVas.ErrorCode.VasAborted;
+        }
+
+        /// <summary>
+        /// The Apple VAS call could not connect to the card: no card, or a card not connected.
+        /// </summary>
+        public static bool IsAppleCouldNotConnect(CSAppleVasAPI.CSAppleVas.ErrorCode code)
+        {
+            return code == CSAppleVasAPI.CSAppleVas.ErrorCode.VasNoCard ||
+                   code == CSAppleVasAPI.CSAppleVas.ErrorCode.VasCardNotConnected;
+        }
+
+        /// <summary>
         /// The card stayed present with the same presence and ATR across a
-        /// worker that reported a read failure, could not connect, or hit
-        /// its deadline without reaching the card.
+        /// worker that reported a read failure, could not connect, left the
+        /// presence gate unanswered, or hit its deadline without reaching
+        /// the card. Never for a presence the stale guard knows.
         /// </summary>
         public static bool IsFailedConnectObservation(
             SlotState startState, int startSeq, string startAtr,
             SlotState endState, int endSeq, string endAtr,
             string errorCode, bool suppressedReadFailure,
-            bool googleReachedCard, AppleOutcome apple, bool deadlineHit)
+            bool googleReachedCard, AppleOutcome apple, bool deadlineHit,
+            bool gateUnanswered, bool knownStale)
         {
+            // A known stale presence is not parked: reads go on through it.
+            if (knownStale)
+            {
+                return false;
+            }
+
             // Requires the same presence and ATR at both ends. The checks after that run in order:
             // an explicit read failure counts even if Google reached the card, and a Google
             // contact rules out the Apple and deadline cases.
@@ -654,7 +715,7 @@ namespace CalraTro
                 return false;
             }
 
-            if (errorCode == "card_read_failed" || suppressedReadFailure)
+            if (errorCode == "card_read_failed" || suppressedReadFailure || gateUnanswered)
             {
                 return true;
             }
@@ -685,6 +746,15 @@ namespace CalraTro
         {
             return cardRead && after == SlotState.Present &&
                    (seqAtRead < 0 || afterSeq == seqAtRead);
+        }
+
+        /// <summary>
+        /// The item under the removal hold was read again: a real read (not user intervention)
+        /// with the held payload.
+        /// </summary>
+        public static bool IsHeldItemReadAgain(bool isSuccess, bool isUserIntervention, string payload, string heldPayload)
+        {
+            return isSuccess && !isUserIntervention && !string.IsNullOrEmpty(payload) && payload == heldPayload;
         }
 
         /// <summary>
@@ -951,6 +1021,17 @@ namespace CalraTro
         }
 
         /// <summary>
+        /// Switch the field off after a Google stall only for the same phone, and only once
+        /// cooldownMs have passed since the last re-activation.
+        /// </summary>
+        public static bool ShouldReactivateAfterGoogleStall(GoogleStallVerdict verdict, DateTime lastUtc, DateTime nowUtc, int cooldownMs)
+        {
+            // MinValue (never) is always past the cooldown; a clock that went back is not.
+            return verdict == GoogleStallVerdict.RetrySamePhone &&
+                   (nowUtc - lastUtc).TotalMilliseconds >= cooldownMs;
+        }
+
+        /// <summary>
         /// The retried Google call's deadline: retry start plus watchdog and
         /// handling time, capped at card detection (or the retry start when
         /// unknown) plus the transaction budget and maxExtraMs.
@@ -1079,6 +1160,16 @@ namespace CalraTro
         {
             // The card must be reported present, not empty, and at the presence that was tried.
             return healthy && present && !empty && presenceSeq == triedSeq;
+        }
+
+        /// <summary>
+        /// The failure a stale presence shows: the tried item is still reported, the connect
+        /// succeeded, and SELECT OSE failed with a code that is not the context's.
+        /// </summary>
+        public static bool IsStaleSignature(bool stillThere, bool connectFailed, int rc)
+        {
+            // rc 0 without an answer means no connect was made (no reader name).
+            return stillThere && !connectFailed && rc != 0 && !GateContextIsStale(rc);
         }
 
         /// <summary>
@@ -1630,20 +1721,272 @@ namespace CalraTro
         Unknown,
     }
 
+    /// <summary>
+    /// Decides when a presence that PC/SC keeps reporting although nothing answers may get a field
+    /// cycle (at most one attempt per 5 s, 4 a minute, 2 an episode, one per presence), and
+    /// remembers the one presence a cycle did not clear (NoEffect) as stale until it ends.
+    /// </summary>
     internal sealed class StalePresenceGuard
     {
-        public int Episode { get; private set; }
-        public bool IsStale(int seq, string atr) { throw new NotImplementedException(); }
-        public void NoteAnswer(DateTime nowUtc) { throw new NotImplementedException(); }
-        public void NoteFieldOn(DateTime fieldOnUtc) { throw new NotImplementedException(); }
-        public StaleCycleVerdict Decide(StaleTrigger trigger, int seq, string atr, DateTime cardArrivalUtc, DateTime nowUtc, bool fieldOffPending) { throw new NotImplementedException(); }
-        public bool NoteStalePoll(DateTime nowUtc, out int pollsInMinute, out double secondsSinceCycle) { throw new NotImplementedException(); }
-        public bool TakeLogOnce(int seq, StaleCycleVerdict verdict) { throw new NotImplementedException(); }
-        public double LastAttemptAgeSeconds(DateTime nowUtc) { throw new NotImplementedException(); }
-        public void NoteAttempt(StaleTrigger trigger, int seq, string atr, DateTime cardArrivalUtc, DateTime offUtc, bool fieldWentOff) { throw new NotImplementedException(); }
-        public int AttemptsInLastMinute(DateTime nowUtc) { throw new NotImplementedException(); }
-        public void NoteOutcome(int seq, string atr, StaleCycleOutcome outcome, DateTime nowUtc) { throw new NotImplementedException(); }
-        public bool AnsweredSince(DateTime utc) { throw new NotImplementedException(); }
-        public bool TakeEnded(SlotState now, int seqNow, string atrNow, DateTime nowUtc, out int staleSeq, out string staleAtr, out double ageSeconds, out int unanswered) { throw new NotImplementedException(); }
+        private const int MinGapMs = 5000;
+        private const int MaxPerMinute = 4;
+        private const int EpisodeWindowMs = 3000;
+        private const int MaxPerEpisode = 2;
+        private const int MinuteMs = 60000;
+
+        private readonly object _lock = new object();
+        private readonly List<DateTime> _attempts = new List<DateTime>();
+        private readonly List<DateTime> _stalePolls = new List<DateTime>();
+        private DateTime _lastAttemptUtc = DateTime.MinValue;
+        private DateTime _lastAnswerUtc = DateTime.MinValue;
+        private DateTime _fieldOnUtc = DateTime.MinValue;
+        private DateTime _prevFieldOnUtc = DateTime.MinValue;
+        private int _episode;
+        private int _cycledSeq = -1;
+        private string _cycledAtr = "";
+        private int _staleSeq = -1;
+        private string _staleAtr = "";
+        private DateTime _staleSinceUtc = DateTime.MinValue;
+        private DateTime _summaryUtc = DateTime.MinValue;
+        private int _pollsSinceSummary;
+        private int _loggedSeq = -1;
+        private int _loggedVerdicts;
+
+        public int Episode
+        {
+            get { lock (_lock) { return _episode; } }
+        }
+
+        public bool IsStale(int seq, string atr)
+        {
+            string a = ReaderLogic.NormalizeHex(atr);
+            lock (_lock)
+            {
+                return _staleSeq >= 0 && seq == _staleSeq && a == _staleAtr;
+            }
+        }
+
+        public void NoteAnswer(DateTime nowUtc)
+        {
+            lock (_lock)
+            {
+                _lastAnswerUtc = nowUtc;
+            }
+        }
+
+        public void NoteFieldOn(DateTime fieldOnUtc)
+        {
+            lock (_lock)
+            {
+                _prevFieldOnUtc = _fieldOnUtc;
+                _fieldOnUtc = fieldOnUtc;
+            }
+        }
+
+        public StaleCycleVerdict Decide(StaleTrigger trigger, int seq, string atr, DateTime cardArrivalUtc, DateTime nowUtc, bool fieldOffPending)
+        {
+            string a = ReaderLogic.NormalizeHex(atr);
+            if (seq < 0 || a.Length == 0)
+            {
+                return StaleCycleVerdict.PresenceUnknown;
+            }
+
+            if (fieldOffPending)
+            {
+                return StaleCycleVerdict.FieldBusy;
+            }
+
+            lock (_lock)
+            {
+                if (_staleSeq >= 0 && seq == _staleSeq && a == _staleAtr)
+                {
+                    return StaleCycleVerdict.StaleMarked;
+                }
+
+                if (seq == _cycledSeq && a == _cycledAtr)
+                {
+                    return StaleCycleVerdict.AlreadyCycled;
+                }
+
+                if (InEpisode(cardArrivalUtc) && _episode >= MaxPerEpisode)
+                {
+                    return StaleCycleVerdict.EpisodeCap;
+                }
+
+                // A clock that went back counts as too soon.
+                if (_lastAttemptUtc != DateTime.MinValue && (nowUtc - _lastAttemptUtc).TotalMilliseconds < MinGapMs)
+                {
+                    return StaleCycleVerdict.TooSoon;
+                }
+
+                return CountInMinute(_attempts, nowUtc) >= MaxPerMinute
+                    ? StaleCycleVerdict.MinuteBudget
+                    : StaleCycleVerdict.Cycle;
+            }
+        }
+
+        /// <summary>
+        /// Counts one unanswered poll of the stale presence. True once a minute, when a summary
+        /// line is due; the count since the last summary restarts then.
+        /// </summary>
+        public bool NoteStalePoll(DateTime nowUtc, out int pollsInMinute, out double secondsSinceCycle)
+        {
+            lock (_lock)
+            {
+                pollsInMinute = 0;
+                secondsSinceCycle = 0;
+                if (_staleSeq < 0)
+                {
+                    return false;
+                }
+
+                _stalePolls.Add(nowUtc);
+                _pollsSinceSummary++;
+                pollsInMinute = CountInMinute(_stalePolls, nowUtc);
+                secondsSinceCycle = (nowUtc - _staleSinceUtc).TotalSeconds;
+                if ((nowUtc - _summaryUtc).TotalMilliseconds < MinuteMs)
+                {
+                    return false;
+                }
+
+                _summaryUtc = nowUtc;
+                _pollsSinceSummary = 0;
+                return true;
+            }
+        }
+
+        public bool TakeLogOnce(int seq, StaleCycleVerdict verdict)
+        {
+            lock (_lock)
+            {
+                // Only the latest presence is remembered; presence ids only grow.
+                if (seq != _loggedSeq)
+                {
+                    _loggedSeq = seq;
+                    _loggedVerdicts = 0;
+                }
+
+                int bit = 1 << (int)verdict;
+                if ((_loggedVerdicts & bit) != 0)
+                {
+                    return false;
+                }
+
+                _loggedVerdicts |= bit;
+                return true;
+            }
+        }
+
+        public double LastAttemptAgeSeconds(DateTime nowUtc)
+        {
+            lock (_lock)
+            {
+                return (nowUtc - _lastAttemptUtc).TotalSeconds;
+            }
+        }
+
+        /// <summary>
+        /// Records an attempt, also one whose field never went off (offUtc is then the time the
+        /// cycle began): for the 5 s rule, the minute tally, the episode and the presence's mark.
+        /// </summary>
+        public void NoteAttempt(StaleTrigger trigger, int seq, string atr, DateTime cardArrivalUtc, DateTime offUtc, bool fieldWentOff)
+        {
+            string a = ReaderLogic.NormalizeHex(atr);
+            lock (_lock)
+            {
+                _episode = InEpisode(cardArrivalUtc) ? _episode + 1 : 1;
+                _attempts.Add(offUtc);
+                _lastAttemptUtc = offUtc;
+                _cycledSeq = seq;
+                _cycledAtr = a;
+            }
+        }
+
+        public int AttemptsInLastMinute(DateTime nowUtc)
+        {
+            lock (_lock)
+            {
+                return CountInMinute(_attempts, nowUtc);
+            }
+        }
+
+        /// <summary>
+        /// A cycle with no effect marks its presence as the stale one; other outcomes mark nothing.
+        /// </summary>
+        public void NoteOutcome(int seq, string atr, StaleCycleOutcome outcome, DateTime nowUtc)
+        {
+            if (outcome != StaleCycleOutcome.NoEffect)
+            {
+                return;
+            }
+
+            string a = ReaderLogic.NormalizeHex(atr);
+            lock (_lock)
+            {
+                _staleSeq = seq;
+                _staleAtr = a;
+                _staleSinceUtc = nowUtc;
+                // The first summary is due a minute after the mark, which is logged on its own.
+                _summaryUtc = nowUtc;
+                _pollsSinceSummary = 0;
+                _stalePolls.Clear();
+            }
+        }
+
+        public bool AnsweredSince(DateTime utc)
+        {
+            lock (_lock)
+            {
+                return _lastAnswerUtc != DateTime.MinValue && _lastAnswerUtc >= utc;
+            }
+        }
+
+        /// <summary>
+        /// The stale presence ended (slot empty, or another presence; Unknown is no end): clears
+        /// it and gives what it was, how long it was known and its polls since the last summary.
+        /// </summary>
+        public bool TakeEnded(SlotState now, int seqNow, string atrNow, DateTime nowUtc, out int staleSeq, out string staleAtr, out double ageSeconds, out int unanswered)
+        {
+            string a = ReaderLogic.NormalizeHex(atrNow);
+            lock (_lock)
+            {
+                staleSeq = _staleSeq;
+                staleAtr = _staleAtr;
+                ageSeconds = (nowUtc - _staleSinceUtc).TotalSeconds;
+                unanswered = _pollsSinceSummary;
+                bool ended = _staleSeq >= 0 &&
+                             (now == SlotState.Empty || (now == SlotState.Present && (seqNow != _staleSeq || a != _staleAtr)));
+                if (!ended)
+                {
+                    return false;
+                }
+
+                _staleSeq = -1;
+                _staleAtr = "";
+                _staleSinceUtc = DateTime.MinValue;
+                _pollsSinceSummary = 0;
+                _stalePolls.Clear();
+                return true;
+            }
+        }
+
+        // The presence arrived within 3 s of the field-on before it, with nothing answered since.
+        // The previous field-on counts when this cycle's field-on was noted first.
+        private bool InEpisode(DateTime cardArrivalUtc)
+        {
+            DateTime fieldOn = _fieldOnUtc <= cardArrivalUtc ? _fieldOnUtc : _prevFieldOnUtc;
+            if (cardArrivalUtc == DateTime.MinValue || fieldOn == DateTime.MinValue || fieldOn > cardArrivalUtc)
+            {
+                return false;
+            }
+
+            return (cardArrivalUtc - fieldOn).TotalMilliseconds <= EpisodeWindowMs && _lastAnswerUtc < fieldOn;
+        }
+
+        private static int CountInMinute(List<DateTime> times, DateTime nowUtc)
+        {
+            times.RemoveAll(t => (nowUtc - t).TotalMilliseconds >= MinuteMs);
+            return times.Count;
+        }
     }
 }
