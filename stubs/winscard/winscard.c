@@ -5,8 +5,8 @@
  * beside the program, the names .NET probes for those imports on Linux.
  *
  * ABI is Windows': LONG/DWORD 32-bit, SCARDCONTEXT/SCARDHANDLE pointer-sized, strings UTF-16LE.
- * Two readers: "ACS ACR1252 1S CL Reader PICC 0" (holds the card) and "... SAM 0" (always empty).
- * setupapi shows one present device USB\VID_072F&PID_223B\<serial>.
+ * Two readers: "ACS ACR1552 1S CL Reader PICC 0" (holds the card) and "... SAM 0" (always empty).
+ * setupapi shows one present device USB\VID_072F&PID_2303\<serial>.
  *
  * Environment:
  *   WINSCARD_CARD   text file; while it exists (and the RF field is on) a card lies on the PICC
@@ -86,8 +86,8 @@ _Static_assert(sizeof(void *) != 8 || sizeof(SCARD_READERSTATEW) == 64, "SCARD_R
 
 typedef struct { DWORD dwProtocol, cbPciLength; } SCARD_IO_REQUEST;
 
-static const char *const readers[2] = { "ACS ACR1252 1S CL Reader PICC 0", "ACS ACR1252 1S CL Reader SAM 0" };
-static const char firmware[] = "ACR1252U_V2.09";
+static const char *const readers[2] = { "ACS ACR1552 1S CL Reader PICC 0", "ACS ACR1552 1S CL Reader SAM 0" };
+static const char firmware[] = "ACR1552U_V1.04";
 
 static pthread_mutex_t mu = PTHREAD_MUTEX_INITIALIZER;
 
@@ -576,7 +576,7 @@ int SetupDiGetDeviceInstanceIdW(void *set, SP_DEVINFO_DATA *data, uint16_t *id, 
 {
     const char *serial = getenv("WINSCARD_SERIAL");
     char buf[256];
-    int n = snprintf(buf, sizeof buf, "USB\\VID_072F&PID_223B\\%s", serial && *serial ? serial : "SN000001");
+    int n = snprintf(buf, sizeof buf, "USB\\VID_072F&PID_2303\\%s", serial && *serial ? serial : "SN000001");
     if (set != devset || !data || data->cbSize != sizeof *data || n < 0 || n >= (int)sizeof buf) return 0;
     if (required) *required = (DWORD)n + 1;
     if (!id || size < (DWORD)n + 1) return 0;
