@@ -131,7 +131,7 @@ namespace CalraTro
             get
             {
                 return Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                    Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify),
                     "Cyteno", "ltpk_provisioning.json");
             }
         }
