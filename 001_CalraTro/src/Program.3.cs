@@ -113,7 +113,7 @@ namespace CalraTro
                     // The poll deadline came before the hold ended, so the hold stays armed and
                     // this poll only answers timeout. A hold that has run out falls through.
                     if (holdWait == PresenceWait.Aborted ||
-                        (holdWait == PresenceWait.TimedOut && DateTime.UtcNow < _awaitRemovalUntilUtc))
+                        (holdWait == PresenceWait.TimedOut && holdUntil < _awaitRemovalUntilUtc))
                     {
                         latch.result = ReadPassInternalResult.Error("timeout", "read card still on the reader");
                         Respond(latch.TimeoutResponse());
