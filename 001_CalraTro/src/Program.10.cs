@@ -618,10 +618,14 @@ namespace CalraTro
                             int timeout = V2_PARKED_RECHECK_MS;
                             if (root.TryGetProperty("timeout", out var timeoutElement))
                             {
-                                // GetInt32 throws when timeout is not a number that fits an int;
-                                // the flag is already set by then, and only JsonException is
-                                // caught below.
-                                timeout = timeoutElement.GetInt32();
+                                // A timeout that is not a whole number that fits an int is
+                                // refused, and the flag is cleared again.
+                                if (timeoutElement.ValueKind != JsonValueKind.Number || !timeoutElement.TryGetInt32(out timeout))
+                                {
+                                    _isReadingPass = false;
+                                    SendResponse(new { status = "error", errorCode = "invalid_parameter", message = "read_pass 'timeout' must be a whole number of milliseconds" });
+                                    break;
+                                }
                             }
                             if (_legacyTiming)
                             {

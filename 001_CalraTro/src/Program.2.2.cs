@@ -446,7 +446,8 @@ namespace CalraTro
                 if (!taskCompleted)
                 {
                     // Grace period: the read may complete just after the timeout — wait 1s more for the result.
-                    try { taskCompleted = readTask.Wait(1000); } catch { }
+                    // A faulted task counts as finished, so readTask.Result below rethrows its fault.
+                    try { taskCompleted = readTask.Wait(1000); } catch { taskCompleted = true; }
                     if (taskCompleted)
                     {
                         Console.Error.WriteLine($"[CLI] HandleReadPass: Task completed within grace period (saved from false timeout)");
@@ -478,7 +479,7 @@ namespace CalraTro
                     // Late drain: the background read may still complete shortly after the abort.
                     // A success reaching here already served its card - report it and let the success drain below run.
                     bool drained = false;
-                    try { drained = readTask.Wait(3000); } catch { }
+                    try { drained = readTask.Wait(3000); } catch { drained = true; }
                     if (drained)
                     {
                         ReadPassInternalResult aborted = null;
@@ -493,6 +494,11 @@ namespace CalraTro
                             // while keeping the instances. Otherwise the non-success cleanup in
                             // the finally applies.
                             drainBackgroundVas = !aborted.IsUserIntervention;
+                            if (drainBackgroundVas)
+                            {
+                                _consecutiveAppleProtocolFailures = 0;
+                                _consecutiveGoogleProtocolFailures = 0;
+                            }
                             finalResult = aborted;
                             NoteReaderInteraction(drainBackgroundVas);
                             SendResponse(aborted.ResponseData);

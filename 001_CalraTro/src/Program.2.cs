@@ -561,10 +561,9 @@ namespace CalraTro
                 // task ends within the grace window, use its result instead of bailing out.
                 if (!completedWithinBudget)
                 {
-                    // A faulted task makes Wait throw. The catch leaves completedWithinBudget
-                    // false, so a fault in the grace window is reported as a timeout, not as
-                    // read_pass_error.
-                    try { completedWithinBudget = task.Wait(1000); } catch { /* task may have faulted */ }
+                    // A faulted task makes Wait throw. The catch counts it as finished, so the
+                    // task.Result below rethrows the fault and it is reported as read_pass_error.
+                    try { completedWithinBudget = task.Wait(1000); } catch { completedWithinBudget = true; }
                     if (completedWithinBudget)
                     {
                         Console.Error.WriteLine("[CLI] HandleReadPass: Task completed within grace period (saved from false timeout)");
@@ -583,7 +582,7 @@ namespace CalraTro
                     try { _appleVas?.Disconnect(); } catch { }
                     try { _googleVas?.Abort(); } catch { }
                     var drainWorked = false;
-                    try { drainWorked = task.Wait(3000); } catch { }
+                    try { drainWorked = task.Wait(3000); } catch { drainWorked = true; }
                     if (drainWorked)
                     {
                         Program.ReadPassInternalResult? drained = null;
@@ -592,8 +591,14 @@ namespace CalraTro
                         {
                             Console.Error.WriteLine("[CLI] HandleReadPass: RECOVERED late scan result during abort drain — sending success instead of timeout");
                             // A user-intervention result counts as IsSuccess but leaves wasSuccess
-                            // false, so the finally still runs the non-success cleanup for it.
+                            // false, so the finally still runs the non-success cleanup for it. A
+                            // full success resets the protocol failure counters, as below.
                             wasSuccess = !drained.IsUserIntervention;
+                            if (wasSuccess)
+                            {
+                                _consecutiveAppleProtocolFailures = 0;
+                                _consecutiveGoogleProtocolFailures = 0;
+                            }
                             lastPassResult = drained;
                             NoteReaderInteraction(wasSuccess);
                             SendResponse(drained.ResponseData!);

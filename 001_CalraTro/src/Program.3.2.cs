@@ -42,7 +42,8 @@ namespace CalraTro
                 return result.ErrorData ?? new { status = "error", error = result.ErrorCode ?? "no_pass", message = result.ErrorMessage ?? "No mobile wallet pass detected" };
             }
 
-            // A newer pass took over or the bridge is shutting down: stay quiet.
+            // A newer pass took over or the bridge is shutting down: stay quiet. Its callers mark
+            // the pass answered, so the fallback replies in the finally blocks send nothing either.
             bool PassSuperseded() => !_running || !ReferenceEquals(_currentCycle, cycle);
 
             try
@@ -50,7 +51,7 @@ namespace CalraTro
                 presence = EnsurePresenceMonitor();
                 // Checked right after the monitor is obtained, because a newer poll may have
                 // replaced _currentCycle while the monitor was starting.
-                if (PassSuperseded()) return;
+                if (PassSuperseded()) { responded = true; return; }
 
                 // Parked item: wait for it to leave before touching the reader again.
                 bool parkedRecheck = false;
@@ -176,7 +177,7 @@ namespace CalraTro
                     // From here on every return still runs the finally below, which releases the
                     // semaphore and picks the cleanup type from finish.
                     if (cycle.IsAborted) { result = ReadPassInternalResult.Error("timeout", "Operation aborted"); finish = CleanupKind.Gentle; Reply(ResultPayload()); return; }
-                    if (PassSuperseded()) { finish = CleanupKind.Gentle; return; }
+                    if (PassSuperseded()) { finish = CleanupKind.Gentle; responded = true; return; }
                     // The state is checked again under the semaphore because a poll that held it
                     // until now may have set the park or the removal hold.
                     if (_parked.Parked && !parkedRecheck || _awaitRemovalActive)

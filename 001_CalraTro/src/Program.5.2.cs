@@ -368,6 +368,10 @@ namespace CalraTro
                 {
                     GetAppleVas().SetPassTypeIdentifier(ref _applePassId1);
                 }
+                else if (keyAdded2 && !string.IsNullOrEmpty(_applePassId2))
+                {
+                    GetAppleVas().SetPassTypeIdentifier(ref _applePassId2);
+                }
                 else
                 {
                     return (false, null, 0, "no_config", "Apple VAS not configured - no pass type identifier");

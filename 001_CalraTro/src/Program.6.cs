@@ -507,8 +507,7 @@ namespace CalraTro
                 GetAppleVas().SetTerminalConfig(CSAppleVasAPI.CSAppleVas.TerminalMode.VasPoll, CSAppleVasAPI.CSAppleVas.TerminalType.Art2);
                 
                 // Both pass identifiers are set only when both keys loaded and both ids are given.
-                // Otherwise only key 1 with pass id 1 is used, and key 2 on its own ends as
-                // no_config.
+                // Otherwise key 1 with pass id 1 is used, else key 2 with pass id 2.
                 if (key1Added && key2Added && !string.IsNullOrEmpty(_applePassId1) && !string.IsNullOrEmpty(_applePassId2))
                 {
                     GetAppleVas().SetPassTypeIdentifierMultiple(ref _applePassId1, ref _applePassId2);
@@ -516,6 +515,10 @@ namespace CalraTro
                 else if (key1Added && !string.IsNullOrEmpty(_applePassId1))
                 {
                     GetAppleVas().SetPassTypeIdentifier(ref _applePassId1);
+                }
+                else if (key2Added && !string.IsNullOrEmpty(_applePassId2))
+                {
+                    GetAppleVas().SetPassTypeIdentifier(ref _applePassId2);
                 }
                 else
                 {

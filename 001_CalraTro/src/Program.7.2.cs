@@ -291,7 +291,24 @@ namespace CalraTro
                         GetFeedbackVas().Disconnect();
                     }
                 }
-                catch { }
+                catch
+                {
+                    // If cleanup fails, try to force disconnect to prevent lock
+                    try
+                    {
+                        try { _feedbackVas?.Disconnect(); } catch { }
+                        _feedbackVas = null;
+
+                        if (GetFeedbackVas().ConnectDirect())
+                        {
+                            GetFeedbackVas().SendEscapeCommand("E0 00 00 29 01 00", "*", out escapeResponse);
+                            GetFeedbackVas().Disconnect();
+                        }
+                    }
+                    catch
+                    {
+                    }
+                }
             }
         }
 
@@ -708,7 +725,12 @@ namespace CalraTro
                     int dataLen = ndefMessage.Length;
                     // Lc counts the four header bytes that follow it (Type, ByteType, Option,
                     // length) plus the data. Both Lc and the length byte are single bytes, so tag
-                    // data over 251 bytes wraps Lc and over 255 bytes wraps the length.
+                    // data over 251 bytes is refused rather than sent with wrapped lengths.
+                    if (dataLen + 4 > 255)
+                    {
+                        SendError("url_too_long", $"URL too long for the emulated tag: {dataLen} bytes of tag data, at most 251");
+                        return;
+                    }
                     byte lc = (byte)(dataLen + 4);
                     var cmdBytes = new List<byte>
                     {

@@ -387,7 +387,16 @@ namespace CalraTro
                         GetFeedbackVas().SendEscapeCommand("E0 00 00 29 01 00", "*", out response); // LED off
                         GetFeedbackVas().Disconnect();
                     }
-                } catch {}
+                } catch {
+                    try {
+                        try { _feedbackVas?.Disconnect(); } catch {}
+                        _feedbackVas = null;
+                        if(GetFeedbackVas().ConnectDirect()) {
+                            GetFeedbackVas().SendEscapeCommand("E0 00 00 29 01 00", "*", out response);
+                            GetFeedbackVas().Disconnect();
+                        }
+                    } catch {}
+                }
             }
         }
 
@@ -784,6 +793,13 @@ namespace CalraTro
                     // Write NDEF data to emulated tag buffer
                     int ndefLen = ndefData.Length;
                     int apduDataLen = ndefLen + 4;
+                    // Lc and the length byte are single bytes, so tag data over 251 bytes is
+                    // refused rather than sent with wrapped lengths.
+                    if (apduDataLen > 255)
+                    {
+                        SendError("url_too_long", $"URL too long for the emulated tag: {ndefLen} bytes of tag data, at most 251");
+                        return;
+                    }
 
                     List<byte> writeCmd = new List<byte>
                     {

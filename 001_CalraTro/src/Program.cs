@@ -704,9 +704,14 @@ namespace CalraTro
                             int timeout = V2_PARKED_RECHECK_MS; // Max parked-hold wait (READER_PARKED retry)
                             // Read here on the command thread rather than inside the task, because
                             // root becomes invalid once ProcessCommand returns. A missing
-                            // "timeout" keeps the 30000 ms default.
-                            if (root.TryGetProperty("timeout", out var t))
-                                timeout = t.GetInt32();
+                            // "timeout" keeps the 30000 ms default; one that is not a whole number
+                            // is refused and clears the flag again.
+                            if (root.TryGetProperty("timeout", out var t) && (t.ValueKind != JsonValueKind.Number || !t.TryGetInt32(out timeout)))
+                            {
+                                _isReadingPass = false;
+                                SendResponse(new { status = "error", error = "invalid_parameter", message = "read_pass 'timeout' must be a whole number of milliseconds" });
+                                break;
+                            }
                             if (_legacyTiming)
                                 Task.Run(() => HandleReadPass(timeout));
                             else

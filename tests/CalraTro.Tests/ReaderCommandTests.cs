@@ -143,6 +143,9 @@ namespace CalraTro.Tests
             Assert.Contains(answers, a => a.Str("message") == "Aborted");
             Assert.Contains(answers, a => a.Str("error") == "timeout");
             Assert.True(sw.ElapsedMilliseconds < 5000);
+            // A timeout that is not a whole number is refused and leaves the reader free for the next poll.
+            var refused = Ask(b, "{\"cmd\":\"read_pass\",\"timeout\":\"2000\"}");
+            Assert.Equal(("error", "invalid_parameter"), (refused.Str("status"), refused.Str("error")));
             sw.Restart();
             var timeout = Ask(b, "{\"cmd\":\"read_pass\",\"timeout\":2000}");
             Assert.Equal(("error", "timeout"), (timeout.Str("status"), timeout.Str("error")));
