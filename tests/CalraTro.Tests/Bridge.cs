@@ -27,9 +27,9 @@ namespace CalraTro.Tests
         {
             Folder = folder ?? Directory.CreateTempSubdirectory("calratro-").FullName;
             string root = AppContext.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(root, "001_CalraTro"))) root = Path.GetDirectoryName(root);
+            while (!Directory.Exists(Path.Combine(root, "CalraTro"))) root = Path.GetDirectoryName(root);
             string config = AppContext.BaseDirectory.Contains("Release") ? "Release" : "Debug";
-            string dll = Path.Combine(root, "001_CalraTro", "bin", config, "net10.0", "ralrivik-cli.dll");
+            string dll = Path.Combine(root, "CalraTro", "bin", config, "net10.0", "ralrivik-cli.dll");
             var psi = new ProcessStartInfo("dotnet", $"\"{dll}\" {args}")
             {
                 RedirectStandardInput = true,

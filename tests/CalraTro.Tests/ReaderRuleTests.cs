@@ -13,9 +13,9 @@ namespace CalraTro.Tests
         {
             // The reader stand-in is built beside the program, not into the test output: load it from there.
             string root = AppContext.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(root, "001_CalraTro"))) root = Path.GetDirectoryName(root);
+            while (!Directory.Exists(Path.Combine(root, "CalraTro"))) root = Path.GetDirectoryName(root);
             string config = AppContext.BaseDirectory.Contains("Release") ? "Release" : "Debug";
-            string lib = Path.Combine(root, "001_CalraTro", "bin", config, "net10.0", "libwinscard.dll.so");
+            string lib = Path.Combine(root, "CalraTro", "bin", config, "net10.0", "libwinscard.dll.so");
             try
             {
                 NativeLibrary.SetDllImportResolver(typeof(PcscInterop).Assembly,
