@@ -26,25 +26,25 @@ namespace CalraTro
             byte[] passHash;
             using (var sha = SHA256.Create()) passHash = sha.ComputeHash(Encoding.UTF8.GetBytes(passTypeId ?? ""));
 
-            var d = new List<byte> { 0x80, 0xCA, 0x01, 0x01 };
+            var apdu = new List<byte> { 0x80, 0xCA, 0x01, 0x01 };
             // Lc counts the data bytes that follow: 5 (9F22) + 3+32 (9F25 header and hash) + 7
             // (9F26) + 8 (9F2B) + 3+17 (9F29 header and URL) = 75. Any change to a TLV below must
             // change this sum too.
-            d.Add((byte)(5 + 3 + 32 + 7 + 8 + 3 + 17));             // Lc
-            d.AddRange(new byte[] { 0x9F, 0x22, 0x02, 0x01, 0x00 });
-            d.AddRange(new byte[] { 0x9F, 0x25, 0x20 });
-            d.AddRange(passHash);
-            d.AddRange(new byte[] { 0x9F, 0x26, 0x04, 0, 0, 0,
+            apdu.Add((byte)(5 + 3 + 32 + 7 + 8 + 3 + 17));             // Lc
+            apdu.AddRange(new byte[] { 0x9F, 0x22, 0x02, 0x01, 0x00 });
+            apdu.AddRange(new byte[] { 0x9F, 0x25, 0x20 });
+            apdu.AddRange(passHash);
+            apdu.AddRange(new byte[] { 0x9F, 0x26, 0x04, 0, 0, 0,
                                     (byte)(last ? 0x02 : 0x82) });   // COMPLETE or WAIT_FOR_MORE
-            d.AddRange(new byte[] { 0x9F, 0x2B, 0x05, 0x01, 0x00, 0x00, 0x00, 0x00 });
+            apdu.AddRange(new byte[] { 0x9F, 0x2B, 0x05, 0x01, 0x00, 0x00, 0x00, 0x00 });
             // Length 0x11 is the 17 ASCII bytes of the URL below; changing the string without
             // changing this length breaks the TLV and Lc.
-            d.AddRange(new byte[] { 0x9F, 0x29, 0x11 });             // fixed "https://apple.com"
-            string noncePath = "https://apple.com";
-            d.AddRange(Encoding.ASCII.GetBytes(noncePath));
+            apdu.AddRange(new byte[] { 0x9F, 0x29, 0x11 });             // fixed "https://apple.com"
+            string url = "https://apple.com";
+            apdu.AddRange(Encoding.ASCII.GetBytes(url));
             // Trailing Le of 00 asks for the maximum response length.
-            d.Add(0x00);
-            return d.ToArray();
+            apdu.Add(0x00);
+            return apdu.ToArray();
         }
 
         public static string StatusWord(byte[] response)
@@ -375,16 +375,16 @@ namespace CalraTro
                     }
 
                     // tag = GHASH(H, ciphertext || lengths) ^ E(K, J0); no AAD
-                    int ctLen2 = (ctLen + 15) / 16 * 16;
-                    var gcmInput = new byte[ctLen2 + 16];
+                    int paddedLen = (ctLen + 15) / 16 * 16;
+                    var gcmInput = new byte[paddedLen + 16];
                     Array.Copy(ct, gcmInput, ctLen);
-                    WriteBitLength(gcmInput, ctLen2 + 8, ctLen);
+                    WriteBitLength(gcmInput, paddedLen + 8, ctLen);
                     byte[] s = GHash(H, gcmInput);
-                    byte[] expected = E(J0);
+                    byte[] tagMask = E(J0);
                     int diff = 0;
                     // Compares every byte without an early exit. Decryption runs only after the
                     // tag matches.
-                    for (int i = 0; i < 16; i++) diff |= s[i] ^ expected[i] ^ tag[i];
+                    for (int i = 0; i < 16; i++) diff |= s[i] ^ tagMask[i] ^ tag[i];
                     if (diff != 0) return null;
 
                     // CTR keystream starting at J0+1
@@ -435,10 +435,10 @@ namespace CalraTro
                     }
                     int pad = (n + 15) / 16 * 16; var tmp = new byte[pad + 16];
                     Array.Copy(ct, tmp, n); WriteBitLength(tmp, pad + 8, n);
-                    byte[] tag = GHash(H, tmp); byte[] j0s = E(J0);
+                    byte[] tag = GHash(H, tmp); byte[] tagMask = E(J0);
                     var result = new byte[n + 16];
                     Array.Copy(ct, result, n);
-                    for (int i = 0; i < 16; i++) result[n + i] = (byte)(tag[i] ^ j0s[i]);
+                    for (int i = 0; i < 16; i++) result[n + i] = (byte)(tag[i] ^ tagMask[i]);
                     return result;
                 }
             }

@@ -122,17 +122,17 @@ namespace CalraTro
                 IntPtr card; uint active;
                 // Direct share with no protocol opens the reader itself, so escape commands work
                 // even with no card present.
-                rc = SCardConnect(context, reader, SCARD_SHARE_DIRECT, 0, out card, out active);
+                rc = SCardConnect(context, reader, SCARD_SHARE_DIRECT, SCARD_PROTOCOL_UNDEFINED, out card, out active);
                 if (rc != SCARD_S_SUCCESS) return results;
                 try
                 {
                     for (int i = 0; i < commands.Length; i++)
                     {
-                        int crc;
-                        results[i] = Control(card, commands[i], out crc);
+                        int controlRc;
+                        results[i] = Control(card, commands[i], out controlRc);
                         // Keeps going after a failure. rc ends up as the code of the last failed
                         // command, or success if none failed.
-                        if (crc != SCARD_S_SUCCESS) rc = crc;
+                        if (controlRc != SCARD_S_SUCCESS) rc = controlRc;
                     }
                 }
                 finally { SCardDisconnect(card, SCARD_LEAVE_CARD); }

@@ -52,13 +52,13 @@ namespace CalraTro
         {
             lock (_lock)
             {
-                var h = _snap.Clone();
+                var snapshot = _snap.Clone();
                 // Healthy decays on its own: if neither Apply nor Confirm has stamped
                 // _confirmedUtc within HealthyWindowMs, callers see false even though the thread
                 // never called MarkUnavailable. With a 1000 ms poll this allows roughly two missed
                 // polls.
-                h.Healthy = _snap.Healthy && (DateTime.UtcNow - _confirmedUtc).TotalMilliseconds < HealthyWindowMs;
-                return h;
+                snapshot.Healthy = _snap.Healthy && (DateTime.UtcNow - _confirmedUtc).TotalMilliseconds < HealthyWindowMs;
+                return snapshot;
             }
         }
 
@@ -221,16 +221,16 @@ namespace CalraTro
                         int rc = PcscInterop.SCardEstablishContext(PcscInterop.SCARD_SCOPE_USER, IntPtr.Zero, IntPtr.Zero, out hCtx);
                         // A failed establish resets hCtx to zero so that the next pass tries again
                         // rather than using a partial handle.
-                        if (rc != 0) { hCtx = IntPtr.Zero; MarkUnavailable("Smart Card service not reachable", rc); Thread.Sleep(RetryDelayMs); continue; }
+                        if (rc != PcscInterop.SCARD_S_SUCCESS) { hCtx = IntPtr.Zero; MarkUnavailable("Smart Card service not reachable", rc); Thread.Sleep(RetryDelayMs); continue; }
                     }
                     if (reader == null)
                     {
-                        string r = null;
-                        try { r = _resolveReader?.Invoke(); } catch { }
-                        if (string.IsNullOrEmpty(r)) { MarkUnavailable("no RalriVik/ACS reader attached", 0); Thread.Sleep(RetryDelayMs); continue; }
+                        string resolved = null;
+                        try { resolved = _resolveReader?.Invoke(); } catch { }
+                        if (string.IsNullOrEmpty(resolved)) { MarkUnavailable("no RalriVik/ACS reader attached", 0); Thread.Sleep(RetryDelayMs); continue; }
                         // A newly resolved reader restarts from UNAWARE, so the first status call
                         // returns its current state at once.
-                        reader = r; current = PcscInterop.SCARD_STATE_UNAWARE;
+                        reader = resolved; current = PcscInterop.SCARD_STATE_UNAWARE;
                     }
 
                     states[0].szReader = reader;
@@ -244,10 +244,10 @@ namespace CalraTro
                     states[0].rgbAtr = new byte[36];
 
                     var t0 = DateTime.UtcNow;
-                    int r2 = PcscInterop.SCardGetStatusChange(hCtx, PollTimeoutMs, states, 1);
+                    int statusRc = PcscInterop.SCardGetStatusChange(hCtx, PollTimeoutMs, states, 1);
                     var t1 = DateTime.UtcNow;
 
-                    if (r2 == 0)
+                    if (statusRc == PcscInterop.SCARD_S_SUCCESS)
                     {
                         uint ev = states[0].dwEventState;
                         // UNKNOWN or IGNORE means the reader name no longer resolves. Dropping the
@@ -266,20 +266,20 @@ namespace CalraTro
                         // Guard against an event-less tight spin if the driver returns early.
                         if ((t1 - t0).TotalMilliseconds < 10) Thread.Sleep(25);
                     }
-                    else if (r2 == PcscInterop.SCARD_E_TIMEOUT)
+                    else if (statusRc == PcscInterop.SCARD_E_TIMEOUT)
                     {
                         // A timeout with no change is still proof that the context and reader are
                         // alive, so it refreshes the healthy window.
                         Confirm(t1);
                     }
-                    else if (r2 == PcscInterop.SCARD_E_UNKNOWN_READER || r2 == PcscInterop.SCARD_E_READER_UNAVAILABLE || r2 == PcscInterop.SCARD_E_NO_READERS_AVAILABLE)
+                    else if (statusRc == PcscInterop.SCARD_E_UNKNOWN_READER || statusRc == PcscInterop.SCARD_E_READER_UNAVAILABLE || statusRc == PcscInterop.SCARD_E_NO_READERS_AVAILABLE)
                     {
-                        MarkUnavailable("reader '" + reader + "' unavailable", r2);
+                        MarkUnavailable("reader '" + reader + "' unavailable", statusRc);
                         reader = null; Thread.Sleep(1000);
                     }
                     else
                     {
-                        MarkUnavailable("SCardGetStatusChange failed", r2);
+                        MarkUnavailable("SCardGetStatusChange failed", statusRc);
                         // For any other error the whole context is released and rebuilt, which
                         // also covers a restart of the smart-card service.
                         try { PcscInterop.SCardReleaseContext(hCtx); } catch { }

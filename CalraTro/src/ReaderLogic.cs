@@ -114,14 +114,14 @@ namespace CalraTro
             // For PhoneAtr the count is 0, so such an ATR yields no historical bytes and is never
             // a storage card.
             int count = atr[1] & 0x0F;
-            int tck = atr[1] >> 4;
+            int interfaceFlags = atr[1] >> 4;
             int i = 2;
             while (true)
             {
-                if ((tck & 0x01) != 0) { i++; }
-                if ((tck & 0x02) != 0) { i++; }
-                if ((tck & 0x04) != 0) { i++; }
-                if ((tck & 0x08) == 0)
+                if ((interfaceFlags & 0x01) != 0) { i++; }
+                if ((interfaceFlags & 0x02) != 0) { i++; }
+                if ((interfaceFlags & 0x04) != 0) { i++; }
+                if ((interfaceFlags & 0x08) == 0)
                 {
                     break;
                 }
@@ -133,7 +133,7 @@ namespace CalraTro
                     return false;
                 }
 
-                tck = atr[i] >> 4;
+                interfaceFlags = atr[i] >> 4;
                 i++;
             }
 
@@ -1042,8 +1042,8 @@ namespace CalraTro
             // ms before the retry, budget 4000 and extra 500, the ceiling is retry start + 1500,
             // so that is returned.
             DateTime retryBound = retryStartUtc.AddMilliseconds(watchdogMs + handlingMs);
-            DateTime transactionEnd = cardDetectedUtc == DateTime.MinValue ? retryStartUtc : cardDetectedUtc;
-            DateTime ceiling = transactionEnd.AddMilliseconds(transactionBudgetMs + maxExtraMs);
+            DateTime transactionStart = cardDetectedUtc == DateTime.MinValue ? retryStartUtc : cardDetectedUtc;
+            DateTime ceiling = transactionStart.AddMilliseconds(transactionBudgetMs + maxExtraMs);
             return retryBound < ceiling ? retryBound : ceiling;
         }
 
@@ -1140,14 +1140,14 @@ namespace CalraTro
         /// </summary>
         public static bool GateContextIsStale(int rc)
         {
-            return ((uint)rc) switch
+            return rc switch
             {
-                0x80100003u or
-                0x80100009u or
-                0x80100017u or
-                0x8010001Du or
-                0x8010001Eu or
-                0x8010002Eu =>
+                PcscInterop.SCARD_E_INVALID_HANDLE or
+                PcscInterop.SCARD_E_UNKNOWN_READER or
+                PcscInterop.SCARD_E_READER_UNAVAILABLE or
+                PcscInterop.SCARD_E_NO_SERVICE or
+                PcscInterop.SCARD_E_SERVICE_STOPPED or
+                PcscInterop.SCARD_E_NO_READERS_AVAILABLE =>
                     true,
                 _ => false,
             };
