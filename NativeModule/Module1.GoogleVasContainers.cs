@@ -56,7 +56,7 @@ partial class Module1
 
     internal static unsafe void* fgf(GoogleVasCore.GetData.Record* _It)
     {
-        return (void*)_It;
+        return _It;
     }
 
     internal static unsafe std.nk* fgg(std.nk* _Arg)
@@ -140,7 +140,7 @@ partial class Module1
 
     internal static unsafe void fhi(std.oa** _Obj, std.oa** s)
     {
-        *(long*)_Obj = *(long*)s;
+        *_Obj = *s;
     }
 
     internal static unsafe GoogleVasCore.NdefService.ServiceRecord* fhj(GoogleVasCore.NdefService.ServiceRecord* _Ptr)
@@ -213,13 +213,13 @@ partial class Module1
     internal static unsafe void* fhx(GoogleVasCore.NdefService.ServiceRecord* s, uint flags)
     {
         ezw(s);
-        if (((ulong)flags & 1UL) != 0UL)
+        if ((flags & 1uL) != 0uL)
         {
             // The size given to delete must match the 104 bytes the object occupies, which is also
             // the stride fvz allocates by.
-            delete((void*)s, 104uL);
+            delete(s, 104uL);
         }
-        return (void*)s;
+        return s;
     }
 
     /// <summary>
@@ -229,11 +229,11 @@ partial class Module1
     internal static unsafe void* fhy(std.eo* s, uint flags)
     {
         eoe(s);
-        if (((ulong)flags & 1UL) != 0UL)
+        if ((flags & 1uL) != 0uL)
         {
-            delete((void*)s, 24uL);
+            delete(s, 24uL);
         }
-        return (void*)s;
+        return s;
     }
 
     /// <summary>
@@ -243,11 +243,11 @@ partial class Module1
     internal static unsafe void* fhz(GoogleVasCore.NdefService.Service* s, uint flags)
     {
         eoe((std.eo*)s);
-        if (((ulong)flags & 1UL) != 0UL)
+        if ((flags & 1uL) != 0uL)
         {
-            delete((void*)s, 32uL);
+            delete(s, 32uL);
         }
-        return (void*)s;
+        return s;
     }
 
     internal static unsafe void fib(GoogleVasCore.NdefService.Service* s)
@@ -326,7 +326,7 @@ partial class Module1
 
     internal static unsafe void fjf(std.oa** _Obj, std.oa** s)
     {
-        *(long*)_Obj = *(long*)s;
+        *_Obj = *s;
     }
 
     internal static unsafe std.oa** fjg(std.oa** _Arg)
@@ -337,7 +337,7 @@ partial class Module1
     internal static unsafe std.oa* fjh(std.oa** _Val, std.oa** _New_val)
     {
         std.oa* result = *_Val;
-        *(long*)_Val = *(long*)_New_val;
+        *_Val = *_New_val;
         return result;
     }
 
@@ -346,7 +346,7 @@ partial class Module1
     /// </summary>
     internal static unsafe void fjk(byte** _Where, long _Off)
     {
-        *(long*)_Where += _Off;
+        *_Where += _Off;
     }
 
     internal static unsafe byte* fjm(byte** _It)
@@ -361,7 +361,7 @@ partial class Module1
 
     internal static unsafe void* fjr(std.oa** _It)
     {
-        return (void*)_It;
+        return _It;
     }
 
     internal static unsafe GoogleVasCore.GetData.Record* fjs(GoogleVasCore.GetData.Record* _Arg)
@@ -402,7 +402,7 @@ partial class Module1
 
     internal static unsafe void* fkh(std.oo* _It)
     {
-        return (void*)_It;
+        return _It;
     }
 
     internal static unsafe std.oa** fkj(std.oa** _Arg)
@@ -422,7 +422,7 @@ partial class Module1
 
     internal static unsafe void fkn(byte** _Where, long _Off)
     {
-        *(long*)_Where += _Off;
+        *_Where += _Off;
     }
 
     internal static unsafe GoogleVasCore.GetData.Record* fko(GoogleVasCore.GetData.Record* _Arg)
@@ -463,7 +463,7 @@ partial class Module1
 
     internal static unsafe void* fkz(std.eo* _It)
     {
-        return (void*)_It;
+        return _It;
     }
 
     internal static unsafe std.oa* fla(std.na* s, std.oo* _Val, std.na._Copy_tag copyTag, std.cj tag)
@@ -487,7 +487,7 @@ partial class Module1
     internal static unsafe void fle(std.oa** _Left, std.oa** _Right)
     {
         std.oa* oa = *_Left;
-        *(long*)_Left = *(long*)_Right;
+        *_Left = *_Right;
         *_Right = oa;
     }
 
@@ -496,9 +496,9 @@ partial class Module1
     /// </summary>
     internal static unsafe void flf(ulong* _Left, ulong* _Right)
     {
-        ulong result = (ulong)(*(long*)_Left);
-        *(long*)_Left = *(long*)_Right;
-        *(long*)_Right = (long)result;
+        ulong result = *_Left;
+        *_Left = *_Right;
+        *_Right = result;
     }
 
     internal static unsafe void flg(std.nm* s, std.oa* _Ptr)
@@ -508,7 +508,7 @@ partial class Module1
     internal static unsafe void flh(std.oa** _Left, std.oa** _Right)
     {
         std.oa* oa = *_Left;
-        *(long*)_Left = *(long*)_Right;
+        *_Left = *_Right;
         *_Right = oa;
     }
 
@@ -585,7 +585,7 @@ partial class Module1
     /// </summary>
     internal static unsafe bool fmb(std.pm* s, std.pm* _Right)
     {
-        return (ulong)(*(long*)s == *(long*)_Right ? 1L : 0L) == 0UL;
+        return *(long*)s != *(long*)_Right;
     }
 
     /// <summary>
@@ -641,7 +641,7 @@ partial class Module1
     /// </summary>
     internal static unsafe msclr.interop.details.pn* fmm(msclr.interop.details.pn* s, ulong _size)
     {
-        *(void**)s = hyn((ulong)((long)_size * (long)sizeof(sbyte)));
+        *(void**)s = hyn(_size * sizeof(sbyte));
         return s;
     }
 
@@ -882,7 +882,7 @@ partial class Module1
 
     internal static unsafe void* fow(GoogleVasCore.NdefService.ServiceType* _It)
     {
-        return (void*)_It;
+        return _It;
     }
 
     internal static unsafe std.ps* fox(std.ps* _Arg)
@@ -916,11 +916,11 @@ partial class Module1
     internal static unsafe void* fpe(GoogleVasCore.SelectOse.DirectoryEntry* s, uint flags)
     {
         fpf(s);
-        if (((ulong)flags & 1UL) != 0UL)
+        if ((flags & 1uL) != 0uL)
         {
-            delete((void*)s, 136uL);
+            delete(s, 136uL);
         }
-        return (void*)s;
+        return s;
     }
 
     internal static unsafe void fph(std.qa* s)
@@ -989,18 +989,18 @@ partial class Module1
     /// </summary>
     internal static unsafe void fqf(byte* tnf, int index, int size)
     {
-        *(sbyte*)tnf = (sbyte)(*tnf & 63U);
+        *tnf = (byte)(*tnf & 63U);
         // A lone record is both first and last, so it gets 0xC0 in one step. For example, 0x11
         // becomes 0xD1.
         if (size == 1)
         {
-            *(sbyte*)tnf = (sbyte)((int)(*tnf) | 192);
+            *tnf = (byte)(*tnf | 192);
             return;
         }
         // With more than one record, index 0 gets only the begin bit.
         if (index == 0)
         {
-            *(sbyte*)tnf = (sbyte)((int)(*tnf) | 128);
+            *tnf = (byte)(*tnf | 128);
             return;
         }
         // Middle records keep both bits clear. With size 0, or an index outside 0..size-1, no
@@ -1008,7 +1008,7 @@ partial class Module1
         // bit lands on exactly one record.
         if (index == size - 1)
         {
-            *(sbyte*)tnf = (sbyte)((int)(*tnf) | 64);
+            *tnf = (byte)(*tnf | 64);
         }
     }
 
@@ -1037,7 +1037,7 @@ partial class Module1
 
     internal static unsafe bool ftu(std.qo* s, std.qo* _Right)
     {
-        return (ulong)(*(long*)s == *(long*)_Right ? 1L : 0L) == 0UL;
+        return *(long*)s != *(long*)_Right;
     }
 
     internal static unsafe void ftw(std.nf* s, GoogleVasCore.NdefService.ServiceRecord* _Val)
