@@ -486,9 +486,9 @@ partial class Module1
     /// </summary>
     internal static unsafe void fle(std.oa** _Left, std.oa** _Right)
     {
-        std.oa* oa = *_Left;
+        std.oa* saved = *_Left;
         *_Left = *_Right;
-        *_Right = oa;
+        *_Right = saved;
     }
 
     /// <summary>
@@ -496,9 +496,9 @@ partial class Module1
     /// </summary>
     internal static unsafe void flf(ulong* _Left, ulong* _Right)
     {
-        ulong result = *_Left;
+        ulong saved = *_Left;
         *_Left = *_Right;
-        *_Right = result;
+        *_Right = saved;
     }
 
     internal static unsafe void flg(std.nm* s, std.oa* _Ptr)
@@ -507,9 +507,9 @@ partial class Module1
 
     internal static unsafe void flh(std.oa** _Left, std.oa** _Right)
     {
-        std.oa* oa = *_Left;
+        std.oa* saved = *_Left;
         *_Left = *_Right;
-        *_Right = oa;
+        *_Right = saved;
     }
 
     internal static unsafe std.ok* fli(std.ok* _Arg)
@@ -673,10 +673,10 @@ partial class Module1
     /// </summary>
     internal static unsafe void fmw(std.pr* s)
     {
-        ulong num = (ulong)(*(long*)s);
-        if (num != 0UL)
+        ulong pointer = (ulong)(*(long*)s);
+        if (pointer != 0UL)
         {
-            fne(num);
+            fne(pointer);
         }
     }
 
@@ -750,25 +750,25 @@ partial class Module1
         {
             ekz();
         }
-        ulong num = _Count * 4uL;
-        void* value;
+        ulong size = _Count * 4uL;
+        void* memory;
         // Requests of 4096 bytes or more go through eti, and smaller ones through new. For
         // example, 1024 entries (4096 bytes) take eti, while 1023 entries (4092 bytes) take new.
-        if (num >= 4096UL)
+        if (size >= 4096UL)
         {
-            value = eti(num);
+            memory = eti(size);
         }
-        else if (num != 0UL)
+        else if (size != 0UL)
         {
-            value = @new(num);
+            memory = @new(size);
         }
         else
         {
             // A zero count returns null without allocating, so callers must accept a null buffer
             // for an empty list.
-            value = null;
+            memory = null;
         }
-        return (GoogleVasCore.NdefService.ServiceType*)value;
+        return (GoogleVasCore.NdefService.ServiceType*)memory;
     }
 
     internal static unsafe std.pv* fnp(std.pq* s)
@@ -987,20 +987,20 @@ partial class Module1
     /// position in a list of size records. The low six bits (chunk, short-record and ID-length
     /// flags plus TNF) are kept as they are.
     /// </summary>
-    internal static unsafe void fqf(byte* tnf, int index, int size)
+    internal static unsafe void fqf(byte* header, int index, int size)
     {
-        *tnf = (byte)(*tnf & 63U);
+        *header = (byte)(*header & 63U);
         // A lone record is both first and last, so it gets 0xC0 in one step. For example, 0x11
         // becomes 0xD1.
         if (size == 1)
         {
-            *tnf = (byte)(*tnf | 192);
+            *header = (byte)(*header | 192);
             return;
         }
         // With more than one record, index 0 gets only the begin bit.
         if (index == 0)
         {
-            *tnf = (byte)(*tnf | 128);
+            *header = (byte)(*header | 128);
             return;
         }
         // Middle records keep both bits clear. With size 0, or an index outside 0..size-1, no
@@ -1008,7 +1008,7 @@ partial class Module1
         // bit lands on exactly one record.
         if (index == size - 1)
         {
-            *tnf = (byte)(*tnf | 64);
+            *header = (byte)(*header | 64);
         }
     }
 
@@ -1191,21 +1191,21 @@ partial class Module1
         {
             ekz();
         }
-        ulong num = _Count * 104uL;
-        void* value;
-        if (num >= 4096UL)
+        ulong size = _Count * 104uL;
+        void* memory;
+        if (size >= 4096UL)
         {
-            value = eti(num);
+            memory = eti(size);
         }
-        else if (num != 0UL)
+        else if (size != 0UL)
         {
-            value = @new(num);
+            memory = @new(size);
         }
         else
         {
-            value = null;
+            memory = null;
         }
-        return (GoogleVasCore.NdefService.ServiceRecord*)value;
+        return (GoogleVasCore.NdefService.ServiceRecord*)memory;
     }
 
     internal static unsafe void fwd(std.ng* s, std.eo* _First, std.eo* _Last, std.eo* _Dest)
@@ -1264,21 +1264,21 @@ partial class Module1
         {
             ekz();
         }
-        ulong num = _Count * 32uL;
-        void* value;
-        if (num >= 4096UL)
+        ulong size = _Count * 32uL;
+        void* memory;
+        if (size >= 4096UL)
         {
-            value = eti(num);
+            memory = eti(size);
         }
-        else if (num != 0UL)
+        else if (size != 0UL)
         {
-            value = @new(num);
+            memory = @new(size);
         }
         else
         {
-            value = null;
+            memory = null;
         }
-        return (GoogleVasCore.NdefService.Service*)value;
+        return (GoogleVasCore.NdefService.Service*)memory;
     }
 
     /// <summary>
