@@ -43,16 +43,14 @@ internal partial class Module1
 
 	internal static unsafe void hjl(char** _It, char** _UIt)
 	{
-		*(long*)_It = *(long*)_UIt;
+		*_It = *_UIt;
 	}
 
 	internal static unsafe uint* hjr(uint* _Arg) => _Arg;
 
 	internal static unsafe void hjs(ns.qk* allocator, uint* _Ptr, uint* value)
 	{
-		var element = (int)*value;
-
-		*(int*)_Ptr = element;
+		*_Ptr = *value;
 	}
 
 	internal static unsafe void hjw(ns.um* _First, ns.um* _Last)
@@ -81,9 +79,7 @@ internal partial class Module1
 
 	internal static unsafe void hki(ns.vv* self, ns.vs._Grp_t* _First, ns.vs._Grp_t* _Last)
 	{
-		var tag = default(ns.forward_iterator_tag);
-
-		hny(self, _First, _Last, tag);
+		hny(self, _First, _Last, default(ns.forward_iterator_tag));
 	}
 
 	internal static unsafe ns.vs._Grp_t* hkj(ns.vs._Grp_t** _It) => *_It;
@@ -98,9 +94,7 @@ internal partial class Module1
 
 	internal static unsafe void hko(ns.qj* self, uint* _First, uint* _Last)
 	{
-		var tag = default(ns.forward_iterator_tag);
-
-		hoe(self, _First, _Last, tag);
+		hoe(self, _First, _Last, default(ns.forward_iterator_tag));
 	}
 
 	internal static unsafe uint* hkp(uint** _It) => *_It;
@@ -260,9 +254,9 @@ internal partial class Module1
 	internal static unsafe void hnj(ns._Node_base** _Left, ns._Node_base** _Right)
 	{
 		// Swaps the two 8-byte pointer values.
-		var saved = *(long*)_Left;
-		*(long*)_Left = *(long*)_Right;
-		*(long*)_Right = saved;
+		var saved = *_Left;
+		*_Left = *_Right;
+		*_Right = saved;
 	}
 
 	internal static unsafe char** hnl(char** _Val) => _Val;
@@ -325,9 +319,9 @@ internal partial class Module1
 
 	internal static unsafe void hpe(ns._Node_base** _Left, ns._Node_base** _Right)
 	{
-		var saved = *(long*)_Left;
-		*(long*)_Left = *(long*)_Right;
-		*(long*)_Right = saved;
+		var saved = *_Left;
+		*_Left = *_Right;
+		*_Right = saved;
 	}
 
 	internal static unsafe ns.wu* hph(ns.wu* self, ns.wu* _Right)
@@ -448,9 +442,7 @@ internal partial class Module1
 
 	internal static unsafe void hri(ns.qk* allocator, uint* _Ptr, uint* value)
 	{
-		var element = (int)*value;
-
-		*(int*)_Ptr = element;
+		*_Ptr = *value;
 	}
 
 	internal static unsafe ns.vs._Grp_t* hrk(ns.vs._Grp_t* _Arg) => _Arg;
@@ -461,9 +453,7 @@ internal partial class Module1
 
 	internal static unsafe void hrp(ns.qk* allocator, uint* _Ptr, uint* value)
 	{
-		var element = (int)*value;
-
-		*(int*)_Ptr = element;
+		*_Ptr = *value;
 	}
 
 	internal static unsafe ns.wj** hru(ns.wj** _Val) => _Val;
@@ -493,9 +483,7 @@ internal partial class Module1
 
 	internal static unsafe void hso(ns.gy* allocator, char* _Ptr, char* value)
 	{
-		var element = (ushort)*value;
-
-		*(ushort*)_Ptr = element;
+		*_Ptr = *value;
 	}
 
 	internal static unsafe char* hsp(ns.wo* self, char* _First, char* _Last, char* _Dest) => hsr(_First, _Last, _Dest, (ns.gy*)self);
@@ -508,9 +496,7 @@ internal partial class Module1
 
 	internal static unsafe void hsw(ns.gy* allocator, char* _Ptr, char* value)
 	{
-		var element = (ushort)*value;
-
-		*(ushort*)_Ptr = element;
+		*_Ptr = *value;
 	}
 
 	/// <summary>
@@ -613,9 +599,7 @@ internal partial class Module1
 	internal static bool __scrt_is_safe_for_managed_code()
 	{
 		// Reasons 0 and 1 make this false; every other value counts as safe for managed code.
-		var reason = __scrt_native_dllmain_reason;
-
-		switch (reason)
+		switch (__scrt_native_dllmain_reason)
 		{
 			case 0:
 			case 1:
@@ -945,7 +929,7 @@ internal partial class Module1
 	[SecurityCritical]
 	internal static void hwq()
 	{
-		eiv = eiv + -1;
+		eiv = eiv - 1;
 
 		if (eiv == 0)
 		{
@@ -1023,12 +1007,10 @@ internal partial class Module1
 	[SecurityCritical]
 	internal static unsafe int _initatexit_m()
 	{
-		var flag = true;
-
 		var result = 0;
 
 		// Returns 1 only when the lock object exists after hwv.
-		if (hwv() == flag)
+		if (hwv())
 		{
 			// 256 bytes hold 32 eight-byte function pointers, which matches eit. Begin and end are
 			// equal, so the list starts empty.
@@ -1047,10 +1029,8 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal static unsafe int _initatexit_app_domain()
 	{
-		var flag = true;
-
 		// Unlike _initatexit_m, this always returns 1, even when no table was allocated.
-		if (hwv() == flag)
+		if (hwv())
 		{
 			var intPtr = Marshal.AllocHGlobal(256);
 
