@@ -6,22 +6,20 @@ using System.Runtime.InteropServices;
 using System.Security;
 using System.Threading;
 using GoogleVasCore;
-using ns = std;
-using ns1 = b;
 
 internal partial class Module1
 {
-	internal static unsafe void hje(ns.vp* self)
+	internal static unsafe void hje(std.vp* self)
 	{
 		// The node is freed only if hli throws. When @new returns null, hcy receives a null node.
-		var node = (ns.wp*)@new(48uL);
+		var node = (std.wp*)@new(48uL);
 		var constructed = false;
-		ns.wp* result;
+		std.wp* result;
 		try
 		{
 			if (node != null)
 			{
-				result = hli(node, ns._Node_flags._Fl_none);
+				result = hli(node, std._Node_flags._Fl_none);
 			}
 			else
 			{
@@ -38,7 +36,7 @@ internal partial class Module1
 			}
 		}
 
-		hcy(self, (ns._Node_base*)result);
+		hcy(self, (std._Node_base*)result);
 	}
 
 	internal static unsafe void hjl(char** _It, char** _UIt)
@@ -48,16 +46,16 @@ internal partial class Module1
 
 	internal static unsafe uint* hjr(uint* _Arg) => _Arg;
 
-	internal static unsafe void hjs(ns.qk* allocator, uint* _Ptr, uint* value)
+	internal static unsafe void hjs(std.qk* allocator, uint* _Ptr, uint* value)
 	{
 		*_Ptr = *value;
 	}
 
-	internal static unsafe void hjw(ns.um* _First, ns.um* _Last)
+	internal static unsafe void hjw(std.um* _First, std.um* _Last)
 	{
 	}
 
-	internal static unsafe ns.vv* hkd(ns.vv* _Val) => _Val;
+	internal static unsafe std.vv* hkd(std.vv* _Val) => _Val;
 
 	internal static ulong hkf(ulong _Count)
 	{
@@ -71,74 +69,74 @@ internal partial class Module1
 		return _Count * 16uL;
 	}
 
-	internal static unsafe ns.ve* hkg(ns.ve* _Val) => _Val;
+	internal static unsafe std.ve* hkg(std.ve* _Val) => _Val;
 
-	internal static unsafe void hkh(ns.vy* _Left, ns.vy* _Right)
+	internal static unsafe void hkh(std.vy* _Left, std.vy* _Right)
 	{
 	}
 
-	internal static unsafe void hki(ns.vv* self, ns.vs._Grp_t* _First, ns.vs._Grp_t* _Last)
+	internal static unsafe void hki(std.vv* self, std.vs._Grp_t* _First, std.vs._Grp_t* _Last)
 	{
-		hny(self, _First, _Last, default(ns.forward_iterator_tag));
+		hny(self, _First, _Last, default(std.forward_iterator_tag));
 	}
 
-	internal static unsafe ns.vs._Grp_t* hkj(ns.vs._Grp_t** _It) => *_It;
+	internal static unsafe std.vs._Grp_t* hkj(std.vs._Grp_t** _It) => *_It;
 
-	internal static unsafe ns._Loop_vals_t* hkl(ns._Loop_vals_t** _It) => *_It;
+	internal static unsafe std._Loop_vals_t* hkl(std._Loop_vals_t** _It) => *_It;
 
-	internal static unsafe ns.qj* hkm(ns.qj* _Val) => _Val;
+	internal static unsafe std.qj* hkm(std.qj* _Val) => _Val;
 
-	internal static unsafe void hkn(ns.qk* _Left, ns.qk* _Right)
+	internal static unsafe void hkn(std.qk* _Left, std.qk* _Right)
 	{
 	}
 
-	internal static unsafe void hko(ns.qj* self, uint* _First, uint* _Last)
+	internal static unsafe void hko(std.qj* self, uint* _First, uint* _Last)
 	{
-		hoe(self, _First, _Last, default(ns.forward_iterator_tag));
+		hoe(self, _First, _Last, default(std.forward_iterator_tag));
 	}
 
 	internal static unsafe uint* hkp(uint** _It) => *_It;
 
-	internal static unsafe uint* hkr(ns.qj* self, uint* _First, uint* _Last, uint* _Dest) => hog(_First, _Last, _Dest, (ns.qk*)self);
+	internal static unsafe uint* hkr(std.qj* self, uint* _First, uint* _Last, uint* _Dest) => hog(_First, _Last, _Dest, (std.qk*)self);
 
-	internal static unsafe void hkt(ns.wm* self)
+	internal static unsafe void hkt(std.wm* self)
 	{
 	}
 
-	internal static unsafe void hkw(ns.wn* self)
+	internal static unsafe void hkw(std.wn* self)
 	{
 	}
 
-	internal static unsafe char* hkz(ns.wo* self) => *(char**)self;
+	internal static unsafe char* hkz(std.wo* self) => *(char**)self;
 
-	internal static unsafe void hla(ns.wo* self)
+	internal static unsafe void hla(std.wo* self)
 	{
 		hmb(self);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool hlb(ns.up* self, [MarshalAs(UnmanagedType.U2)] char _Ex1, [MarshalAs(UnmanagedType.U2)] char _Ex2)
+	internal static unsafe bool hlb(std.up* self, [MarshalAs(UnmanagedType.U2)] char _Ex1, [MarshalAs(UnmanagedType.U2)] char _Ex2)
 	{
 		return _Ex1 == _Ex2;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool hlc(ns.uo* self, [MarshalAs(UnmanagedType.U2)] char _Ex1, [MarshalAs(UnmanagedType.U2)] char _Ex2)
+	internal static unsafe bool hlc(std.uo* self, [MarshalAs(UnmanagedType.U2)] char _Ex1, [MarshalAs(UnmanagedType.U2)] char _Ex2)
 	{
 		// Both characters are passed through hep with the first 8-byte field of self before they
 		// are compared, unlike hlb, which compares them directly.
 		return hep(*(long*)self, _Ex1) == hep(*(long*)self, _Ex2);
 	}
 
-	internal static unsafe void hlm(ns.vv* self, ns.vs._Grp_t* _First, ns.vs._Grp_t* _Last, ns.vs._Grp_t* _Dest) => hol(_First, _Last, _Dest, (ns.vy*)self);
+	internal static unsafe void hlm(std.vv* self, std.vs._Grp_t* _First, std.vs._Grp_t* _Last, std.vs._Grp_t* _Dest) => hol(_First, _Last, _Dest, (std.vy*)self);
 
-	internal static unsafe ulong hln(ns.vv* self)
+	internal static unsafe ulong hln(std.vv* self)
 	{
 		// Matches the cap that hlo enforces.
 		return 1152921504606846975uL;
 	}
 
-	internal static unsafe ns.vs._Grp_t* hlo(ns.vy* self, ulong _Count)
+	internal static unsafe std.vs._Grp_t* hlo(std.vy* self, ulong _Count)
 	{
 		// Same cap as hkf. Sizes of 4096 bytes or more go through eti. A count of zero returns
 		// null and allocates nothing.
@@ -162,18 +160,18 @@ internal partial class Module1
 			memory = null;
 		}
 
-		return (ns.vs._Grp_t*)memory;
+		return (std.vs._Grp_t*)memory;
 	}
 
-	internal static unsafe void hls(ns.vi* self, ns.vh* _First, ns.vh* _Last, ns.vh* _Dest) => hon(_First, _Last, _Dest, (ns.vm*)self);
+	internal static unsafe void hls(std.vi* self, std.vh* _First, std.vh* _Last, std.vh* _Dest) => hon(_First, _Last, _Dest, (std.vm*)self);
 
-	internal static unsafe ulong hlt(ns.vi* self)
+	internal static unsafe ulong hlt(std.vi* self)
 	{
 		// Matches the cap that hlu enforces.
 		return 768614336404564650uL;
 	}
 
-	internal static unsafe ns.vh* hlu(ns.vm* self, ulong _Count)
+	internal static unsafe std.vh* hlu(std.vm* self, ulong _Count)
 	{
 		// 768614336404564650 is the largest count whose size times 24 still fits in 64 bits:
 		// 768614336404564650 * 24 = 18446744073709551600.
@@ -197,12 +195,12 @@ internal partial class Module1
 			memory = null;
 		}
 
-		return (ns.vh*)memory;
+		return (std.vh*)memory;
 	}
 
-	internal static unsafe void hlx(ns.qj* self, uint* _First, uint* _Last, uint* _Dest) => hop(_First, _Last, _Dest, (ns.qk*)self);
+	internal static unsafe void hlx(std.qj* self, uint* _First, uint* _Last, uint* _Dest) => hop(_First, _Last, _Dest, (std.qk*)self);
 
-	internal static unsafe void hma(ns.wq* self)
+	internal static unsafe void hma(std.wq* self)
 	{
 		var pointer = (ulong)(*(long*)self);
 		// Only a non-null pointer is passed to hca.
@@ -212,46 +210,46 @@ internal partial class Module1
 		}
 	}
 
-	internal static unsafe void hmg(ns.vv* self, ns.vs._Grp_t* _First, ns.vs._Grp_t* _Last, ns.vs._Grp_t* _Dest, ns.dh tag) => hol(_First, _Last, _Dest, (ns.vy*)self);
+	internal static unsafe void hmg(std.vv* self, std.vs._Grp_t* _First, std.vs._Grp_t* _Last, std.vs._Grp_t* _Dest, std.dh tag) => hol(_First, _Last, _Dest, (std.vy*)self);
 
-	internal static unsafe ns.vy* hmi(ns.vy* self, ns.vy* _Al) => self;
+	internal static unsafe std.vy* hmi(std.vy* self, std.vy* _Al) => self;
 
-	internal static unsafe ulong hmj(ns.vy* allocator) => 1152921504606846975uL;
+	internal static unsafe ulong hmj(std.vy* allocator) => 1152921504606846975uL;
 
-	internal static unsafe ns.vm* jbb(ns.vi* self) => (ns.vm*)self;
+	internal static unsafe std.vm* jbb(std.vi* self) => (std.vm*)self;
 
-	internal static unsafe void hmk(ns.vi* self, ns.vh* _First, ns.vh* _Last, ns.vh* _Dest, ns.dh tag) => hon(_First, _Last, _Dest, (ns.vm*)self);
+	internal static unsafe void hmk(std.vi* self, std.vh* _First, std.vh* _Last, std.vh* _Dest, std.dh tag) => hon(_First, _Last, _Dest, (std.vm*)self);
 
-	internal static unsafe ulong hmm(ns.vm* allocator) => 768614336404564650uL;
+	internal static unsafe ulong hmm(std.vm* allocator) => 768614336404564650uL;
 
-	internal static unsafe void hmn(ns.qj* self, uint* _First, uint* _Last, uint* _Dest, ns.dh tag) => hop(_First, _Last, _Dest, (ns.qk*)self);
+	internal static unsafe void hmn(std.qj* self, uint* _First, uint* _Last, uint* _Dest, std.dh tag) => hop(_First, _Last, _Dest, (std.qk*)self);
 
-	internal static unsafe ns.gy* hmp(ns.wo* self) => (ns.gy*)self;
+	internal static unsafe std.gy* hmp(std.wo* self) => (std.gy*)self;
 
-	internal static unsafe void hmq(ns.wo* self, char* _First, char* _Last)
+	internal static unsafe void hmq(std.wo* self, char* _First, char* _Last)
 	{
 	}
 
-	internal static unsafe ns.vm* jbc(ns.vn* self) => (ns.vm*)self;
+	internal static unsafe std.vm* jbc(std.vn* self) => (std.vm*)self;
 
-	internal static unsafe ns.gy* hmt(ns.wt* self) => (ns.gy*)self;
+	internal static unsafe std.gy* hmt(std.wt* self) => (std.gy*)self;
 
-	internal static unsafe void hmv(ns.vd* self, int flags)
+	internal static unsafe void hmv(std.vd* self, int flags)
 	{
 		// Any nonzero result from hmu with mask 16 is raised as error_escape.
 		if (hmu(self, 16, flags) != 0)
 		{
-			hzw(ns.regex_constants.error_type.error_escape);
+			hzw(std.regex_constants.error_type.error_escape);
 		}
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool hmw(ns.vd* self)
+	internal static unsafe bool hmw(std.vd* self)
 	{
 		return hmu(self, 8, 3) != 3;
 	}
 
-	internal static unsafe void hnj(ns._Node_base** _Left, ns._Node_base** _Right)
+	internal static unsafe void hnj(std._Node_base** _Left, std._Node_base** _Right)
 	{
 		// Swaps the two 8-byte pointer values.
 		var saved = *_Left;
@@ -265,66 +263,66 @@ internal partial class Module1
 
 	internal static unsafe void* hnr(uint* _It) => _It;
 
-	internal static unsafe ns._Loop_vals_t* hns(ns._Loop_vals_t* _Ptr) => _Ptr;
+	internal static unsafe std._Loop_vals_t* hns(std._Loop_vals_t* _Ptr) => _Ptr;
 
-	internal static unsafe ns.um* hnu(ns.um* _Arg) => _Arg;
+	internal static unsafe std.um* hnu(std.um* _Arg) => _Arg;
 
-	internal static unsafe void hnx(ns.vs._Grp_t** _First, ns.vs._Grp_t** _Last)
+	internal static unsafe void hnx(std.vs._Grp_t** _First, std.vs._Grp_t** _Last)
 	{
 	}
 
-	internal static unsafe ns._Loop_vals_t* hnz(ns._Loop_vals_t* _Arg) => _Arg;
+	internal static unsafe std._Loop_vals_t* hnz(std._Loop_vals_t* _Arg) => _Arg;
 
-	internal static unsafe ns._Loop_vals_t* hob(ns._Loop_vals_t** _Val) => *_Val;
+	internal static unsafe std._Loop_vals_t* hob(std._Loop_vals_t** _Val) => *_Val;
 
 	internal static unsafe void hod(uint** _First, uint** _Last)
 	{
 	}
 
-	internal static unsafe ns.qk* hof(ns.qk* _Arg) => _Arg;
+	internal static unsafe std.qk* hof(std.qk* _Arg) => _Arg;
 
 	internal static unsafe uint* hoh(uint** _It) => *_It;
 
 	internal static unsafe char* hoi(char* _Ptr) => _Ptr;
 
-	internal static unsafe ns.vs._Grp_t* hok(ns.vv* self, ns.vs._Grp_t* _First, ns.vs._Grp_t* _Last, ns.vs._Grp_t* _Dest) => hqf(_First, _Last, _Dest, (ns.vy*)self);
+	internal static unsafe std.vs._Grp_t* hok(std.vv* self, std.vs._Grp_t* _First, std.vs._Grp_t* _Last, std.vs._Grp_t* _Dest) => hqf(_First, _Last, _Dest, (std.vy*)self);
 
-	internal static unsafe ns.vs._Grp_t* hom(ns.vs._Grp_t** _It) => *_It;
+	internal static unsafe std.vs._Grp_t* hom(std.vs._Grp_t** _It) => *_It;
 
-	internal static unsafe ns.vh* hoo(ns.vh** _It) => *_It;
+	internal static unsafe std.vh* hoo(std.vh** _It) => *_It;
 
-	internal static unsafe void hoq(char* _First, char* _Last, ns.gy* _Al)
+	internal static unsafe void hoq(char* _First, char* _Last, std.gy* _Al)
 	{
 
 	}
 
-	internal static unsafe ns.ur* hor(ns.ur* self, ns.ux* _Tr)
+	internal static unsafe std.ur* hor(std.ur* self, std.ux* _Tr)
 	{
 		*(long*)self = (long)_Tr;
 
 		return self;
 	}
 
-	internal static unsafe ns._Node_assert* hos(ns.wu* self)
+	internal static unsafe std._Node_assert* hos(std.wu* self)
 	{
 		// Ownership passes to the caller, and the holder is left null.
-		var pointer = *(ns._Node_assert**)self;
+		var pointer = *(std._Node_assert**)self;
 
-		*(ns._Node_assert**)self = null;
+		*(std._Node_assert**)self = null;
 
 		return pointer;
 	}
 
-	internal static unsafe ns.ww* how(ns.wv* self) => (ns.ww*)self;
+	internal static unsafe std.ww* how(std.wv* self) => (std.ww*)self;
 
-	internal static unsafe void hpe(ns._Node_base** _Left, ns._Node_base** _Right)
+	internal static unsafe void hpe(std._Node_base** _Left, std._Node_base** _Right)
 	{
 		var saved = *_Left;
 		*_Left = *_Right;
 		*_Right = saved;
 	}
 
-	internal static unsafe ns.wu* hph(ns.wu* self, ns.wu* _Right)
+	internal static unsafe std.wu* hph(std.wu* self, std.wu* _Right)
 	{
 		// The source is read before it is zeroed, so moving an object into itself keeps the
 		// pointer.
@@ -336,27 +334,27 @@ internal partial class Module1
 		return self;
 	}
 
-	internal static unsafe void* hpm(ns._Loop_vals_t* _It) => _It;
+	internal static unsafe void* hpm(std._Loop_vals_t* _It) => _It;
 
-	internal static unsafe ns.vs._Grp_t* hpn(ns.vs._Grp_t* _Ptr) => _Ptr;
+	internal static unsafe std.vs._Grp_t* hpn(std.vs._Grp_t* _Ptr) => _Ptr;
 
-	internal static unsafe ns.vh* hpp(ns.vh* _Ptr) => _Ptr;
+	internal static unsafe std.vh* hpp(std.vh* _Ptr) => _Ptr;
 
-	internal static unsafe ns.vs._Grp_t* hpt(ns.vs._Grp_t** _Val) => *_Val;
+	internal static unsafe std.vs._Grp_t* hpt(std.vs._Grp_t** _Val) => *_Val;
 
-	internal static unsafe ns.vs._Grp_t* hpu(ns.vs._Grp_t* _Ptr) => _Ptr;
+	internal static unsafe std.vs._Grp_t* hpu(std.vs._Grp_t* _Ptr) => _Ptr;
 
-	internal static unsafe ns._Loop_vals_t* hpx(ns._Loop_vals_t* _Arg) => _Arg;
+	internal static unsafe std._Loop_vals_t* hpx(std._Loop_vals_t* _Arg) => _Arg;
 
 	internal static unsafe uint* hqa(uint* _Ptr) => _Ptr;
 
-	internal static unsafe ns.vy* hqe(ns.vy* _Arg) => _Arg;
+	internal static unsafe std.vy* hqe(std.vy* _Arg) => _Arg;
 
-	internal static unsafe ns.vs._Grp_t* hqg(ns.vs._Grp_t* _Arg) => _Arg;
+	internal static unsafe std.vs._Grp_t* hqg(std.vs._Grp_t* _Arg) => _Arg;
 
-	internal static unsafe ns.vh* hqi(ns.vh* _Arg) => _Arg;
+	internal static unsafe std.vh* hqi(std.vh* _Arg) => _Arg;
 
-	internal static unsafe ns._Node_assert* hql(ns._Node_assert** _Val, void** _New_val)
+	internal static unsafe std._Node_assert* hql(std._Node_assert** _Val, void** _New_val)
 	{
 		// Returns the old pointer. The caller becomes responsible for it.
 		var previous = *_Val;
@@ -365,7 +363,7 @@ internal partial class Module1
 		return previous;
 	}
 
-	internal static unsafe void hqm(ns.wx* self)
+	internal static unsafe void hqm(std.wx* self)
 	{
 		var pointer = (ulong)(*(long*)self);
 		// Only a non-null pointer is passed to hmb.
@@ -375,9 +373,9 @@ internal partial class Module1
 		}
 	}
 
-	internal static unsafe ns.ww* hqn(ns.wu* self) => (ns.ww*)self;
+	internal static unsafe std.ww* hqn(std.wu* self) => (std.ww*)self;
 
-	internal static unsafe void hqp(ns.wo* self, ulong _Newcapacity)
+	internal static unsafe void hqp(std.wo* self, ulong _Newcapacity)
 	{
 		// Capacities above 2^63 - 1 go to hqq instead of hqr.
 		if (_Newcapacity > 9223372036854775807uL)
@@ -388,29 +386,29 @@ internal partial class Module1
 		hqr(self, _Newcapacity);
 	}
 
-	internal static unsafe ulong hqs(ns.wo* self)
+	internal static unsafe ulong hqs(std.wo* self)
 	{
 		return 9223372036854775807uL;
 	}
 
-	internal static unsafe ns.gy* jbi(ns.wo* self) => (ns.gy*)self;
+	internal static unsafe std.gy* jbi(std.wo* self) => (std.gy*)self;
 
-	internal static unsafe ns.gy* jbj(ns.wt* self) => (ns.gy*)self;
+	internal static unsafe std.gy* jbj(std.wt* self) => (std.gy*)self;
 
-	internal static unsafe ns._Node_base** hqv(ns._Node_base** _Arg) => _Arg;
+	internal static unsafe std._Node_base** hqv(std._Node_base** _Arg) => _Arg;
 
-	internal static unsafe ns._Node_type* hqw(ns._Node_type* _Arg) => _Arg;
+	internal static unsafe std._Node_type* hqw(std._Node_type* _Arg) => _Arg;
 
-	internal static unsafe ns.wu* hph(ns.wu* self, ns._Node_assert* _Ptr)
+	internal static unsafe std.wu* hph(std.wu* self, std._Node_assert* _Ptr)
 	{
 		*(long*)self = (long)_Ptr;
 
 		return self;
 	}
 
-	internal static unsafe ns.ww* hqx(ns.ww* _Arg) => _Arg;
+	internal static unsafe std.ww* hqx(std.ww* _Arg) => _Arg;
 
-	internal static unsafe ns.wv* hqy(ns.wv* self, ns._One_then_variadic_args_t tag, ns.ww* _Val1, ns._Node_assert** value)
+	internal static unsafe std.wv* hqy(std.wv* self, std._One_then_variadic_args_t tag, std.ww* _Val1, std._Node_assert** value)
 	{
 		*(long*)self = *(long*)value;
 
@@ -422,13 +420,13 @@ internal partial class Module1
 		return *_It;
 	}
 
-	internal static unsafe char* hrc(ns.wo* self, char* _First, char* _Last, char* _Dest) => hrx(_First, _Last, _Dest, (ns.gy*)self);
+	internal static unsafe char* hrc(std.wo* self, char* _First, char* _Last, char* _Dest) => hrx(_First, _Last, _Dest, (std.gy*)self);
 
-	internal static unsafe void* hrd(ns.vs._Grp_t* _It) => _It;
+	internal static unsafe void* hrd(std.vs._Grp_t* _It) => _It;
 
-	internal static unsafe void* hre(ns.vh* _It) => _It;
+	internal static unsafe void* hre(std.vh* _It) => _It;
 
-	internal static unsafe void hrf(ns.vs._Grp_t** _Where, long _Off)
+	internal static unsafe void hrf(std.vs._Grp_t** _Where, long _Off)
 	{
 		*(long*)_Where += _Off * 16;
 	}
@@ -440,53 +438,53 @@ internal partial class Module1
 
 	internal static unsafe uint* hrh(uint* _Arg) => _Arg;
 
-	internal static unsafe void hri(ns.qk* allocator, uint* _Ptr, uint* value)
+	internal static unsafe void hri(std.qk* allocator, uint* _Ptr, uint* value)
 	{
 		*_Ptr = *value;
 	}
 
-	internal static unsafe ns.vs._Grp_t* hrk(ns.vs._Grp_t* _Arg) => _Arg;
+	internal static unsafe std.vs._Grp_t* hrk(std.vs._Grp_t* _Arg) => _Arg;
 
-	internal static unsafe ns.vh* hrm(ns.vh* _Arg) => _Arg;
+	internal static unsafe std.vh* hrm(std.vh* _Arg) => _Arg;
 
 	internal static unsafe uint* hro(uint* _Arg) => _Arg;
 
-	internal static unsafe void hrp(ns.qk* allocator, uint* _Ptr, uint* value)
+	internal static unsafe void hrp(std.qk* allocator, uint* _Ptr, uint* value)
 	{
 		*_Ptr = *value;
 	}
 
-	internal static unsafe ns.wj** hru(ns.wj** _Val) => _Val;
+	internal static unsafe std.wj** hru(std.wj** _Val) => _Val;
 
-	internal static unsafe ns.wv* hrv(ns.wv* self, ns._Zero_then_variadic_args_t tag, ns._Node_assert** value)
+	internal static unsafe std.wv* hrv(std.wv* self, std._Zero_then_variadic_args_t tag, std._Node_assert** value)
 	{
 		*(long*)self = *(long*)value;
 
 		return self;
 	}
 
-	internal static unsafe ns._Node_assert** hrw(ns._Node_assert** _Arg) => _Arg;
+	internal static unsafe std._Node_assert** hrw(std._Node_assert** _Arg) => _Arg;
 
 	internal static unsafe char* hry(char** _It) => *_It;
 
-	internal static unsafe ns.vs._Grp_t* hrz(ns.vs._Grp_t* _Arg) => _Arg;
+	internal static unsafe std.vs._Grp_t* hrz(std.vs._Grp_t* _Arg) => _Arg;
 
-	internal static unsafe void hsc(ns.wz* self)
+	internal static unsafe void hsc(std.wz* self)
 	{
 	}
 
-	internal static unsafe ns._Node_assert** hsi(ns._Node_assert** _Arg) => _Arg;
+	internal static unsafe std._Node_assert** hsi(std._Node_assert** _Arg) => _Arg;
 
 	internal static unsafe char* hsk(char** _Val) => *_Val;
 
 	internal static unsafe char* hsn(char* _Arg) => _Arg;
 
-	internal static unsafe void hso(ns.gy* allocator, char* _Ptr, char* value)
+	internal static unsafe void hso(std.gy* allocator, char* _Ptr, char* value)
 	{
 		*_Ptr = *value;
 	}
 
-	internal static unsafe char* hsp(ns.wo* self, char* _First, char* _Last, char* _Dest) => hsr(_First, _Last, _Dest, (ns.gy*)self);
+	internal static unsafe char* hsp(std.wo* self, char* _First, char* _Last, char* _Dest) => hsr(_First, _Last, _Dest, (std.gy*)self);
 
 	internal static unsafe void* hsq(char* _It) => _It;
 
@@ -494,7 +492,7 @@ internal partial class Module1
 
 	internal static unsafe char* hsv(char* _Arg) => _Arg;
 
-	internal static unsafe void hsw(ns.gy* allocator, char* _Ptr, char* value)
+	internal static unsafe void hsw(std.gy* allocator, char* _Ptr, char* value)
 	{
 		*_Ptr = *value;
 	}
@@ -552,7 +550,7 @@ internal partial class Module1
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool htw(VasOperations* self, ns.ee* cmdStr, ns.ee* exRespStr, ns.ee* recvStr)
+	internal static unsafe bool htw(VasOperations* self, std.ee* cmdStr, std.ee* exRespStr, std.ee* recvStr)
 	{
 
 		// The same htl choice selects emq or emp for the command exchange.
@@ -562,37 +560,37 @@ internal partial class Module1
 	/// <summary>
 	/// Entries are 136 bytes apart. For example, position 2 is at base + 272.
 	/// </summary>
-	internal static unsafe SelectOse.DirectoryEntry* hui(ns.pq* self, ulong _Pos) => (SelectOse.DirectoryEntry*)((long)(_Pos * 136uL) + *(long*)self);
+	internal static unsafe SelectOse.DirectoryEntry* hui(std.pq* self, ulong _Pos) => (SelectOse.DirectoryEntry*)((long)(_Pos * 136uL) + *(long*)self);
 
-	internal static unsafe SelectOse.DirectoryEntry* huk(ns.pq* self) => *(SelectOse.DirectoryEntry**)self;
+	internal static unsafe SelectOse.DirectoryEntry* huk(std.pq* self) => *(SelectOse.DirectoryEntry**)self;
 
-	internal static unsafe ns.ne* hur(ns.ne* _Val) => _Val;
+	internal static unsafe std.ne* hur(std.ne* _Val) => _Val;
 
-	internal static unsafe void hut(ns.nk* _Left, ns.nk* _Right)
+	internal static unsafe void hut(std.nk* _Left, std.nk* _Right)
 	{
 	}
 
-	internal static unsafe ns.nk* huv(ns.nk* _Arg) => _Arg;
+	internal static unsafe std.nk* huv(std.nk* _Arg) => _Arg;
 
 	internal static void huw(Exception innerException, Exception nestedException)
 	{
-		throw new ns1.ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n",
+		throw new b.ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n",
 																innerException, nestedException);
 	}
 
 	internal static void hux(string errorMessage)
 	{
-		throw new ns1.ModuleLoadException(errorMessage);
+		throw new b.ModuleLoadException(errorMessage);
 	}
 
 	internal static void hux(string errorMessage, Exception innerException)
 	{
-		throw new ns1.ModuleLoadException(errorMessage, innerException);
+		throw new b.ModuleLoadException(errorMessage, innerException);
 	}
 
 	internal static void huy(EventHandler handler)
 	{
-		ns1.ModuleUninitializer._ModuleUninitializer.AddHandler(handler);
+		b.ModuleUninitializer._ModuleUninitializer.AddHandler(handler);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -668,7 +666,7 @@ internal partial class Module1
 	}
 
 	[SecuritySafeCritical]
-	internal static unsafe void hvq(ns1.LanguageSupport* self)
+	internal static unsafe void hvq(b.LanguageSupport* self)
 	{
 		// The message is replaced before each stage, so a failure names the stage that was
 		// running.
@@ -678,7 +676,7 @@ internal partial class Module1
 
 	[SecurityCritical]
 	[DebuggerStepThrough]
-	internal static unsafe void hvu(ns1.LanguageSupport* self)
+	internal static unsafe void hvu(b.LanguageSupport* self)
 	{
 		hwf((yh*)self, "The C++ module failed to load during registration for the unload events.\n");
 		huy(hvz);
@@ -734,7 +732,7 @@ internal partial class Module1
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
 	[DebuggerStepThrough]
 	[SecurityCritical]
-	internal static unsafe void hwa(ns1.LanguageSupport* self, Exception innerException)
+	internal static unsafe void hwa(b.LanguageSupport* self, Exception innerException)
 	{
 
 		try
@@ -758,7 +756,7 @@ internal partial class Module1
 	}
 
 	[SecurityCritical]
-	internal static unsafe ns1.LanguageSupport* hwb(ns1.LanguageSupport* self)
+	internal static unsafe b.LanguageSupport* hwb(b.LanguageSupport* self)
 	{
 		hwh((yh*)self);
 
@@ -766,7 +764,7 @@ internal partial class Module1
 	}
 
 	[SecurityCritical]
-	internal static unsafe void hwc(ns1.LanguageSupport* self)
+	internal static unsafe void hwc(b.LanguageSupport* self)
 	{
 		hwg((yh*)self);
 	}
@@ -774,7 +772,7 @@ internal partial class Module1
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
 	[SecurityCritical]
 	[DebuggerStepThrough]
-	internal static unsafe void hwd(ns1.LanguageSupport* self)
+	internal static unsafe void hwd(b.LanguageSupport* self)
 	{
 		var counted = false;
 
@@ -1042,7 +1040,7 @@ internal partial class Module1
 		return 1;
 	}
 
-	internal static unsafe void hwz(ns._Fac_tidy_reg_t* self)
+	internal static unsafe void hwz(std._Fac_tidy_reg_t* self)
 	{
 		if (ejw != null)
 		{
@@ -1051,7 +1049,7 @@ internal partial class Module1
 			do
 			{
 				var node = ejw;
-				ejw = *(ns._Fac_node**)ejw;
+				ejw = *(std._Fac_node**)ejw;
 
 				hwy(node);
 				delete(node, 16uL);
@@ -1060,7 +1058,7 @@ internal partial class Module1
 		}
 	}
 
-	internal static unsafe void* hxa(ns._Fac_node* self, uint flags)
+	internal static unsafe void* hxa(std._Fac_node* self, uint flags)
 	{
 		// The destructor always runs. The 16-byte node is freed only when bit 0 of flags is set.
 		hwy(self);
@@ -1081,6 +1079,6 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal static ModuleHandle hxe()
 	{
-		return typeof(ns1.ThisModule).Module.ModuleHandle;
+		return typeof(b.ThisModule).Module.ModuleHandle;
 	}
 }
