@@ -21,7 +21,7 @@ partial class Module1
     /// Fixed limit; the allocator argument is not read. 384307168202282325 × 48 stays within 64
     /// bits, and 48 is the step fmc uses between Records.
     /// </summary>
-    internal static unsafe ulong ffx(std.nk* allocator)
+    internal static unsafe ulong max_size(std.nk* allocator)
     {
         return 384307168202282325uL;
     }
@@ -34,7 +34,7 @@ partial class Module1
     /// <summary>
     /// Count limit matching the 88-byte element size used by fhv and fgs.
     /// </summary>
-    internal static unsafe ulong fga(std.na* s)
+    internal static unsafe ulong max_size(std.na* s)
     {
         return 209622091746699450uL;
     }
@@ -49,7 +49,7 @@ partial class Module1
         return (std.nn*)s;
     }
 
-    internal static unsafe ulong fgc(std.nn* allocator)
+    internal static unsafe ulong max_size(std.nn* allocator)
     {
         return 209622091746699450uL;
     }
@@ -855,7 +855,7 @@ partial class Module1
     /// <summary>
     /// Equals the fnn and foh limit for 4-byte entries.
     /// </summary>
-    internal static unsafe ulong foo(std.pg* s)
+    internal static unsafe ulong max_size(std.pg* s)
     {
         return 4611686018427387903uL;
     }
@@ -875,7 +875,7 @@ partial class Module1
         fpd(_First, _Last, _Dest, (std.ps*)s);
     }
 
-    internal static unsafe ulong fov(std.ps* allocator)
+    internal static unsafe ulong max_size(std.ps* allocator)
     {
         return 4611686018427387903uL;
     }
@@ -1176,7 +1176,7 @@ partial class Module1
     /// <summary>
     /// Equals the fvz limit, so any count this reports as allowed also passes the fvz check.
     /// </summary>
-    internal static unsafe ulong fvy(std.nf* s)
+    internal static unsafe ulong max_size(std.nf* s)
     {
         return 177372539170284150uL;
     }
@@ -1221,7 +1221,7 @@ partial class Module1
     /// <summary>
     /// Fixed limit for the 24-byte elements; 768614336404564650 × 24 stays within 64 bits.
     /// </summary>
-    internal static unsafe ulong fwf(std.ng* s)
+    internal static unsafe ulong max_size(std.ng* s)
     {
         return 768614336404564650uL;
     }
@@ -1244,7 +1244,7 @@ partial class Module1
     /// <summary>
     /// Equals the fwp limit, so any count allowed here also passes that check.
     /// </summary>
-    internal static unsafe ulong fwm(std.nh* s)
+    internal static unsafe ulong max_size(std.nh* s)
     {
         return 576460752303423487uL;
     }

@@ -130,7 +130,7 @@ internal partial class Module1
 
 	internal static unsafe void hlm(std.vv* self, std.vs._Grp_t* _First, std.vs._Grp_t* _Last, std.vs._Grp_t* _Dest) => hol(_First, _Last, _Dest, (std.vy*)self);
 
-	internal static unsafe ulong hln(std.vv* self)
+	internal static unsafe ulong max_size(std.vv* self)
 	{
 		// Matches the cap that hlo enforces.
 		return 1152921504606846975uL;
@@ -165,7 +165,7 @@ internal partial class Module1
 
 	internal static unsafe void hls(std.vi* self, std.vh* _First, std.vh* _Last, std.vh* _Dest) => hon(_First, _Last, _Dest, (std.vm*)self);
 
-	internal static unsafe ulong hlt(std.vi* self)
+	internal static unsafe ulong max_size(std.vi* self)
 	{
 		// Matches the cap that hlu enforces.
 		return 768614336404564650uL;
@@ -214,13 +214,13 @@ internal partial class Module1
 
 	internal static unsafe std.vy* hmi(std.vy* self, std.vy* _Al) => self;
 
-	internal static unsafe ulong hmj(std.vy* allocator) => 1152921504606846975uL;
+	internal static unsafe ulong max_size(std.vy* allocator) => 1152921504606846975uL;
 
 	internal static unsafe std.vm* jbb(std.vi* self) => (std.vm*)self;
 
 	internal static unsafe void hmk(std.vi* self, std.vh* _First, std.vh* _Last, std.vh* _Dest, std.dh tag) => hon(_First, _Last, _Dest, (std.vm*)self);
 
-	internal static unsafe ulong hmm(std.vm* allocator) => 768614336404564650uL;
+	internal static unsafe ulong max_size(std.vm* allocator) => 768614336404564650uL;
 
 	internal static unsafe void hmn(std.qj* self, uint* _First, uint* _Last, uint* _Dest, std.dh tag) => hop(_First, _Last, _Dest, (std.qk*)self);
 
@@ -386,7 +386,7 @@ internal partial class Module1
 		hqr(self, _Newcapacity);
 	}
 
-	internal static unsafe ulong hqs(std.wo* self)
+	internal static unsafe ulong max_size(std.wo* self)
 	{
 		return 9223372036854775807uL;
 	}
