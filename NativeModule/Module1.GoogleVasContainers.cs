@@ -21,7 +21,7 @@ partial class Module1
     /// Fixed limit; the allocator argument is not read. 384307168202282325 × 48 stays within 64
     /// bits, and 48 is the step fmc uses between Records.
     /// </summary>
-    internal static unsafe ulong ffx(std.nk* allocator)
+    internal static unsafe ulong max_size(std.nk* allocator)
     {
         return 384307168202282325uL;
     }
@@ -34,7 +34,7 @@ partial class Module1
     /// <summary>
     /// Count limit matching the 88-byte element size used by fhv and fgs.
     /// </summary>
-    internal static unsafe ulong fga(std.na* s)
+    internal static unsafe ulong max_size(std.na* s)
     {
         return 209622091746699450uL;
     }
@@ -49,14 +49,14 @@ partial class Module1
         return (std.nn*)s;
     }
 
-    internal static unsafe ulong fgc(std.nn* allocator)
+    internal static unsafe ulong max_size(std.nn* allocator)
     {
         return 209622091746699450uL;
     }
 
     internal static unsafe void* fgf(GoogleVasCore.GetData.Record* _It)
     {
-        return (void*)_It;
+        return _It;
     }
 
     internal static unsafe std.nk* fgg(std.nk* _Arg)
@@ -140,7 +140,7 @@ partial class Module1
 
     internal static unsafe void fhi(std.oa** _Obj, std.oa** s)
     {
-        *(long*)_Obj = *(long*)s;
+        *_Obj = *s;
     }
 
     internal static unsafe GoogleVasCore.NdefService.ServiceRecord* fhj(GoogleVasCore.NdefService.ServiceRecord* _Ptr)
@@ -213,13 +213,13 @@ partial class Module1
     internal static unsafe void* fhx(GoogleVasCore.NdefService.ServiceRecord* s, uint flags)
     {
         ezw(s);
-        if (((ulong)flags & 1UL) != 0UL)
+        if ((flags & 1uL) != 0uL)
         {
             // The size given to delete must match the 104 bytes the object occupies, which is also
             // the stride fvz allocates by.
-            delete((void*)s, 104uL);
+            delete(s, 104uL);
         }
-        return (void*)s;
+        return s;
     }
 
     /// <summary>
@@ -229,11 +229,11 @@ partial class Module1
     internal static unsafe void* fhy(std.eo* s, uint flags)
     {
         eoe(s);
-        if (((ulong)flags & 1UL) != 0UL)
+        if ((flags & 1uL) != 0uL)
         {
-            delete((void*)s, 24uL);
+            delete(s, 24uL);
         }
-        return (void*)s;
+        return s;
     }
 
     /// <summary>
@@ -243,11 +243,11 @@ partial class Module1
     internal static unsafe void* fhz(GoogleVasCore.NdefService.Service* s, uint flags)
     {
         eoe((std.eo*)s);
-        if (((ulong)flags & 1UL) != 0UL)
+        if ((flags & 1uL) != 0uL)
         {
-            delete((void*)s, 32uL);
+            delete(s, 32uL);
         }
-        return (void*)s;
+        return s;
     }
 
     internal static unsafe void fib(GoogleVasCore.NdefService.Service* s)
@@ -326,7 +326,7 @@ partial class Module1
 
     internal static unsafe void fjf(std.oa** _Obj, std.oa** s)
     {
-        *(long*)_Obj = *(long*)s;
+        *_Obj = *s;
     }
 
     internal static unsafe std.oa** fjg(std.oa** _Arg)
@@ -337,7 +337,7 @@ partial class Module1
     internal static unsafe std.oa* fjh(std.oa** _Val, std.oa** _New_val)
     {
         std.oa* result = *_Val;
-        *(long*)_Val = *(long*)_New_val;
+        *_Val = *_New_val;
         return result;
     }
 
@@ -346,7 +346,7 @@ partial class Module1
     /// </summary>
     internal static unsafe void fjk(byte** _Where, long _Off)
     {
-        *(long*)_Where += _Off;
+        *_Where += _Off;
     }
 
     internal static unsafe byte* fjm(byte** _It)
@@ -361,7 +361,7 @@ partial class Module1
 
     internal static unsafe void* fjr(std.oa** _It)
     {
-        return (void*)_It;
+        return _It;
     }
 
     internal static unsafe GoogleVasCore.GetData.Record* fjs(GoogleVasCore.GetData.Record* _Arg)
@@ -402,7 +402,7 @@ partial class Module1
 
     internal static unsafe void* fkh(std.oo* _It)
     {
-        return (void*)_It;
+        return _It;
     }
 
     internal static unsafe std.oa** fkj(std.oa** _Arg)
@@ -422,7 +422,7 @@ partial class Module1
 
     internal static unsafe void fkn(byte** _Where, long _Off)
     {
-        *(long*)_Where += _Off;
+        *_Where += _Off;
     }
 
     internal static unsafe GoogleVasCore.GetData.Record* fko(GoogleVasCore.GetData.Record* _Arg)
@@ -463,7 +463,7 @@ partial class Module1
 
     internal static unsafe void* fkz(std.eo* _It)
     {
-        return (void*)_It;
+        return _It;
     }
 
     internal static unsafe std.oa* fla(std.na* s, std.oo* _Val, std.na._Copy_tag copyTag, std.cj tag)
@@ -486,9 +486,9 @@ partial class Module1
     /// </summary>
     internal static unsafe void fle(std.oa** _Left, std.oa** _Right)
     {
-        std.oa* oa = *_Left;
-        *(long*)_Left = *(long*)_Right;
-        *_Right = oa;
+        std.oa* saved = *_Left;
+        *_Left = *_Right;
+        *_Right = saved;
     }
 
     /// <summary>
@@ -496,9 +496,9 @@ partial class Module1
     /// </summary>
     internal static unsafe void flf(ulong* _Left, ulong* _Right)
     {
-        ulong result = (ulong)(*(long*)_Left);
-        *(long*)_Left = *(long*)_Right;
-        *(long*)_Right = (long)result;
+        ulong saved = *_Left;
+        *_Left = *_Right;
+        *_Right = saved;
     }
 
     internal static unsafe void flg(std.nm* s, std.oa* _Ptr)
@@ -507,9 +507,9 @@ partial class Module1
 
     internal static unsafe void flh(std.oa** _Left, std.oa** _Right)
     {
-        std.oa* oa = *_Left;
-        *(long*)_Left = *(long*)_Right;
-        *_Right = oa;
+        std.oa* saved = *_Left;
+        *_Left = *_Right;
+        *_Right = saved;
     }
 
     internal static unsafe std.ok* fli(std.ok* _Arg)
@@ -585,7 +585,7 @@ partial class Module1
     /// </summary>
     internal static unsafe bool fmb(std.pm* s, std.pm* _Right)
     {
-        return (ulong)(*(long*)s == *(long*)_Right ? 1L : 0L) == 0UL;
+        return *(long*)s != *(long*)_Right;
     }
 
     /// <summary>
@@ -641,7 +641,7 @@ partial class Module1
     /// </summary>
     internal static unsafe msclr.interop.details.pn* fmm(msclr.interop.details.pn* s, ulong _size)
     {
-        *(void**)s = hyn((ulong)((long)_size * (long)sizeof(sbyte)));
+        *(void**)s = hyn(_size * sizeof(sbyte));
         return s;
     }
 
@@ -673,10 +673,10 @@ partial class Module1
     /// </summary>
     internal static unsafe void fmw(std.pr* s)
     {
-        ulong num = (ulong)(*(long*)s);
-        if (num != 0UL)
+        ulong pointer = (ulong)(*(long*)s);
+        if (pointer != 0UL)
         {
-            fne(num);
+            fne(pointer);
         }
     }
 
@@ -750,25 +750,25 @@ partial class Module1
         {
             ekz();
         }
-        ulong num = _Count * 4uL;
-        void* value;
+        ulong size = _Count * 4uL;
+        void* memory;
         // Requests of 4096 bytes or more go through eti, and smaller ones through new. For
         // example, 1024 entries (4096 bytes) take eti, while 1023 entries (4092 bytes) take new.
-        if (num >= 4096UL)
+        if (size >= 4096UL)
         {
-            value = eti(num);
+            memory = eti(size);
         }
-        else if (num != 0UL)
+        else if (size != 0UL)
         {
-            value = @new(num);
+            memory = @new(size);
         }
         else
         {
             // A zero count returns null without allocating, so callers must accept a null buffer
             // for an empty list.
-            value = null;
+            memory = null;
         }
-        return (GoogleVasCore.NdefService.ServiceType*)value;
+        return (GoogleVasCore.NdefService.ServiceType*)memory;
     }
 
     internal static unsafe std.pv* fnp(std.pq* s)
@@ -855,7 +855,7 @@ partial class Module1
     /// <summary>
     /// Equals the fnn and foh limit for 4-byte entries.
     /// </summary>
-    internal static unsafe ulong foo(std.pg* s)
+    internal static unsafe ulong max_size(std.pg* s)
     {
         return 4611686018427387903uL;
     }
@@ -875,14 +875,14 @@ partial class Module1
         fpd(_First, _Last, _Dest, (std.ps*)s);
     }
 
-    internal static unsafe ulong fov(std.ps* allocator)
+    internal static unsafe ulong max_size(std.ps* allocator)
     {
         return 4611686018427387903uL;
     }
 
     internal static unsafe void* fow(GoogleVasCore.NdefService.ServiceType* _It)
     {
-        return (void*)_It;
+        return _It;
     }
 
     internal static unsafe std.ps* fox(std.ps* _Arg)
@@ -916,11 +916,11 @@ partial class Module1
     internal static unsafe void* fpe(GoogleVasCore.SelectOse.DirectoryEntry* s, uint flags)
     {
         fpf(s);
-        if (((ulong)flags & 1UL) != 0UL)
+        if ((flags & 1uL) != 0uL)
         {
-            delete((void*)s, 136uL);
+            delete(s, 136uL);
         }
-        return (void*)s;
+        return s;
     }
 
     internal static unsafe void fph(std.qa* s)
@@ -987,20 +987,20 @@ partial class Module1
     /// position in a list of size records. The low six bits (chunk, short-record and ID-length
     /// flags plus TNF) are kept as they are.
     /// </summary>
-    internal static unsafe void fqf(byte* tnf, int index, int size)
+    internal static unsafe void fqf(byte* header, int index, int size)
     {
-        *(sbyte*)tnf = (sbyte)(*tnf & 63U);
+        *header = (byte)(*header & 63U);
         // A lone record is both first and last, so it gets 0xC0 in one step. For example, 0x11
         // becomes 0xD1.
         if (size == 1)
         {
-            *(sbyte*)tnf = (sbyte)((int)(*tnf) | 192);
+            *header = (byte)(*header | 192);
             return;
         }
         // With more than one record, index 0 gets only the begin bit.
         if (index == 0)
         {
-            *(sbyte*)tnf = (sbyte)((int)(*tnf) | 128);
+            *header = (byte)(*header | 128);
             return;
         }
         // Middle records keep both bits clear. With size 0, or an index outside 0..size-1, no
@@ -1008,7 +1008,7 @@ partial class Module1
         // bit lands on exactly one record.
         if (index == size - 1)
         {
-            *(sbyte*)tnf = (sbyte)((int)(*tnf) | 64);
+            *header = (byte)(*header | 64);
         }
     }
 
@@ -1037,7 +1037,7 @@ partial class Module1
 
     internal static unsafe bool ftu(std.qo* s, std.qo* _Right)
     {
-        return (ulong)(*(long*)s == *(long*)_Right ? 1L : 0L) == 0UL;
+        return *(long*)s != *(long*)_Right;
     }
 
     internal static unsafe void ftw(std.nf* s, GoogleVasCore.NdefService.ServiceRecord* _Val)
@@ -1176,7 +1176,7 @@ partial class Module1
     /// <summary>
     /// Equals the fvz limit, so any count this reports as allowed also passes the fvz check.
     /// </summary>
-    internal static unsafe ulong fvy(std.nf* s)
+    internal static unsafe ulong max_size(std.nf* s)
     {
         return 177372539170284150uL;
     }
@@ -1191,21 +1191,21 @@ partial class Module1
         {
             ekz();
         }
-        ulong num = _Count * 104uL;
-        void* value;
-        if (num >= 4096UL)
+        ulong size = _Count * 104uL;
+        void* memory;
+        if (size >= 4096UL)
         {
-            value = eti(num);
+            memory = eti(size);
         }
-        else if (num != 0UL)
+        else if (size != 0UL)
         {
-            value = @new(num);
+            memory = @new(size);
         }
         else
         {
-            value = null;
+            memory = null;
         }
-        return (GoogleVasCore.NdefService.ServiceRecord*)value;
+        return (GoogleVasCore.NdefService.ServiceRecord*)memory;
     }
 
     internal static unsafe void fwd(std.ng* s, std.eo* _First, std.eo* _Last, std.eo* _Dest)
@@ -1221,7 +1221,7 @@ partial class Module1
     /// <summary>
     /// Fixed limit for the 24-byte elements; 768614336404564650 × 24 stays within 64 bits.
     /// </summary>
-    internal static unsafe ulong fwf(std.ng* s)
+    internal static unsafe ulong max_size(std.ng* s)
     {
         return 768614336404564650uL;
     }
@@ -1244,7 +1244,7 @@ partial class Module1
     /// <summary>
     /// Equals the fwp limit, so any count allowed here also passes that check.
     /// </summary>
-    internal static unsafe ulong fwm(std.nh* s)
+    internal static unsafe ulong max_size(std.nh* s)
     {
         return 576460752303423487uL;
     }
@@ -1264,21 +1264,21 @@ partial class Module1
         {
             ekz();
         }
-        ulong num = _Count * 32uL;
-        void* value;
-        if (num >= 4096UL)
+        ulong size = _Count * 32uL;
+        void* memory;
+        if (size >= 4096UL)
         {
-            value = eti(num);
+            memory = eti(size);
         }
-        else if (num != 0UL)
+        else if (size != 0UL)
         {
-            value = @new(num);
+            memory = @new(size);
         }
         else
         {
-            value = null;
+            memory = null;
         }
-        return (GoogleVasCore.NdefService.Service*)value;
+        return (GoogleVasCore.NdefService.Service*)memory;
     }
 
     /// <summary>
