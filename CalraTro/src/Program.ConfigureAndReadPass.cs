@@ -41,9 +41,9 @@ namespace CalraTro
             try
             {
                 // Create a temporary PC/SC context for enumerating readers
-                int result = SCardEstablishContext(0, IntPtr.Zero, IntPtr.Zero, out IntPtr hContext);
+                int result = SCardEstablishContext(SCARD_SCOPE_USER, IntPtr.Zero, IntPtr.Zero, out IntPtr hContext);
                 Console.Error.WriteLine($"[CLI] SCardEstablishContext returned: 0x{result:X}");
-                if (result != 0)
+                if (result != SCARD_S_SUCCESS)
                 {
                     // No smart card service or no readers
                     Console.Error.WriteLine("[CLI] No smart card service, sending empty reader list");
@@ -63,7 +63,7 @@ namespace CalraTro
                     result = SCardListReaders(hContext, null!, null!, ref bufferSize);
                     
                     Console.Error.WriteLine($"[CLI] SCardListReaders (size) returned: 0x{result:X}, size: {bufferSize}");
-                    if (result != 0 || bufferSize == 0)
+                    if (result != SCARD_S_SUCCESS || bufferSize == 0)
                     {
                         // No readers
                         Console.Error.WriteLine("[CLI] No readers found, sending empty list");
@@ -78,7 +78,7 @@ namespace CalraTro
                     result = SCardListReaders(hContext, null!, readersBuffer, ref bufferSize);
                     
                     Console.Error.WriteLine($"[CLI] SCardListReaders (data) returned: 0x{result:X}");
-                    if (result != 0)
+                    if (result != SCARD_S_SUCCESS)
                     {
                         Console.Error.WriteLine("[CLI] Failed to list readers");
                         SendResponse(new { status = "ok", readers = Array.Empty<string>(), message = "Failed to list readers" });
@@ -342,7 +342,7 @@ namespace CalraTro
                 {
                     Console.Error.WriteLine($"[CLI] HandleSetLtpk - destroying GoogleVas for fresh PC/SC context");
                     try { _googleVas.Abort(); } catch { }
-                    try { (_googleVas as IDisposable)?.Dispose(); } catch { }
+                    try { _googleVas?.Dispose(); } catch { }
                     _googleVas = null;
                 }
 
@@ -414,7 +414,7 @@ namespace CalraTro
                     // On failure the instance is discarded, so the next Google operation starts
                     // from a new instance instead of one left in an unknown state.
                     try { _googleVas?.Abort(); } catch { }
-                    try { (_googleVas as IDisposable)?.Dispose(); } catch { }
+                    try { _googleVas?.Dispose(); } catch { }
                     _googleVas = null;
                     SendError("set_ltpk_failed", "Failed to set LTPK");
                 }
@@ -422,7 +422,7 @@ namespace CalraTro
             catch (Exception ex)
             {
                 try { _googleVas?.Abort(); } catch { }
-                try { (_googleVas as IDisposable)?.Dispose(); } catch { }
+                try { _googleVas?.Dispose(); } catch { }
                 _googleVas = null;
                 SendError("set_ltpk_error", ex.Message);
             }
@@ -729,7 +729,7 @@ namespace CalraTro
                             // instance is kept and only a 1.5 s drain follows. The second
                             // consecutive one makes it 2, and recreation happens unless
                             // VasRecentlyRecreated() says a recreation was too recent.
-                            bool shouldRecreate = failureCount >= 2 && !tooSoon;
+                            bool shouldRecreate = failureCount >= CONSECUTIVE_FAILURES_BEFORE_RECREATE && !tooSoon;
 
                             if (shouldRecreate)
                             {
@@ -744,7 +744,7 @@ namespace CalraTro
                             }
                             else
                             {
-                                Console.Error.WriteLine($"[CLI] VAS protocol failure ({protocolOutcome}, #{failureCount}) — NOT recreating (threshold={2}, tooSoon={tooSoon}); retrying with existing instance");
+                                Console.Error.WriteLine($"[CLI] VAS protocol failure ({protocolOutcome}, #{failureCount}) — NOT recreating (threshold={CONSECUTIVE_FAILURES_BEFORE_RECREATE}, tooSoon={tooSoon}); retrying with existing instance");
                                 try { _appleVas?.Abort(); } catch { }
                                 try { _googleVas?.Abort(); } catch { }
                                 WaitForBackgroundVasTasks(V2_STALE_REDETECT_MS);
@@ -824,7 +824,6 @@ namespace CalraTro
                 {
                     txMs = (c.AppleCallbackUtc - c.CardArrivalUtc).TotalMilliseconds;
                 }
-                var appleDrainMs = c.AppleDrainMs;
 
                 // Response time from command received.
                 double respondMs = c.RespondedUtc != DateTime.MinValue
@@ -832,7 +831,7 @@ namespace CalraTro
 
                 Console.Error.WriteLine($"[CLI] Read timings: outcome={outcome} path={(c.Path.Length > 0 ? c.Path : "-")} "
                     + $"waitOpened={F(c.WaitOpenedUtc)} cardPresentAt={F(c.CardArrivalUtc)} detectMs={Ms(detectMs)} "
-                    + $"appleMs={Ms(txMs)} appleDrainMs={Ms(appleDrainMs)} googleMs={Ms(c.GoogleMs)} uidMs={Ms(c.UidMs)} "
+                    + $"appleMs={Ms(txMs)} appleDrainMs={Ms(c.AppleDrainMs)} googleMs={Ms(c.GoogleMs)} uidMs={Ms(c.UidMs)} "
                     + $"responseMs={Ms(respondMs)} deadlineHit={c.DeadlineHit} atr={(c.Atr.Length > 0 ? c.Atr : "-")} "
                     + $"googleStalls={c.GoogleStalls} googleRetryMs={Ms(c.GoogleRetryMs)} appleSkipped={c.AppleSkipped} "
                     + $"timing={(_legacyTiming ? "legacy" : "v2")} gate={(c.Gated ? "on" : "off")} oseMs={Ms(c.OseMs)}{(c.Stale.Length > 0 ? " stale=" + c.Stale : "")}");
@@ -868,7 +867,7 @@ namespace CalraTro
                     // Monitor unhealthy: give up after 3 s without an observable state.
                     if (unobservableSince == DateTime.MinValue)
                         unobservableSince = DateTime.UtcNow;
-                    else if ((DateTime.UtcNow - unobservableSince).TotalMilliseconds > 3000)
+                    else if ((DateTime.UtcNow - unobservableSince).TotalMilliseconds > GATE_FAIL_OPEN_MS)
                         return CardWait.Unobservable;
                 }
                 else

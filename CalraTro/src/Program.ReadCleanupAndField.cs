@@ -49,8 +49,7 @@ namespace CalraTro
                         }
                         try
                         {
-                            IDisposable disposable = _googleVas;
-                            disposable?.Dispose();
+                            _googleVas?.Dispose();
                         }
                         catch
                         {
@@ -64,8 +63,8 @@ namespace CalraTro
                     // whether _ltpkRewrite has given up or the next poll retries.
                     bool gaveUp = _ltpkRewrite.Failed();
                     Console.Error.WriteLine(gaveUp
-                        ? string.Format("[CLI] WARNING: LTPK self-heal: secure-element write FAILED ({0}/{1}) — giving up; no further LTPK writes until the next set_ltpk, which writes it (the record stays invalidated)", _ltpkRewrite.Attempts, 3)
-                        : string.Format("[CLI] WARNING: LTPK self-heal: secure-element write FAILED ({0}/{1}) — retrying on the next poll", _ltpkRewrite.Attempts, 3));
+                        ? string.Format("[CLI] WARNING: LTPK self-heal: secure-element write FAILED ({0}/{1}) — giving up; no further LTPK writes until the next set_ltpk, which writes it (the record stays invalidated)", _ltpkRewrite.Attempts, LtpkRewrite.MaxAttempts)
+                        : string.Format("[CLI] WARNING: LTPK self-heal: secure-element write FAILED ({0}/{1}) — retrying on the next poll", _ltpkRewrite.Attempts, LtpkRewrite.MaxAttempts));
                     return;
                 }
             }
@@ -115,7 +114,7 @@ namespace CalraTro
             }
 
             bool appleDone, googleDone;
-            DrainVasTasksV2(gentle ? V2_SUCCESS_DRAIN_MS : 1000, kind.ToString().ToLowerInvariant(), out appleDone, out googleDone);
+            DrainVasTasksV2(gentle ? V2_SUCCESS_DRAIN_MS : V2_OTHER_DRAIN_MS, kind.ToString().ToLowerInvariant(), out appleDone, out googleDone);
             // Success and Gentle keep both instances alive after the short drain.
             if (gentle)
             {
@@ -151,7 +150,7 @@ namespace CalraTro
 
             if (kind == CleanupKind.Protocol)
             {
-                PresenceSnapshot settled = SettledSnapshot(monitor, 300);
+                PresenceSnapshot settled = SettledSnapshot(monitor, V2_SETTLE_AFTER_MS);
                 bool phoneStayed = StateOf(s0) != SlotState.Unknown && StateOf(settled) != SlotState.Unknown;
                 // A phone that left and re-entered the field during the read counts as RF loss.
                 // Nothing is counted, so it never pushes towards a recreation.
@@ -176,7 +175,7 @@ namespace CalraTro
                 // failure gives 1 and is retried with the same instance. The second in a row gives
                 // 2, which recreates and resets to 0. While a recent recreation blocks it, the
                 // count keeps growing, so the first failure after the cooldown recreates.
-                bool overThreshold = failures >= 2;
+                bool overThreshold = failures >= CONSECUTIVE_FAILURES_BEFORE_RECREATE;
                 bool tooSoon = VasRecentlyRecreated();
                 if (overThreshold && !tooSoon)
                 {
@@ -193,7 +192,7 @@ namespace CalraTro
                 }
 
                 Console.Error.WriteLine(string.Format("[CLI] VAS protocol failure ({0}, #{1}) — NOT recreating (threshold={2}, tooSoon={3}); retrying with existing instance",
-                    protocolType, failures, 2, tooSoon));
+                    protocolType, failures, CONSECUTIVE_FAILURES_BEFORE_RECREATE, tooSoon));
                 return;
             }
 
@@ -231,7 +230,7 @@ namespace CalraTro
             if (!appleDone || !googleDone)
             {
                 Console.Error.WriteLine(string.Format("[CLI] WARNING: Background VAS tasks still running after {0:F0}ms ({1} drain, cap {2}ms; apple={3}, google={4}) — the next poll aborts them again and waits ≤{5}ms for them before its own read",
-                    elapsedMs, why, maxMs, appleDone ? "done" : "running", googleDone ? "done" : "running", 1000));
+                    elapsedMs, why, maxMs, appleDone ? "done" : "running", googleDone ? "done" : "running", V2_PREREAD_BARRIER_MS));
                 return;
             }
             // Drains under 5 ms stay out of the log.
@@ -249,7 +248,7 @@ namespace CalraTro
             if (_gateContext == IntPtr.Zero || string.IsNullOrEmpty(_gateReader))
             {
                 _gateReader = ResolvePiccReaderName();
-                result.Rc = PcscInterop.SCardEstablishContext(2u, IntPtr.Zero, IntPtr.Zero, out _gateContext);
+                result.Rc = PcscInterop.SCardEstablishContext(PcscInterop.SCARD_SCOPE_SYSTEM, IntPtr.Zero, IntPtr.Zero, out _gateContext);
                 if (result.Rc != 0 || string.IsNullOrEmpty(_gateReader))
                 {
                     DropGateContext();
@@ -259,7 +258,7 @@ namespace CalraTro
 
             IntPtr card;
             uint protocol;
-            result.Rc = PcscInterop.SCardConnect(_gateContext, _gateReader, 2u, 3u, out card, out protocol);
+            result.Rc = PcscInterop.SCardConnect(_gateContext, _gateReader, PcscInterop.SCARD_SHARE_SHARED, PcscInterop.SCARD_PROTOCOL_T0 | PcscInterop.SCARD_PROTOCOL_T1, out card, out protocol);
             if (result.Rc != 0)
             {
                 result.ConnectFailed = true;
@@ -311,7 +310,7 @@ namespace CalraTro
             {
                 // Runs on every path after a successful connect, including the early return on no
                 // reply.
-                PcscInterop.SCardDisconnect(card, 0);
+                PcscInterop.SCardDisconnect(card, PcscInterop.SCARD_LEAVE_CARD);
             }
             return result;
         }
@@ -324,7 +323,7 @@ namespace CalraTro
             {
                 return;
             }
-            if ((DateTime.UtcNow - _pollingCheckUtc).TotalMilliseconds < 60000d)
+            if ((DateTime.UtcNow - _pollingCheckUtc).TotalMilliseconds < POLLING_CHECK_INTERVAL_MS)
             {
                 return;
             }
@@ -678,7 +677,7 @@ namespace CalraTro
             // Field-offs from the stale-cycle path are not logged here.
             if (by != StaleCycleBy)
             {
-                LogDebug(string.Format("[CLI] {0}: field off for {1}ms {2}", by, 300, @when));
+                LogDebug(string.Format("[CLI] {0}: field off for {1}ms {2}", by, V2_FIELD_OFF_MS, @when));
             }
 
             try
@@ -690,7 +689,7 @@ namespace CalraTro
                         bool restored;
                         try
                         {
-                            Thread.Sleep(300);
+                            Thread.Sleep(V2_FIELD_OFF_MS);
                             restored = RestoreFieldV2(reader, @when);
                         }
                         finally
@@ -733,7 +732,7 @@ namespace CalraTro
             if (_gateContext == IntPtr.Zero || string.IsNullOrEmpty(_gateReader))
             {
                 _gateReader = ResolvePiccReaderName();
-                rc = PcscInterop.SCardEstablishContext(2u, IntPtr.Zero, IntPtr.Zero, out _gateContext);
+                rc = PcscInterop.SCardEstablishContext(PcscInterop.SCARD_SCOPE_SYSTEM, IntPtr.Zero, IntPtr.Zero, out _gateContext);
                 if (rc != 0 || string.IsNullOrEmpty(_gateReader))
                 {
                     DropGateContext();
@@ -743,7 +742,7 @@ namespace CalraTro
 
             IntPtr card;
             uint protocol;
-            rc = PcscInterop.SCardConnect(_gateContext, _gateReader, 2u, 3u, out card, out protocol);
+            rc = PcscInterop.SCardConnect(_gateContext, _gateReader, PcscInterop.SCARD_SHARE_SHARED, PcscInterop.SCARD_PROTOCOL_T0 | PcscInterop.SCARD_PROTOCOL_T1, out card, out protocol);
             if (rc != 0)
             {
                 if (ReaderLogic.GateContextIsStale(rc))
@@ -764,7 +763,7 @@ namespace CalraTro
             }
             finally
             {
-                PcscInterop.SCardDisconnect(card, 0);
+                PcscInterop.SCardDisconnect(card, PcscInterop.SCARD_LEAVE_CARD);
             }
         }
 

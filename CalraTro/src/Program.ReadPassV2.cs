@@ -21,7 +21,7 @@ namespace CalraTro
             DateTime fallbackDeadlineUtc = cycle.ReceivedUtc.AddMilliseconds(timeout);
             _currentCycle = cycle;
             _readPassAborted = false;
-            _readPassExpectedEndUtc = fallbackDeadlineUtc.AddMilliseconds(1000);
+            _readPassExpectedEndUtc = fallbackDeadlineUtc.AddMilliseconds(V2_LATE_RESULT_WAIT_MS);
             // Every poll gets exactly one JSON line: the first call wins and later ones are
             // dropped. So an early answer (reader_busy, card_parked) is never followed by the
             // fallback read_pass_error from the finally blocks.
@@ -92,7 +92,7 @@ namespace CalraTro
                     else
                     {
                         // Re-check dwell elapsed: one read attempt to see whether the item is still there.
-                        _parkedRecheckUtc = DateTime.UtcNow.AddMilliseconds(30000);
+                        _parkedRecheckUtc = DateTime.UtcNow.AddMilliseconds(V2_PARKED_RECHECK_MS);
                         // This lets exactly one read through the parked check further down. The
                         // next probe is due 30s from now.
                         parkedProbe = true;
@@ -132,7 +132,7 @@ namespace CalraTro
                     if (holdWait == PresenceWait.TimedOut && !holdPresenceStale)
                     {
                         // Still held: report card_parked once, then answer timeouts while it stays.
-                        _awaitRemovalUntilUtc = DateTime.UtcNow.AddMilliseconds(5000);
+                        _awaitRemovalUntilUtc = DateTime.UtcNow.AddMilliseconds(V2_REMOVAL_HOLD_MS);
                         // card_parked is sent once per hold. The flag is reset only by a new hold
                         // being armed or by a real successful read; until then each poll answers
                         // timeout and the hold is extended by 5000ms each time.
@@ -248,12 +248,12 @@ namespace CalraTro
                         cycle.CardArrivalUtc = card.LastArrivalUtc;
                         cycle.Atr = card.Atr;
                         // Present = item in field → a read is due; give it the enlarged window.
-                        DateTime enlarged = DateTime.UtcNow.AddMilliseconds(3500);
+                        DateTime enlarged = DateTime.UtcNow.AddMilliseconds(V2_TRANSACTION_BUDGET_MS);
                         // The deadline only ever moves later. Example: if 1s was left it becomes
                         // 3.5s; if 5s was left it stays 5s.
                         if (enlarged > fallbackDeadlineUtc)
                             fallbackDeadlineUtc = enlarged;
-                        _readPassExpectedEndUtc = fallbackDeadlineUtc.AddMilliseconds(1000);
+                        _readPassExpectedEndUtc = fallbackDeadlineUtc.AddMilliseconds(V2_LATE_RESULT_WAIT_MS);
                     }
                 }
 
@@ -268,7 +268,7 @@ namespace CalraTro
                 }
 
                 // Wait for any read in progress to finish
-                if (!_readerSemaphore.Wait(Math.Min(2500, remainingMs)))
+                if (!_readerSemaphore.Wait(Math.Min(V2_SEMAPHORE_WAIT_MS, remainingMs)))
                 {
                     // This returns before the inner try because Wait failed and the semaphore is
                     // not held; the inner finally releases it and must only run once Wait
@@ -282,7 +282,7 @@ namespace CalraTro
                 Task<ReadPassInternalResult> readTask = null;
 
                 CleanupKind cleanup = CleanupKind.Other;
-                string cleanupReason = null;
+                string protocolType = null;
                 bool releaseAfterCleanup = true;
 
                 try
@@ -356,10 +356,10 @@ namespace CalraTro
                         DateTime cycleDeadline = cycle.ReceivedUtc.AddMilliseconds(timeout);
                         cycle.CardDetectedUtc = detectedUtc < cycleDeadline ? detectedUtc : cycleDeadline;
                         // Budget now runs from the detection; keep the orphan backstop consistent
-                        DateTime extended = cycle.CardDetectedUtc.AddMilliseconds(3500);
+                        DateTime extended = cycle.CardDetectedUtc.AddMilliseconds(V2_TRANSACTION_BUDGET_MS);
                         if (extended > fallbackDeadlineUtc)
                             fallbackDeadlineUtc = extended;
-                        _readPassExpectedEndUtc = fallbackDeadlineUtc.AddMilliseconds(1000);
+                        _readPassExpectedEndUtc = fallbackDeadlineUtc.AddMilliseconds(V2_LATE_RESULT_WAIT_MS);
                         cycle.WaitOpenedUtc = detectedUtc;
 
                         // These are copied into locals so the task gets the ATR and sequence as
@@ -378,7 +378,7 @@ namespace CalraTro
                         SafeResetLed();
 
                         // Snapshot for the fast path only
-                        preInvoke = SettledSnapshot(monitor, 200);
+                        preInvoke = SettledSnapshot(monitor, V2_SETTLE_START_MS);
                         string fastPathAtr = null;
                         string knownAndroidAtr = null;
                         if (preInvoke != null)
@@ -427,7 +427,7 @@ namespace CalraTro
                         // backstop follows it 1000ms later.
                         DateTime passDeadlineUtc = ReaderLogic.ComputeReadDeadline(
                             fallbackDeadlineUtc, cycle.CardDetectedUtc, V2_TRANSACTION_BUDGET_MS, cycle.GoogleRetryUntilUtc);
-                        _readPassExpectedEndUtc = passDeadlineUtc.AddMilliseconds(1000);
+                        _readPassExpectedEndUtc = passDeadlineUtc.AddMilliseconds(V2_LATE_RESULT_WAIT_MS);
                         if (DateTime.UtcNow >= passDeadlineUtc || cycle.IsAborted)
                             break;
                     }
@@ -450,7 +450,7 @@ namespace CalraTro
 
                         // If the background task finishes within the salvage window, send its result
                         // instead of this timeout.
-                        if (SafeWait(readTask, 1000))
+                        if (SafeWait(readTask, V2_LATE_RESULT_WAIT_MS))
                         {
                             // Only called after SafeWait returned true, so reading the task result
                             // does not block. A late result replaces the timeout only when
@@ -467,7 +467,7 @@ namespace CalraTro
                         else
                         {
                             Console.Error.WriteLine(
-                                $"[CLI] WARNING: Background read task did not finish within {1000}ms " +
+                                $"[CLI] WARNING: Background read task did not finish within {V2_LATE_RESULT_WAIT_MS}ms " +
                                 $"after abort — answering now; the reader stays locked until it finishes (≤{3000}ms more)");
                         }
 
@@ -494,7 +494,7 @@ namespace CalraTro
                     // substitution below, so a substituted reply never changes how the reader is
                     // cleaned up.
                     cleanup = ReaderLogic.CleanupKindFor(
-                        latch.result.IsSuccess, latch.result.IsUserIntervention, latch.result.ErrorCode, latch.result.ErrorMessage, out cleanupReason);
+                        latch.result.IsSuccess, latch.result.IsUserIntervention, latch.result.ErrorCode, latch.result.ErrorMessage, out protocolType);
 
                     if (cycle.HeldPayload != null)
                         latch.result = HeldItemReadAgainV2(cycle, latch.result, postInvoke, latch.TimeoutResponse()) ?? latch.result;
@@ -557,7 +557,7 @@ namespace CalraTro
                     {
                         // Exceptions are caught here so that bookkeeping and the semaphore release
                         // below always run.
-                        CleanupAfterReadV2(cleanup, cleanupReason, preInvoke, monitor, releaseAfterCleanup);
+                        CleanupAfterReadV2(cleanup, protocolType, preInvoke, monitor, releaseAfterCleanup);
                     }
                     catch (Exception cleanupEx)
                     {
@@ -637,7 +637,7 @@ namespace CalraTro
                 return true;
 
             DateTime start = DateTime.UtcNow;
-            int budget = ReaderLogic.StaleBarrierBudgetMs(readUnfinished, start, cycleDeadlineUtc, 3000, 1000, 200);
+            int budget = ReaderLogic.StaleBarrierBudgetMs(readUnfinished, start, cycleDeadlineUtc, V2_STALE_READ_WAIT_MS, V2_PREREAD_BARRIER_MS, 200);
             // All three waits share one budget in turn. Example: with a 1000ms budget and a read
             // task taking 700ms, Apple gets up to 300ms and Google whatever is left.
             int Left() => Math.Max(0, budget - (int)(DateTime.UtcNow - start).TotalMilliseconds);
@@ -813,58 +813,58 @@ namespace CalraTro
             if (monitor == null || result == null)
                 return;
 
-            PresenceSnapshot s2 = SettledSnapshot(monitor, 300);
-            SlotState state2 = StateOf(s2);
-            SlotState state0 = StateOf(s0);
+            PresenceSnapshot settled = SettledSnapshot(monitor, V2_SETTLE_AFTER_MS);
+            SlotState settledState = StateOf(settled);
+            SlotState startState = StateOf(s0);
             // -1 stands for no snapshot before the read; endSeq below uses -1 for a missing or
             // unhealthy one.
-            int base0 = s0 != null ? s0.PresenceSeq : -1;
+            int startSeq = s0 != null ? s0.PresenceSeq : -1;
 
             bool readSucceeded = result.IsSuccess && !result.IsUserIntervention;
             int endSeq = sEnd != null && sEnd.Healthy ? sEnd.PresenceSeq : -1;
             // Arming a hold keeps the read payload for later re-verification, starts a 5000ms hold
             // and re-enables the one-time card_parked report.
-            if (ReaderLogic.ShouldArmRemovalHold(readSucceeded, state2, s2.PresenceSeq, endSeq))
+            if (ReaderLogic.ShouldArmRemovalHold(readSucceeded, settledState, settled.PresenceSeq, endSeq))
             {
                 _awaitRemovalActive = true;
-                _awaitRemovalPresenceId = s2.PresenceSeq;
-                _awaitRemovalAtr = s2.Atr;
+                _awaitRemovalPresenceId = settled.PresenceSeq;
+                _awaitRemovalAtr = settled.Atr;
                 _awaitRemovalSinceUtc = DateTime.UtcNow;
-                _awaitRemovalUntilUtc = DateTime.UtcNow.AddMilliseconds(5000);
+                _awaitRemovalUntilUtc = DateTime.UtcNow.AddMilliseconds(V2_REMOVAL_HOLD_MS);
                 _awaitRemovalParkedReported = false;
                 _awaitRemovalPayload = result.Payload;
                 _heldCheck = false;
             }
             else if (readSucceeded)
-                LogDebug("[CLI] No removal hold: the read item " + (state2 == SlotState.Empty ? "has already been lifted" : state2 == SlotState.Unknown ? "is not observable right now" : "was replaced"));
+                LogDebug("[CLI] No removal hold: the read item " + (settledState == SlotState.Empty ? "has already been lifted" : settledState == SlotState.Unknown ? "is not observable right now" : "was replaced"));
 
             if (!result.IsSuccess)
             {
                 AppleOutcome appleOutcome = AppleOutcomeOf(cycle);
                 bool failedConnect = ReaderLogic.IsFailedConnectObservation(
-                    state0, base0, s0 != null ? s0.Atr : null,
-                    state2, s2.PresenceSeq, s2.Atr,
+                    startState, startSeq, s0 != null ? s0.Atr : null,
+                    settledState, settled.PresenceSeq, settled.Atr,
                     result.ErrorCode, cycle.SuppressedReadFailure,
                     cycle.GoogleReachedCard, appleOutcome, cycle.DeadlineHit, cycle.GateUnanswered,
-                    _stale.IsStale(s2.PresenceSeq, s2.Atr));
+                    _stale.IsStale(settled.PresenceSeq, settled.Atr));
                 if (failedConnect)
                 {
                     // This returns true only when the item becomes parked. The recheck is then due
                     // 30s later.
-                    if (_parked.ObserveFailure(s2.PresenceSeq, s2.Atr, DateTime.UtcNow, s2.LastArrivalUtc))
+                    if (_parked.ObserveFailure(settled.PresenceSeq, settled.Atr, DateTime.UtcNow, settled.LastArrivalUtc))
                     {
-                        _parkedRecheckUtc = DateTime.UtcNow.AddMilliseconds(30000);
+                        _parkedRecheckUtc = DateTime.UtcNow.AddMilliseconds(V2_PARKED_RECHECK_MS);
                         _parkedReportPending = true;
                         Console.Error.WriteLine(
-                            $"[CLI] WARNING: card_parked — a card or phone (ATR: {s2.Atr}) has sat on the reader for " +
-                            $"{(DateTime.UtcNow - s2.LastArrivalUtc).TotalSeconds:F0}s through {_parked.Streak} read attempts " +
+                            $"[CLI] WARNING: card_parked — a card or phone (ATR: {settled.Atr}) has sat on the reader for " +
+                            $"{(DateTime.UtcNow - settled.LastArrivalUtc).TotalSeconds:F0}s through {_parked.Streak} read attempts " +
                             "that could not reach it; waiting for it to be removed instead of reconnecting");
                     }
                     else if (!_parked.Parked)
                     {
                         LogDebug($"[CLI] Read attempt could not reach the item on the reader ({result.ErrorCode}), " +
-                            $"streak {_parked.Streak}/{3}, on the reader " +
-                            $"{(DateTime.UtcNow - s2.LastArrivalUtc).TotalSeconds:F0}s (parked needs ≥{10}s)");
+                            $"streak {_parked.Streak}/{ParkedDetector.Threshold}, on the reader " +
+                            $"{(DateTime.UtcNow - settled.LastArrivalUtc).TotalSeconds:F0}s (parked needs ≥{10}s)");
                     }
                 }
                 else if (appleOutcome == AppleOutcome.ReachedCard || cycle.GoogleReachedCard)
@@ -884,14 +884,14 @@ namespace CalraTro
             {
                 GoogleOutcome googleOutcome = ReaderLogic.GoogleOutcomeOf(
                     cycle.GoogleReachedCard, cycle.Path, readSucceeded, result.ErrorCode, result.ErrorMessage);
-                bool stayedInField = ReaderLogic.PhoneStayedInField(state0, base0, state2, s2.PresenceSeq);
+                bool stayedInField = ReaderLogic.PhoneStayedInField(startState, startSeq, settledState, settled.PresenceSeq);
                 // Failures are counted only while self-heal is armed. Otherwise a rewrite already
                 // in progress is continued.
                 if (_ltpkSelfHeal.Observe(googleOutcome, stayedInField))
                     RunLtpkSelfHeal();
                 else if (googleOutcome == GoogleOutcome.DecryptError && _ltpkSelfHeal.Armed)
                     Console.Error.WriteLine(
-                        $"[CLI] LTPK self-heal: Google {result.ErrorMessage} {_ltpkSelfHeal.Streak}/{3} after a skipped secure-element write " +
+                        $"[CLI] LTPK self-heal: Google {result.ErrorMessage} {_ltpkSelfHeal.Streak}/{LtpkSelfHeal.Threshold} after a skipped secure-element write " +
                         $"({(stayedInField ? "phone held still" : "phone moved or not observable — not counted")})");
             }
             else if (_ltpkRewrite.Pending)
@@ -901,7 +901,7 @@ namespace CalraTro
         private static void RunLtpkSelfHeal()
         {
             Console.Error.WriteLine(
-                $"[CLI] WARNING: LTPK self-heal — Google Smart Tap failed to decrypt (VasDecryptError, or VasNoError without records) on {3} reads in a row " +
+                $"[CLI] WARNING: LTPK self-heal — Google Smart Tap failed to decrypt (VasDecryptError, or VasNoError without records) on {LtpkSelfHeal.Threshold} reads in a row " +
                 "with the phone held still, after set_ltpk skipped the secure-element write on the strength of ltpk_provisioning.json; " +
                 "invalidating the record and rewriting the LTPK (once per process)");
             // Without key bytes this returns before the provisioning record is invalidated, so the

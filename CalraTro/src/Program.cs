@@ -66,7 +66,7 @@ namespace CalraTro
         private static string _iphoneReadPayload;
         private static bool _iphoneHeldLogged;
         private const string StaleCycleBy = "Presence gate";
-        private static List<(string, BigInteger)> _appleHostSlots;
+        private static List<(string Id, BigInteger Key)> _appleHostSlots;
         private static string _appleHostSlotsFor;
         private const int V2_FEEDBACK_CONNECT_MS = 1000;
         
@@ -554,7 +554,7 @@ namespace CalraTro
             // or the presence gate is on) + 1000 ms margin; --legacy-timing keeps the old 9 s.
             int clientTimeoutMs = _legacyTiming
                 ? 9000
-                : V2_TRANSACTION_BUDGET_MS + ((_googleWatchdogMs > 0 || _presenceGate) ? 2500 : 0) + 1000;
+                : V2_TRANSACTION_BUDGET_MS + ((_googleWatchdogMs > 0 || _presenceGate) ? V2_GOOGLE_RETRY_MAX_EXTRA_MS : 0) + V2_LATE_RESULT_WAIT_MS;
             // This is the first line written to stdout, before any command is read, so no response
             // can come before it.
             _stdout.WriteLine(JsonSerializer.Serialize(new { status = "ready", version = _cliVersion, git_sha = _cliGitSha, legacy_timing = _legacyTiming, presence_gate = _presenceGate, client_timeout_ms = clientTimeoutMs }));
@@ -1106,11 +1106,11 @@ namespace CalraTro
                     SendResponse(new { status = "ok", message = "reader_busy", success = false });
                     return;
                 }
-                bool apiGateStalled = _appleGetDataTask != null && !_appleGetDataTask.IsCompleted
+                bool vasCallRunning = _appleGetDataTask != null && !_appleGetDataTask.IsCompleted
                     || _googleGetDataTask != null && !_googleGetDataTask.IsCompleted;
                 // The instances are kept only when the gate is active, no GetData task is running
                 // and the Apple instance was not marked suspect; otherwise both are rebuilt.
-                if (GateActive && !apiGateStalled
+                if (GateActive && !vasCallRunning
                     && !_appleInstanceSuspect)
                 {
                     // Presence gate with no VAS call running and a trusted Apple

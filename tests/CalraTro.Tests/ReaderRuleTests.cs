@@ -32,7 +32,7 @@ namespace CalraTro.Tests
             Assert.Equal(new[] { "E1000000018B", null, "E1000000018F" }, Array.ConvertAll(replies, r => r == null ? null : Convert.ToHexString(r)));
             Assert.Equal(unchecked((int)0x80100004), rc);
             replies = PcscInterop.Escape("no such reader", commands, out rc);
-            Assert.Equal((null, unchecked((int)0x80100009)), (replies[0], rc));
+            Assert.Equal((null, PcscInterop.SCARD_E_UNKNOWN_READER), (replies[0], rc));
         }
 
         [Theory]
