@@ -212,7 +212,7 @@ namespace CalraTro
             finally
             {
                 // Runs on every path, including an exception during the steps.
-                if (card != IntPtr.Zero) PcscInterop.SCardDisconnect(card, 0);
+                if (card != IntPtr.Zero) PcscInterop.SCardDisconnect(card, PcscInterop.SCARD_LEAVE_CARD);
             }
         }
 
@@ -256,12 +256,12 @@ namespace CalraTro
             {
                 // With no reader name nothing is tried and attempts stays 0. rc still gets a PC/SC
                 // error code for the caller's log.
-                rc = unchecked((int)0x80100009);
+                rc = PcscInterop.SCARD_E_UNKNOWN_READER;
                 return false;
             }
             // The deadline is checked only after an attempt, so at least one attempt is always
             // made. With 50 ms sleeps, one second allows at most about 20.
-            var deadline = DateTime.UtcNow.AddMilliseconds(1000);
+            var deadline = DateTime.UtcNow.AddMilliseconds(V2_FEEDBACK_CONNECT_MS);
             while (true)
             {
                 attempts++;
@@ -269,7 +269,7 @@ namespace CalraTro
                 {
                     // A context that cannot be established ends the loop at once, without
                     // retrying.
-                    rc = PcscInterop.SCardEstablishContext(2u, IntPtr.Zero, IntPtr.Zero, out _feedbackContext);
+                    rc = PcscInterop.SCardEstablishContext(PcscInterop.SCARD_SCOPE_SYSTEM, IntPtr.Zero, IntPtr.Zero, out _feedbackContext);
                     if (rc != PcscInterop.SCARD_S_SUCCESS)
                     {
                         _feedbackContext = IntPtr.Zero;
@@ -611,14 +611,14 @@ namespace CalraTro
                             try { appleVasInstance.Abort(); } catch { }
                             returned = SafeWait(getDataTask, 900);
                         }
-                        var aborted = _appleErrorCode;
+                        var codeAfterAbort = _appleErrorCode;
                         // A callback that landed during the abort counts only when it carries a
                         // device result. UserCancelled, NoCardDetected and Timeout are what an
                         // aborted or empty call gives back, so they fall through to apple_silent.
                         if (_appleCompleteEvent.WaitOne(0)
-                            && aborted != CSAppleVasAPI.CSAppleVas.ErrorCode.UserCancelled
-                            && aborted != CSAppleVasAPI.CSAppleVas.ErrorCode.NoCardDetected
-                            && aborted != CSAppleVasAPI.CSAppleVas.ErrorCode.Timeout)
+                            && codeAfterAbort != CSAppleVasAPI.CSAppleVas.ErrorCode.UserCancelled
+                            && codeAfterAbort != CSAppleVasAPI.CSAppleVas.ErrorCode.NoCardDetected
+                            && codeAfterAbort != CSAppleVasAPI.CSAppleVas.ErrorCode.Timeout)
                         {
                             receivedCallback = true;
                         }
@@ -642,8 +642,8 @@ namespace CalraTro
                 // is ignored.
                 if (!_legacyTiming) Interlocked.Increment(ref _appleCallToken); // retire this call's token
                 
-                var allocMs = (DateTime.Now - waitOpened).TotalMilliseconds;
-                Console.Error.WriteLine($"[CLI] Apple VAS callback fired in {allocMs:F0}ms, result={_appleErrorCode}, waitOpened={waitOpened:HH:mm:ss.fff}");
+                var callbackMs = (DateTime.Now - waitOpened).TotalMilliseconds;
+                Console.Error.WriteLine($"[CLI] Apple VAS callback fired in {callbackMs:F0}ms, result={_appleErrorCode}, waitOpened={waitOpened:HH:mm:ss.fff}");
                 
                 oseResponseHex = _appleOseResponseHex;
                 atrMessage = _appleMessage;  // This is the ATR
@@ -656,7 +656,7 @@ namespace CalraTro
                 if (cycle != null)
                 {
                     cycle.AppleCallbackUtc = DateTime.UtcNow;
-                    cycle.AppleMs = allocMs;
+                    cycle.AppleMs = callbackMs;
                     cycle.AppleCode = code;
                     if (appleReportedCard && cycle.CardDetectedUtc == DateTime.MinValue) cycle.CardDetectedUtc = DateTime.UtcNow;
                     // For NoCard the message text is the ATR, so it is kept on the cycle for the
@@ -685,9 +685,9 @@ namespace CalraTro
                     if (code == CSAppleVasAPI.CSAppleVas.ErrorCode.NoCard)
                     {
                         abortedAt = DateTime.Now;
-                        var apiReturned = SafeWait(getDataTask, 300);
+                        var apiReturned = SafeWait(getDataTask, V2_HANDOVER_DRAIN_MS);
                         if (cycle != null) cycle.AppleDrainMs = (DateTime.Now - abortedAt).TotalMilliseconds;
-                        if (!apiReturned) Console.Error.WriteLine($"[CLI] WARNING: Apple VAS task still running {300}ms after Abort — handing the card over anyway");
+                        if (!apiReturned) Console.Error.WriteLine($"[CLI] WARNING: Apple VAS task still running {V2_HANDOVER_DRAIN_MS}ms after Abort — handing the card over anyway");
                     }
                 }
 
@@ -703,7 +703,7 @@ namespace CalraTro
                         // An Android/non-Apple device was detected (ATR text only)
                         var currentOse = oseResponseHex ?? "";
                         var androidLabel = ReaderLogic.OseWalletLabel(currentOse) ?? (currentOse.Length > 0 ? "unlabelled" : "none");
-                        Console.Error.WriteLine($"[CLI] WARNING: Android/non-Apple device detected in {allocMs:F0}ms (OSE wallet: {androidLabel}) - trying Google Smart Tap (ATR: {_appleMessage})");
+                        Console.Error.WriteLine($"[CLI] WARNING: Android/non-Apple device detected in {callbackMs:F0}ms (OSE wallet: {androidLabel}) - trying Google Smart Tap (ATR: {_appleMessage})");
                         if (!_legacyTiming) NoteAndroidOse(currentOse, "Apple VAS");
                         return (false, null, 0, "other_card", "Non-Apple VAS card detected");
                     
@@ -746,8 +746,8 @@ namespace CalraTro
                 
                 if (GetAppleVas().ConnectDirect())
                 {
-                    string offResponse = "";
-                    GetAppleVas().SendEscapeCommand("E0 00 00 23 01 01", "*", out offResponse);
+                    string pollingOnResponse = "";
+                    GetAppleVas().SendEscapeCommand("E0 00 00 23 01 01", "*", out pollingOnResponse);
                     GetAppleVas().Disconnect();
                 }
                 

@@ -13,7 +13,7 @@ namespace CalraTro
     {
                 // Try to read Google SmartTap from the card
         // NOTE: We intentionally do NOT abort other active Google instances here.
-        private static (bool success, string ltpk, List<object> records, string errorCode, string errorMessage) TryReadGoogleSmartTap(string oseResponseHex, ReadCycle cycle = null, bool isRetry = false)
+        private static (bool success, string payload, List<object> records, string errorCode, string errorMessage) TryReadGoogleSmartTap(string oseResponseHex, ReadCycle cycle = null, bool isRetry = false)
         {
             // Skip Google entirely if we've hit too many consecutive timeouts
             // This avoids wasting ~8s per pass when terminal never sends AndroidPay
@@ -33,7 +33,7 @@ namespace CalraTro
                 // The result fields are static and shared by every read, so they are cleared
                 // before this call begins. Otherwise the previous read's code or records could be
                 // taken as this read's answer.
-                _googleErrorCode = (GoogleVas.ErrorCode)0;
+                _googleErrorCode = GoogleVas.ErrorCode.VasNoError;
                 _googleRecords = null;
                 _googleStatus = "";
                 _googleOseResponse = "";
@@ -176,7 +176,7 @@ namespace CalraTro
                         var stallAt = _presence?.Snapshot();
                         try { googleVasInstance.Abort(); } catch { }
                         var abortWaitStopwatch = System.Diagnostics.Stopwatch.StartNew();
-                        bool exitedOnAbort = SafeWait(googleTask, 200);  // give the GetData call a moment to return
+                        bool exitedOnAbort = SafeWait(googleTask, V2_GOOGLE_STALL_ABORT_WAIT_MS);  // give the GetData call a moment to return
                         int abortWaitMs = (int)abortWaitStopwatch.Elapsed.TotalMilliseconds;
                         // Code -5 is the ending our own Abort produces, so it is not taken as an
                         // answer. Any other completion that arrived during the 200ms window is
@@ -203,7 +203,7 @@ namespace CalraTro
                     if (isRetry) cycle.GoogleRetryMs = durationMs; else cycle.GoogleMs = durationMs;
                 }
 
-                if (!completed || _googleErrorCode != (GoogleVas.ErrorCode)0)
+                if (!completed || _googleErrorCode != GoogleVas.ErrorCode.VasNoError)
                 {
                     Console.Error.WriteLine($"[CLI] WARNING: Google VAS result: {(isRetry ? "watchdog retry, " : "")}completed={completed}, errorCode={_googleErrorCode}, elapsed={durationMs:F0}ms, records={_googleRecords?.Count ?? -1}");
                 }
@@ -236,7 +236,7 @@ namespace CalraTro
                         // of the same phone skips Apple VAS.
                         if (!_legacyTiming) NoteAndroidOse(_googleOseResponse, "Google Smart Tap");
                     }
-                    if (errCodeSnapshot != (GoogleVas.ErrorCode)0 && (int)errCodeSnapshot != STD_INPUT_HANDLE && (int)errCodeSnapshot != -5)
+                    if (errCodeSnapshot != GoogleVas.ErrorCode.VasNoError && (int)errCodeSnapshot != -10 && (int)errCodeSnapshot != -5)
                     {
                         LogGoogleFailureDetail(errCodeSnapshot);
                     }
@@ -284,7 +284,7 @@ namespace CalraTro
                 // Diagnostic: log when VAS returned VasNoError but with no records
                 // This is unusual — VAS said the SmartTap transaction was valid but found nothing.
                 // Usually this means LTPK mismatch (wrong key version) or collector ID mismatch.
-                if (_googleErrorCode == (GoogleVas.ErrorCode)0)
+                if (_googleErrorCode == GoogleVas.ErrorCode.VasNoError)
                 {
                     if (_googleRecords == null || _googleRecords.Count == 0)
                     {
@@ -293,10 +293,10 @@ namespace CalraTro
                 }
 
                 // Check for success FIRST (before checking user intervention)
-                if (_googleErrorCode == (GoogleVas.ErrorCode)0 && _googleRecords != null && _googleRecords.Count > 0)
+                if (_googleErrorCode == GoogleVas.ErrorCode.VasNoError && _googleRecords != null && _googleRecords.Count > 0)
                 {
                     var recordsData = new List<object>();
-                    string ltpk = null; // Already hex, no conversion needed
+                    string payload = null; // Already hex, no conversion needed
 
                     foreach (var record in _googleRecords)
                     {
@@ -306,16 +306,16 @@ namespace CalraTro
                             // Hex encode for OSE strict format: [{"type":"KEY","data":"DATA_HEX"}]
                             var hexData = BitConverter.ToString(item.Value).Replace("-", "");
 
-                            // The first item's data is used as ltpk
-                            if (ltpk == null) ltpk = hexData;
+                            // The first item's data is used as payload
+                            if (payload == null) payload = hexData;
 
                             recordItems.Add(new { type = item.Key.ToString(), data = hexData });
                         }
                         recordsData.Add(new { issuer = record.issuer, collectorId = record.collectorId, items = recordItems });
                     }
 
-                    // Return with ltpk (hex) for OSE feedback
-                    return (true, ltpk, recordsData, null, null);
+                    // Return with payload (hex) for OSE feedback
+                    return (true, payload, recordsData, null, null);
                 }
 
                 // Now check for user intervention
@@ -323,7 +323,7 @@ namespace CalraTro
                 {
                     return (false, null, null, "user_intervention", "Please check the phone for instruction");
                 }
-                else if ((int)_googleErrorCode == STD_INPUT_HANDLE)
+                else if ((int)_googleErrorCode == -10)
                 {
                     return (false, null, null, "other_card", "Physical NFC card detected");
                 }
@@ -344,7 +344,7 @@ namespace CalraTro
         //     on the fresh instance, without Apple VAS.
         //  3. Otherwise (card removed or replaced) no retry.
         // While queued pass feedback is in use the field is switched off briefly instead, so the phone re-activates.
-        private static (bool success, string ltpk, List<object> records, string errorCode, string errorMessage) HandleGoogleStallV2(GoogleVas instance, Task task, double stallMs, bool exitedOnAbort, int abortWaitMs, PresenceSnapshot atStall, ReadCycle cycle, bool isRetry)
+        private static (bool success, string payload, List<object> records, string errorCode, string errorMessage) HandleGoogleStallV2(GoogleVas instance, Task task, double stallMs, bool exitedOnAbort, int abortWaitMs, PresenceSnapshot atStall, ReadCycle cycle, bool isRetry)
         {
             cycle.GoogleStalls++;
             var getDataState = exitedOnAbort ? $"stopped {abortWaitMs}ms after Abort" : $"still running {abortWaitMs}ms after Abort";
@@ -381,14 +381,14 @@ namespace CalraTro
 
             // The wait for release is capped at 300ms. Its result only shapes the log line; the
             // retry goes ahead either way.
-            int releasedMs = WaitForCardReleaseV2(_presence, 300);
+            int releasedMs = WaitForCardReleaseV2(_presence, V2_GOOGLE_RELEASE_WAIT_MS);
             string atr = cycle.Atr.Length > 0 ? cycle.Atr : (atStall?.Atr ?? "");
             Console.Error.WriteLine($"[CLI] WARNING: Google Smart Tap stall: instance replaced (Dispose {disposeMs}ms), same phone still on the reader, " +
                 "card " + (releasedMs >= 0 ? $"free after {releasedMs}ms" : "still held after 300ms") +
                 ", retrying once without Apple VAS - trying Google Smart Tap (ATR: " + atr + ")");
             // The retry deadline is set before the recursive call so the retry runs within the
             // remaining budget.
-            cycle.GoogleRetryUntilUtc = ReaderLogic.GoogleRetryDeadline(DateTime.UtcNow, _googleWatchdogMs, 1000, cycle.CardDetectedUtc, V2_TRANSACTION_BUDGET_MS, 2500);
+            cycle.GoogleRetryUntilUtc = ReaderLogic.GoogleRetryDeadline(DateTime.UtcNow, _googleWatchdogMs, V2_GOOGLE_STALL_HANDLING_MS, cycle.CardDetectedUtc, V2_TRANSACTION_BUDGET_MS, V2_GOOGLE_RETRY_MAX_EXTRA_MS);
             // The retry passes an empty OSE response and isRetry = true, so its timing is stored
             // in GoogleRetryMs.
             return TryReadGoogleSmartTap("", cycle, true);
@@ -396,7 +396,7 @@ namespace CalraTro
 
         // Switch the field off briefly so a phone that stayed on the reader re-activates; the next poll reads
         // it afresh. A cooldown keeps repeated stalls from cycling the field over and over.
-        private static (bool success, string ltpk, List<object> records, string errorCode, string errorMessage) ReactivateAfterGoogleStallV2(PresenceSnapshot atStall, bool disposed, int disposeMs, ReadCycle cycle)
+        private static (bool success, string payload, List<object> records, string errorCode, string errorMessage) ReactivateAfterGoogleStallV2(PresenceSnapshot atStall, bool disposed, int disposeMs, ReadCycle cycle)
         {
             var now = SettledSnapshot(_presence, 200);
             int stallSeq = atStall != null && atStall.Healthy && atStall.Present ? atStall.PresenceSeq : -1;
@@ -446,14 +446,14 @@ namespace CalraTro
             {
                 try
                 {
-                    ((IDisposable)instance)?.Dispose();
+                    instance?.Dispose();
                 }
                 catch (Exception ex)
                 {
                     Console.Error.WriteLine("[CLI] Google Smart Tap stall: Dispose exception (non-fatal): " + ex.Message);
                 }
             });
-            bool disposed = SafeWait(disposeTask, 300);
+            bool disposed = SafeWait(disposeTask, V2_GOOGLE_STALL_DISPOSE_WAIT_MS);
             disposeMs = (int)(DateTime.UtcNow - disposeStartUtc).TotalMilliseconds;
 
             // A Dispose still running is what the next poll has to wait for.

@@ -43,7 +43,7 @@ namespace CalraTro
         private static readonly LtpkSelfHeal _ltpkSelfHeal = new LtpkSelfHeal();
         private static readonly LtpkRewrite _ltpkRewrite = new LtpkRewrite();
 
-        private static CSAppleVas.ErrorCode _appleErrorCode = (CSAppleVas.ErrorCode)0;
+        private static CSAppleVas.ErrorCode _appleErrorCode = CSAppleVas.ErrorCode.NoError;
         private static string _appleMessage = "";
         private static long _appleTimestamp = 0;
         private static string _appleVasDataHex = "";
@@ -54,7 +54,7 @@ namespace CalraTro
         /// </summary>
         private static ManualResetEvent _appleCompleteEvent = new ManualResetEvent(false);
 
-        private static GoogleVas.ErrorCode _googleErrorCode = (GoogleVas.ErrorCode)0;
+        private static GoogleVas.ErrorCode _googleErrorCode = GoogleVas.ErrorCode.VasNoError;
         private static List<GoogleVas.Record> _googleRecords = null;
         private static ManualResetEvent _googleCompleteEvent = new ManualResetEvent(false);
 
@@ -483,7 +483,7 @@ namespace CalraTro
                     Console.Error.WriteLine($"[CLI] Apple VAS GetVasData background thread exception: {ex.Message}");
                     // Signals completion after a throw so a waiter is not left blocking until its
                     // own timeout. _appleGetDataTask is cleared on every exit.
-                    _appleErrorCode = (CSAppleVas.ErrorCode)(-2);
+                    _appleErrorCode = CSAppleVas.ErrorCode.Timeout;
                     _appleCompleteEvent.Set();
                 }
                 finally { _appleGetDataTask = null; }

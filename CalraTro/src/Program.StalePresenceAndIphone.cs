@@ -36,13 +36,13 @@ namespace CalraTro
                 return false;
             }
             string slot = "presence not observable";
-            PresenceMonitor monV2 = _presence;
-            if (monV2 != null)
+            PresenceMonitor mon = _presence;
+            if (mon != null)
             {
                 DateTime until = DateTime.UtcNow.AddMilliseconds(V2_STALE_EMPTY_WAIT_MS);
                 while (true)
                 {
-                    PresenceSnapshot s = monV2.Snapshot();
+                    PresenceSnapshot s = mon.Snapshot();
                     // An empty slot counts only from a healthy, available monitor; an unhealthy or
                     // unavailable snapshot keeps waiting until the deadline.
                     if (s.Healthy && !s.Unavailable && s.Empty)
@@ -57,7 +57,7 @@ namespace CalraTro
                     // Each wait lasts at most 50ms or until the snapshot version changes, so the
                     // empty slot is noticed soon after it happens and the deadline is never
                     // overshot by more than one step.
-                    monV2.WaitForUpdate(s.Version, Math.Min(left, 50));
+                    mon.WaitForUpdate(s.Version, Math.Min(left, 50));
                 }
             }
             string why = trigger == StaleTrigger.Unanswered
@@ -65,7 +65,7 @@ namespace CalraTro
                 : "is a card (SELECT OSE 6A81, UID " + (string.IsNullOrEmpty(uid) ? "unread" : uid) + ") behind a stale phone ATR — not reported as a phone";
             // An eviction carries its position in the episode.
             string episode = trigger == StaleTrigger.Unanswered ? string.Format("cycle {0}/{1}, ", _stale.Episode, 2) : "";
-            Console.Error.WriteLine(string.Format("[CLI] Presence gate: presence #{0} (ATR: {1}) {2} — field off for {3}ms to clear a stale presence ", seq, atr, why, 300)
+            Console.Error.WriteLine(string.Format("[CLI] Presence gate: presence #{0} (ATR: {1}) {2} — field off for {3}ms to clear a stale presence ", seq, atr, why, V2_FIELD_OFF_MS)
                 + string.Format("({0}{1}/{2} this minute); {3}; ", episode, _stale.AttemptsInLastMinute(DateTime.UtcNow), 4, slot)
                 + "last field-on " + Ago(_fieldOnUtc) + (_fieldOnBy.Length > 0 ? " (" + _fieldOnBy + ")" : "")
                 + ", last beep " + Ago(_lastFeedbackUtc) + (_lastFeedbackHow.Length > 0 ? " (" + _lastFeedbackHow + ")" : "")
@@ -81,7 +81,7 @@ namespace CalraTro
             // back or that time is unknown, it runs from now. For example, field on at 10.000s
             // gives a window that closes at 11.500s.
             DateTime backUtc = fieldOn && _fieldOnUtc != DateTime.MinValue ? _fieldOnUtc : DateTime.UtcNow;
-            DateTime until = backUtc.AddMilliseconds(1500);
+            DateTime until = backUtc.AddMilliseconds(V2_STALE_REDETECT_MS);
             PresenceMonitor mon = _presence;
             PresenceSnapshot s = null;
             // Without the field back or a monitor, s stays null and the classifier gets no state,
@@ -107,7 +107,7 @@ namespace CalraTro
             switch (outcome)
             {
                 case StaleCycleOutcome.NoEffect:
-                    Console.Error.WriteLine(string.Format("[CLI] WARNING: Presence gate: field cycle on presence #{0}: NoEffect — it kept its presence id through {1}ms of RF off ", seq, 300)
+                    Console.Error.WriteLine(string.Format("[CLI] WARNING: Presence gate: field cycle on presence #{0}: NoEffect — it kept its presence id through {1}ms of RF off ", seq, V2_FIELD_OFF_MS)
                         + string.Format("and is still reported {0:F0}ms after the field came back; a stale presence: not parked, reads go on through it", backMs));
                     // Follow it until it ends, the window closes, the field goes off again or it answers.
                     while (true)
@@ -166,7 +166,7 @@ namespace CalraTro
                 // Anything that read, or a phantom-only cycle well after the
                 // field came back, clears the held check.
                 if ((result.IsSuccess && !result.IsUserIntervention)
-                    || (cycle.PhantomOnly && !_fieldOffPending && (DateTime.UtcNow - _fieldOnUtc).TotalMilliseconds >= 1500))
+                    || (cycle.PhantomOnly && !_fieldOffPending && (DateTime.UtcNow - _fieldOnUtc).TotalMilliseconds >= V2_STALE_REDETECT_MS))
                     _heldCheck = false;
                 // Null tells the caller to keep its own result; only a repeat of the held payload
                 // is turned into a parked report.
@@ -192,7 +192,7 @@ namespace CalraTro
             _awaitRemovalActive = true;
             // Each repeat answer pushes the hold out to 5s from now, so a card that keeps
             // answering keeps the hold alive.
-            _awaitRemovalUntilUtc = DateTime.UtcNow.AddMilliseconds(5000);
+            _awaitRemovalUntilUtc = DateTime.UtcNow.AddMilliseconds(V2_REMOVAL_HOLD_MS);
             // After the first report in a hold, repeats come back as a plain timeout, not as
             // card_parked.
             if (_awaitRemovalParkedReported)
@@ -223,7 +223,7 @@ namespace CalraTro
             if (_iphoneReadUtc == DateTime.MinValue) return false;
             // A null payload matches any pass. For example, a read at 10.0s still counts at 14.9s
             // but not at 15.0s.
-            return (DateTime.UtcNow - _iphoneReadUtc).TotalMilliseconds < 5000
+            return (DateTime.UtcNow - _iphoneReadUtc).TotalMilliseconds < V2_REMOVAL_HOLD_MS
                 && (payload == null || payload == _iphoneReadPayload);
         }
 
@@ -257,7 +257,7 @@ namespace CalraTro
             // The hold is measured from the iPhone's read, not from now: it ends 5s after that
             // read.
             _awaitRemovalSinceUtc = _iphoneReadUtc;
-            _awaitRemovalUntilUtc = _iphoneReadUtc.AddMilliseconds(5000);
+            _awaitRemovalUntilUtc = _iphoneReadUtc.AddMilliseconds(V2_REMOVAL_HOLD_MS);
             _awaitRemovalParkedReported = keepReported;
             _awaitRemovalPayload = _iphoneReadPayload;
             _heldCheck = false;
@@ -267,10 +267,10 @@ namespace CalraTro
         {
             // The "\0" separators keep the cache key distinct for different splits, such as
             // ("ab","c") and ("a","bc"). Null settings count as empty.
-            string asked = (_applePassId1 ?? "") + "\0" + (_applePrivateKey1 ?? "") + "\0" + (_applePassId2 ?? "") + "\0" + (_applePrivateKey2 ?? "");
-            if (_appleHostSlots != null && _appleHostSlotsFor == asked)
+            string cacheKey = (_applePassId1 ?? "") + "\0" + (_applePrivateKey1 ?? "") + "\0" + (_applePassId2 ?? "") + "\0" + (_applePrivateKey2 ?? "");
+            if (_appleHostSlots != null && _appleHostSlotsFor == cacheKey)
                 return _appleHostSlots;
-            var slots = new List<(string, BigInteger)>();
+            var slots = new List<(string Id, BigInteger Key)>();
             BigInteger key;
             // A slot needs both a pass id and a key that parses. Slot 1 always comes before slot
             // 2, which fixes the order of GET VAS DATA.
@@ -287,7 +287,7 @@ namespace CalraTro
             // The list is cached even when keys failed, so the warning appears once per
             // configuration rather than on every read.
             _appleHostSlots = slots;
-            _appleHostSlotsFor = asked;
+            _appleHostSlotsFor = cacheKey;
             return slots;
         }
 
@@ -332,14 +332,14 @@ namespace CalraTro
                 {
                     byte[] sel = PcscInterop.Transmit(hScard, activeProtocol, ReaderLogic.SelectOseApdu, out o.Rc);
                     if (sel == null) { o.Dropped = true; return o; }
-                    // selSw is the whole SELECT response in hex with no dashes. For example, bytes
+                    // oseHex is the whole SELECT response in hex with no dashes. For example, bytes
                     // 90 00 give "9000". It is reported as pass_id.
-                    string selSw = BitConverter.ToString(sel).Replace("-", "");
+                    string oseHex = BitConverter.ToString(sel).Replace("-", "");
                     for (int i = 0; i < slots.Count; i++)
                     {
                         // The last slot's APDU is built with the final flag set; the earlier ones
                         // are not.
-                        byte[] apdu = AppleVasHost.BuildGetVasDataApdu(slots[i].Item1, i == slots.Count - 1);
+                        byte[] apdu = AppleVasHost.BuildGetVasDataApdu(slots[i].Id, i == slots.Count - 1);
                         byte[] get = PcscInterop.Transmit(hScard, activeProtocol, apdu, out o.Rc);
                         if (get == null) { o.Dropped = true; return o; }
                         lastSw = AppleVasHost.StatusWord(get);
@@ -358,9 +358,9 @@ namespace CalraTro
                             cycle.AppleMs = ms6984;
                             // This code mirrors the DLL's user-intervention result, so host and
                             // DLL reads look the same downstream.
-                            cycle.AppleCode = (CSAppleVasAPI.CSAppleVas.ErrorCode)(-8); // user intervention
+                            cycle.AppleCode = CSAppleVasAPI.CSAppleVas.ErrorCode.UserIntervention;
                             Console.Error.WriteLine(string.Format("[CLI] Apple VAS callback fired in {0:F0}ms, result=VasUserIntervention, host read (pass type {1}, round {2})", ms6984, i + 1, round));
-                            o.Result = ReadPassInternalResult.UserIntervention(new { status = "ok", method = "apple", error = "user_intervention", message = "Please check the phone for instruction", pass_id = selSw });
+                            o.Result = ReadPassInternalResult.UserIntervention(new { status = "ok", method = "apple", error = "user_intervention", message = "Please check the phone for instruction", pass_id = oseHex });
                             return o;
                         }
                         if (ReaderLogic.AppleRejectedCommand(lastSw))
@@ -379,33 +379,33 @@ namespace CalraTro
                             // Any cryptogram proves a phone answered, even one that fails to
                             // decrypt.
                             _lastPresenceUtc = DateTime.UtcNow;
-                            string pid2; long nat;
-                            if (AppleVasHost.TryDecrypt(enc, slots[i].Item1, slots[i].Item2, out pid2, out nat))
+                            string payload; long timestamp;
+                            if (AppleVasHost.TryDecrypt(enc, slots[i].Id, slots[i].Key, out payload, out timestamp))
                             {
                                 // stop the other pass types cooking
                                 for (int j = i + 1; j < slots.Count; j++)
                                 {
                                     int jrc;
-                                    PcscInterop.Transmit(hScard, activeProtocol, AppleVasHost.BuildGetVasDataApdu(slots[j].Item1, j == slots.Count - 1), out jrc);
+                                    PcscInterop.Transmit(hScard, activeProtocol, AppleVasHost.BuildGetVasDataApdu(slots[j].Id, j == slots.Count - 1), out jrc);
                                 }
                                 // The same-pass check runs after decryption so it can compare
                                 // payloads.
-                                if (IsSameIphoneStillHeldV2(pid2))
+                                if (IsSameIphoneStillHeldV2(payload))
                                 {
                                     o.SameIphone = true;
                                     o.Result = SameIphoneStillHeldV2(cycle, "with the same pass");
                                     return o;
                                 }
-                                o.Payload = pid2;
+                                o.Payload = payload;
                                 // The field is switched off over the same card handle right after
                                 // a good read.
                                 o.FieldOff = PcscInterop.Control(hScard, RfOffEscape, out o.FieldOffRc) != null;
-                                cycle.AppleCode = (CSAppleVasAPI.CSAppleVas.ErrorCode)0; // no error
+                                cycle.AppleCode = CSAppleVasAPI.CSAppleVas.ErrorCode.NoError;
                                 cycle.Path = "apple";
-                                if (cycle.HeldPayload != null && pid2 == cycle.HeldPayload)
+                                if (cycle.HeldPayload != null && payload == cycle.HeldPayload)
                                     Console.Error.WriteLine(string.Format("[CLI] Apple VAS (host): the iPhone the removal hold is for answered again in {0:F0}ms (pass type {1}, round {2}) — still on the reader", ms, i + 1, round));
                                 else Console.Error.WriteLine(string.Format("[CLI] Apple VAS callback fired in {0:F0}ms, result=VasNoError, host read (pass type {1}, round {2})", ms, i + 1, round));
-                                o.Result = ReadPassInternalResult.Success(new { status = "ok", method = "apple", payload = pid2, transaction_id = nat, pass_id = selSw });
+                                o.Result = ReadPassInternalResult.Success(new { status = "ok", method = "apple", payload = payload, transaction_id = timestamp, pass_id = oseHex });
                                 return o;
                             }
                             Console.Error.WriteLine(string.Format("[CLI] WARNING: Apple VAS (host): the iPhone sent pass type {0}'s data but it did not decrypt with that key — reading it through AppleVas.dll instead", i + 1));
@@ -435,7 +435,7 @@ namespace CalraTro
             // One pass type with no data is final: the DLL is not asked.
             cycle.AppleCallbackUtc = DateTime.UtcNow;
             cycle.AppleMs = msDone;
-            cycle.AppleCode = (CSAppleVasAPI.CSAppleVas.ErrorCode)(-7); // no data for the configured pass types
+            cycle.AppleCode = CSAppleVasAPI.CSAppleVas.ErrorCode.VasFileNotFound; // no data for the configured pass types
             Console.Error.WriteLine(string.Format("[CLI] Apple VAS callback fired in {0:F0}ms, result=VasFileNotFound, host read — no pass of the {1} configured type(s) on this iPhone (last SW {2}, {3} rounds)", msDone, slots.Count, lastSw, ROUNDS));
             o.Result = ReadPassInternalResult.Error("apple_error", "VasFileNotFound");
             return o;
@@ -468,10 +468,10 @@ namespace CalraTro
             // The retry is bounded by 6s from the card's detection; the
             // Google retry window is 2s at most.
             DateTime retryDeadline = cycle.CardDetectedUtc.AddMilliseconds(6000);
-            DateTime staleWaitUntil = DateTime.UtcNow.AddMilliseconds(2000);
+            DateTime retryWindowEnd = DateTime.UtcNow.AddMilliseconds(2000);
             // The earlier of the two limits wins. Detected 3s ago: the deadline is 3s away and 2s
             // is used. Detected 5s ago: 1s is used.
-            cycle.GoogleRetryUntilUtc = staleWaitUntil < retryDeadline ? staleWaitUntil : retryDeadline;
+            cycle.GoogleRetryUntilUtc = retryWindowEnd < retryDeadline ? retryWindowEnd : retryDeadline;
             ReadPassInternalResult second = ExecuteReadPassSequence(cycle, null, null, 0);
             // A retry that times out also marks the instance for replacement.
             if (!second.IsSuccess && second.ErrorCode == "timeout") _appleInstanceSuspect = true;
@@ -488,7 +488,7 @@ namespace CalraTro
             // true.
             if (_parked.ObserveFailure(s.PresenceSeq, s.Atr, DateTime.UtcNow, s.LastArrivalUtc))
             {
-                _parkedRecheckUtc = DateTime.UtcNow.AddMilliseconds(30000);
+                _parkedRecheckUtc = DateTime.UtcNow.AddMilliseconds(V2_PARKED_RECHECK_MS);
                 _parkedReportPending = true;
                 // An empty ATR is logged as "none".
                 Console.Error.WriteLine(string.Format("[CLI] WARNING: card_parked — a card or phone (ATR: {0}{1}) has sat on the reader for {2:F0}s through {3} polls without answering PC/SC; waiting for it to be removed",
@@ -500,8 +500,8 @@ namespace CalraTro
         private static ReadPassInternalResult ExecuteReadPassSequence(ReadCycle cycle = null, string fastPathAtr = null, string knownAndroidAtr = null, int appleSilentMs = 0)
         {
             // TryReadAppleVas fills these by ref; the Google and UID reads below reuse the ATR and
-            // pass id it found.
-            string passId = "";
+            // OSE answer it found.
+            string oseHex = "";
             string atr = "";
             // In legacy timing the cancellation check and both fast paths are skipped.
             if (!_legacyTiming && ReadCancelled(cycle))
@@ -523,65 +523,65 @@ namespace CalraTro
                 return GoogleSequenceResult(TryReadGoogleSmartTap("", cycle, false), knownAndroidAtr, cycle)
                     ?? ReadPassInternalResult.Error("no_pass", "No mobile wallet pass detected");
             }
-            var apple = TryReadAppleVas(ref passId, ref atr, cycle, appleSilentMs);
+            var apple = TryReadAppleVas(ref oseHex, ref atr, cycle, appleSilentMs);
             // This check runs even in legacy timing, where it tests only the global abort flag.
             if (ReadCancelled(cycle))
                 return ReadPassInternalResult.Error("timeout", "Operation aborted by timeout watchdog");
             // apple_silent is returned before any other handling so ReadIphoneWithRetryV2 can
             // retry.
-            if (apple.Item4 == "apple_silent")
-                return ReadPassInternalResult.Error("apple_silent", apple.Item5);
-            if (apple.Item1)
+            if (apple.error == "apple_silent")
+                return ReadPassInternalResult.Error("apple_silent", apple.errorMessage);
+            if (apple.success)
             {
                 if (cycle != null) cycle.Path = "apple";
-                return ReadPassInternalResult.Success(new { status = "ok", method = "apple", payload = apple.Item2, transaction_id = apple.Item3, pass_id = passId });
+                return ReadPassInternalResult.Success(new { status = "ok", method = "apple", payload = apple.message, transaction_id = apple.timestamp, pass_id = oseHex });
             }
-            if (apple.Item4 == "user_intervention")
-                return ReadPassInternalResult.UserIntervention(new { status = "ok", method = "apple", error = "user_intervention", message = "Please check the phone for instruction", pass_id = passId });
-            if (apple.Item4 == "other_card" || apple.Item4 == "no_config")
+            if (apple.error == "user_intervention")
+                return ReadPassInternalResult.UserIntervention(new { status = "ok", method = "apple", error = "user_intervention", message = "Please check the phone for instruction", pass_id = oseHex });
+            if (apple.error == "other_card" || apple.error == "no_config")
             {
                 if (ReadCancelled(cycle))
                     return ReadPassInternalResult.Error("timeout", "Operation aborted by timeout watchdog");
                 // A storage-card ATR goes straight to its UID, skipping Google.
-                if (!_legacyTiming && apple.Item4 == "other_card" && ReaderLogic.IsStorageCardAtr(atr))
+                if (!_legacyTiming && apple.error == "other_card" && ReaderLogic.IsStorageCardAtr(atr))
                 {
                     Console.Error.WriteLine("[CLI] Storage-card ATR (" + atr + ") — skipping Google Smart Tap, reading the UID");
                     if (cycle != null) cycle.Path = "physical";
                     return ReadPhysicalCard(atr, cycle, null, false);
                 }
-                ReadPassInternalResult google = GoogleSequenceResult(TryReadGoogleSmartTap(passId, cycle, false), atr, cycle);
+                ReadPassInternalResult google = GoogleSequenceResult(TryReadGoogleSmartTap(oseHex, cycle, false), atr, cycle);
                 // When Google has nothing to say, Apple's own error, if any, is what gets
                 // reported.
                 if (google != null) return google;
             }
-            if (!string.IsNullOrEmpty(apple.Item4))
-                return ReadPassInternalResult.Error(apple.Item4, apple.Item5 ?? "Unknown error");
+            if (!string.IsNullOrEmpty(apple.error))
+                return ReadPassInternalResult.Error(apple.error, apple.errorMessage ?? "Unknown error");
             return ReadPassInternalResult.Error("no_pass", "No mobile wallet pass detected");
         }
 
         // Maps a Google Smart Tap answer to a result; a non-wallet card falls
         // through to its UID. Null when Google had nothing to say.
-        private static ReadPassInternalResult GoogleSequenceResult((bool, string, List<object>, string, string) googleResult, string atr, ReadCycle cycle)
+        private static ReadPassInternalResult GoogleSequenceResult((bool success, string payload, List<object> records, string errorCode, string errorMessage) googleResult, string atr, ReadCycle cycle)
         {
             if (ReadCancelled(cycle))
                 return ReadPassInternalResult.Error("timeout", "Operation aborted by timeout watchdog");
-            if (googleResult.Item1)
+            if (googleResult.success)
             {
                 if (cycle != null) cycle.Path = "google";
-                return ReadPassInternalResult.Success(new { status = "ok", method = "google", payload = googleResult.Item2, service_objects = googleResult.Item3 });
+                return ReadPassInternalResult.Success(new { status = "ok", method = "google", payload = googleResult.payload, service_objects = googleResult.records });
             }
-            if (googleResult.Item4 == "user_intervention")
+            if (googleResult.errorCode == "user_intervention")
                 return ReadPassInternalResult.UserIntervention(new { status = "ok", method = "google", error = "user_intervention", message = "Please check the phone for instruction" });
             // The UID fallback needs an ATR; without one, the Google error is returned.
-            if ((googleResult.Item4 == "other_card" || googleResult.Item4 == "not_configured") && !string.IsNullOrEmpty(atr))
+            if ((googleResult.errorCode == "other_card" || googleResult.errorCode == "not_configured") && !string.IsNullOrEmpty(atr))
             {
                 if (ReadCancelled(cycle))
                     return ReadPassInternalResult.Error("timeout", "Operation aborted by timeout watchdog");
                 if (cycle != null) cycle.Path = "physical";
                 return ReadPhysicalCard(atr, cycle, null, false);
             }
-            if (!string.IsNullOrEmpty(googleResult.Item4))
-                return ReadPassInternalResult.Error(googleResult.Item4, googleResult.Item5 ?? "Google SmartTap error");
+            if (!string.IsNullOrEmpty(googleResult.errorCode))
+                return ReadPassInternalResult.Error(googleResult.errorCode, googleResult.errorMessage ?? "Google SmartTap error");
             return null;
         }
 
