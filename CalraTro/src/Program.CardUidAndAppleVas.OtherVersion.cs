@@ -330,7 +330,7 @@ namespace CalraTro
         }
 
         // Callback-driven Apple VAS read, mirroring TryReadGoogleSmartTap
-        private static (bool ok, string? atr, long ts, string? tag, string? msg) TryReadAppleVas(
+        private static (bool success, string? message, long timestamp, string? error, string? errorMessage) TryReadAppleVas(
             ref string? oseResponseHex, ref string? atrMessage, ReadCycle? cycle = null, int silentMs = 0)
         {
             try
@@ -540,11 +540,11 @@ namespace CalraTro
                         var drainT0 = DateTime.Now;
                         // The drain happens only for non-Apple devices, because only that result
                         // hands the same card straight to Google Smart Tap.
-                        bool drained = SafeWait(beginTask, 300);
+                        bool drained = SafeWait(beginTask, V2_HANDOVER_DRAIN_MS);
                         if (cycle != null) cycle.AppleDrainMs = (DateTime.Now - drainT0).TotalMilliseconds;
                         if (!drained)
                         {
-                            Console.Error.WriteLine($"[CLI] WARNING: Apple VAS task still running {300}ms after Abort — handing the card over anyway");
+                            Console.Error.WriteLine($"[CLI] WARNING: Apple VAS task still running {V2_HANDOVER_DRAIN_MS}ms after Abort — handing the card over anyway");
                         }
                     }
                 }

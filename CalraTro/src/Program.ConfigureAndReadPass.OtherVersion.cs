@@ -15,12 +15,12 @@ namespace CalraTro
             try
             {
                 IntPtr ctx;
-                int ret = SCardEstablishContext(0, IntPtr.Zero, IntPtr.Zero, out ctx);
+                int ret = SCardEstablishContext(SCARD_SCOPE_USER, IntPtr.Zero, IntPtr.Zero, out ctx);
                 Console.Error.WriteLine($"[CLI] SCardEstablishContext returned: 0x{ret:X}");
                 // A failed context leaves no handle to release, so this path answers before the
                 // finally that calls SCardReleaseContext is entered. It answers "ok" with an empty
                 // list rather than an error.
-                if (ret != 0)
+                if (ret != SCARD_S_SUCCESS)
                 {
                     // No smart card service running
                     Console.Error.WriteLine($"[CLI] No smart card service, sending empty reader list");
@@ -33,7 +33,7 @@ namespace CalraTro
                     int size = 0;
                     ret = SCardListReaders(ctx, null, null, ref size);
                     Console.Error.WriteLine($"[CLI] SCardListReaders (size) returned: 0x{ret:X}, size: {size}");
-                    if (ret != 0 || size == 0)
+                    if (ret != SCARD_S_SUCCESS || size == 0)
                     {
                         Console.Error.WriteLine($"[CLI] No readers found, sending empty list");
                         SendResponse(new { type = "ok", readers = new string[0], state = "No readers found" });
@@ -46,7 +46,7 @@ namespace CalraTro
                     byte[] buffer = new byte[size * 2];
                     ret = SCardListReaders(ctx, null, buffer, ref size);
                     Console.Error.WriteLine($"[CLI] SCardListReaders (data) returned: 0x{ret:X}");
-                    if (ret != 0)
+                    if (ret != SCARD_S_SUCCESS)
                     {
                         Console.Error.WriteLine($"[CLI] Failed to list readers");
                         SendResponse(new { type = "ok", readers = new string[0], state = "Failed to list readers" });
@@ -60,8 +60,8 @@ namespace CalraTro
                     // entries at the end, and the empty-name check below catches any left in the
                     // middle.
                     string[] names = System.Text.Encoding.Unicode.GetString(buffer).Trim('\0').Split('\0');
-                    string firstAcronis = null;
-                    string firstPicc = null;
+                    string preferredReader = null;
+                    string fallbackReader = null;
                     foreach (string name in names)
                     {
                         if (string.IsNullOrEmpty(name)) continue;
@@ -76,13 +76,13 @@ namespace CalraTro
                         // name of any slot.
                         if (name.Contains("ACR") || name.Contains("ACS") || name.Contains("RalriVik") || name.Contains("PICC"))
                         {
-                            if (firstAcronis == null && slot == "PICC")
+                            if (preferredReader == null && slot == "PICC")
                             {
-                                firstAcronis = name;
+                                preferredReader = name;
                             }
-                            if (firstPicc == null)
+                            if (fallbackReader == null)
                             {
-                                firstPicc = name;
+                                fallbackReader = name;
                             }
                         }
                     }
@@ -90,14 +90,14 @@ namespace CalraTro
                     // When no candidate is found, _currentReader and _readerEverFound keep their
                     // earlier values, so a reader chosen by a previous listing is still echoed as
                     // reader_name.
-                    if (firstAcronis != null)
+                    if (preferredReader != null)
                     {
-                        _currentReader = firstAcronis;
+                        _currentReader = preferredReader;
                         _readerEverFound = true;
                     }
-                    else if (firstPicc != null)
+                    else if (fallbackReader != null)
                     {
-                        _currentReader = firstPicc;
+                        _currentReader = fallbackReader;
                         _readerEverFound = true;
                     }
 
@@ -242,7 +242,7 @@ namespace CalraTro
                 {
                     Console.Error.WriteLine("[CLI] HandleSetLtpk - destroying GoogleVas for fresh PC/SC context");
                     try { _googleVas.Abort(); } catch { }
-                    try { (_googleVas as IDisposable)?.Dispose(); } catch { }
+                    try { _googleVas?.Dispose(); } catch { }
                     _googleVas = null;
                 }
 
@@ -307,7 +307,7 @@ namespace CalraTro
                     // A failed write tears the instance down so that later users of _googleVas
                     // start fresh instead of reusing one in an unknown state.
                     try { _googleVas?.Abort(); } catch { }
-                    try { (_googleVas as IDisposable)?.Dispose(); } catch { }
+                    try { _googleVas?.Dispose(); } catch { }
                     _googleVas = null;
                     SendError("set_ltpk_failed", "Failed to set LTPK");
                 }
@@ -315,7 +315,7 @@ namespace CalraTro
             catch (Exception ex)
             {
                 try { _googleVas?.Abort(); } catch { }
-                try { (_googleVas as IDisposable)?.Dispose(); } catch { }
+                try { _googleVas?.Dispose(); } catch { }
                 _googleVas = null;
                 SendError("set_ltpk_error", ex.Message);
             }
@@ -482,26 +482,26 @@ namespace CalraTro
                     try { drained = readTask.Wait(3000); } catch { drained = true; }
                     if (drained)
                     {
-                        ReadPassInternalResult aborted = null;
-                        try { aborted = readTask.Result; } catch { }
+                        ReadPassInternalResult lateResult = null;
+                        try { lateResult = readTask.Result; } catch { }
                         // A late success has already served its card to the phone, so it is
                         // reported as success. Its drain decision is taken just like a normal
                         // success.
-                        if (aborted != null && aborted.IsSuccess)
+                        if (lateResult != null && lateResult.IsSuccess)
                         {
                             Console.Error.WriteLine($"[CLI] HandleReadPass: RECOVERED late scan result during abort drain — sending success instead of timeout");
                             // Only a non-user-intervention success drains the background work
                             // while keeping the instances. Otherwise the non-success cleanup in
                             // the finally applies.
-                            drainBackgroundVas = !aborted.IsUserIntervention;
+                            drainBackgroundVas = !lateResult.IsUserIntervention;
                             if (drainBackgroundVas)
                             {
                                 _consecutiveAppleProtocolFailures = 0;
                                 _consecutiveGoogleProtocolFailures = 0;
                             }
-                            finalResult = aborted;
+                            finalResult = lateResult;
                             NoteReaderInteraction(drainBackgroundVas);
-                            SendResponse(aborted.ResponseData);
+                            SendResponse(lateResult.ResponseData);
                             return;
                         }
                     }
@@ -624,7 +624,7 @@ namespace CalraTro
                             // One failure is retried on the same instance. The second in a row
                             // recreates it, unless a recreation happened recently, and after
                             // recreating the counter for that wallet starts again at zero.
-                            bool cadenceMet = consecutive >= 2;
+                            bool cadenceMet = consecutive >= CONSECUTIVE_FAILURES_BEFORE_RECREATE;
                             bool tooSoon = VasRecentlyRecreated();
                             if (cadenceMet && !tooSoon)
                             {
@@ -636,7 +636,7 @@ namespace CalraTro
                             }
                             else
                             {
-                                Console.Error.WriteLine($"[CLI] VAS protocol failure ({vasProtocolFailureVas}, #{consecutive}) — NOT recreating (threshold={2}, tooSoon={tooSoon}); retrying with existing instance");
+                                Console.Error.WriteLine($"[CLI] VAS protocol failure ({vasProtocolFailureVas}, #{consecutive}) — NOT recreating (threshold={CONSECUTIVE_FAILURES_BEFORE_RECREATE}, tooSoon={tooSoon}); retrying with existing instance");
                                 try { _appleVas?.Abort(); } catch { }
                                 try { _googleVas?.Abort(); } catch { }
                                 WaitForBackgroundVasTasks(1500);
@@ -739,7 +739,7 @@ namespace CalraTro
                     // healthy one. A monitor that flickers back to health therefore never times
                     // out as unobservable.
                     if (unobsSince == DateTime.MinValue) unobsSince = DateTime.UtcNow;
-                    else if ((DateTime.UtcNow - unobsSince).TotalMilliseconds > 3000) return CardWait.Unobservable;
+                    else if ((DateTime.UtcNow - unobsSince).TotalMilliseconds > GATE_FAIL_OPEN_MS) return CardWait.Unobservable;
                 }
                 else
                 {

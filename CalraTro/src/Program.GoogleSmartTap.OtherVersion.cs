@@ -11,7 +11,7 @@ namespace CalraTro
 {
     partial class Program
     {
-        private static (bool success, string oseResponseHex, List<object> records, string reason, string detail) TryReadGoogleSmartTap(string oseResponseHex, ReadCycle cycle = null, bool isRetry = false)
+        private static (bool success, string payload, List<object> records, string errorCode, string errorMessage) TryReadGoogleSmartTap(string oseResponseHex, ReadCycle cycle = null, bool isRetry = false)
         {
             // Circuit breaker: once the limit of consecutive timeouts is reached, every call
             // returns at once without touching the reader. The count is reset by a completed read
@@ -87,7 +87,7 @@ namespace CalraTro
                 _googleGetDataTask = googleTask;
                 _lastGoogleTask = googleTask;
 
-                // 2026-07-14: the watchdog only runs while a card is actually in the field
+                // The watchdog only runs while a card is actually in the field
                 // (cycle.CardDetectedUtc set by TryReadApple). Before a card arrives, GetData
                 // keeps its old 8s cap — polling costs nothing with no phone there.
                 bool completed;
@@ -108,7 +108,7 @@ namespace CalraTro
                     var watchdogExpired = false;
                     while (true)
                     {
-                        // Identical to the pre-2026-07-14 behaviour: one 8s wait on the primary call.
+                        // Identical to the earlier behaviour: one 8s wait on the primary call.
                         var remainingMs = 8000 - (int)(DateTime.Now - operationStart).TotalMilliseconds;
                         // Once the budget is spent, treat it as a plain timeout. A 0 or negative
                         // wait would not end the loop correctly.
@@ -170,13 +170,13 @@ namespace CalraTro
                         var abortAt = DateTime.UtcNow;
                         // Give GetData up to 200ms to unwind after Abort. The result tells
                         // HandleGoogleStallV2 whether the call stopped or is still running.
-                        var disposed = SafeWait(googleTask, 200);
+                        var exitedOnAbort = SafeWait(googleTask, V2_GOOGLE_STALL_ABORT_WAIT_MS);
                         var abortWaitMs = (int)(DateTime.UtcNow - abortAt).TotalMilliseconds;
-                        // 2026-07-15 (v1.10.4): Abort can win the heartbeat-loop race after HandleGetData
+                        // Abort can win the heartbeat-loop race after HandleGetData
                         // has already completed. Prefer a real reply if it is already there; only
                         // genuine nothing-to-show stalls are replaced.
                         if ( !_googleCompleteEvent.WaitOne(0) || (int)_googleErrorCode == -5 )
-                            return HandleGoogleStallV2( googleVasInstance, googleTask, stalled, disposed, abortWaitMs, stallSnapshot, cycle, isRetry );
+                            return HandleGoogleStallV2( googleVasInstance, googleTask, stalled, exitedOnAbort, abortWaitMs, stallSnapshot, cycle, isRetry );
                         Console.Error.WriteLine(string.Format(
                             "[CLI] WARNING: Google Smart Tap answered {0}ms after the watchdog's Abort ({1}) — using that answer", abortWaitMs, _googleErrorCode));
                         completed = true;
@@ -196,12 +196,12 @@ namespace CalraTro
                     Console.Error.WriteLine(string.Format("[CLI] Google VAS OK: {0} records in {1:F0}ms", _googleRecords?.Count ?? 0, googleElapsed));
                 if (completed)
                 {
-                    var started = _googleErrorCode;
+                    var errCodeSnapshot = _googleErrorCode;
                     // Codes -5, -2 and -1 do not count as evidence that the phone answered. Every
                     // other completed result refreshes presence and marks the card as reached.
-                    if ((int)started != -5 && (int)started != -2 && (int)started != -1)
+                    if ((int)errCodeSnapshot != -5 && (int)errCodeSnapshot != -2 && (int)errCodeSnapshot != -1)
                     {
-                        // 2026-07-14: the golden use case — a phone left on the reader answers only
+                        // The golden use case — a phone left on the reader answers only
                         // AndroidPay SELECT for 4+ minutes with the ATR unchanged as the sole signal.
                         _lastPresenceUtc = DateTime.UtcNow;
                         if (cycle != null)
@@ -216,10 +216,10 @@ namespace CalraTro
                         if (!_legacyTiming)
                             NoteAndroidOse(_googleOseResponse, "Google Smart Tap");
                     }
-                    // No detail line is logged for success, for the STD_INPUT_HANDLE code
+                    // No detail line is logged for success, for the -10 code
                     // (reported as other_card) or for -5.
-                    if (started != GoogleVasAPI.GoogleVas.ErrorCode.VasNoError && (int)started != STD_INPUT_HANDLE && (int)started != -5)
-                        LogGoogleFailureDetail(started);
+                    if (errCodeSnapshot != GoogleVasAPI.GoogleVas.ErrorCode.VasNoError && (int)errCodeSnapshot != -10 && (int)errCodeSnapshot != -5)
+                        LogGoogleFailureDetail(errCodeSnapshot);
                 }
 
                 // Always Abort after the Google read settles — not only after success.
@@ -268,7 +268,7 @@ namespace CalraTro
                 if (_googleErrorCode == GoogleVasAPI.GoogleVas.ErrorCode.VasNoError && _googleRecords != null && _googleRecords.Count > 0)
                 {
                     var outRecords = new List<object>();
-                    string outOseResponseHex = null;
+                    string payload = null;
 
                     foreach (var record in _googleRecords)
                     {
@@ -276,10 +276,10 @@ namespace CalraTro
                         foreach (var item in record.items)
                         {
                             var valueHex = BitConverter.ToString(item.Value).Replace("-", "");
-                            // The returned oseResponseHex is the first item value of the first
+                            // The returned payload is the first item value of the first
                             // record, not the OSE reply itself.
-                            if (outOseResponseHex == null)
-                                outOseResponseHex = valueHex;
+                            if (payload == null)
+                                payload = valueHex;
                             recordItems.Add(new
                             {
                                 name = item.Key.ToString(),
@@ -294,7 +294,7 @@ namespace CalraTro
                         });
                     }
 
-                    return (true, outOseResponseHex, outRecords, null, null);
+                    return (true, payload, outRecords, null, null);
                 }
 
                 if ((int)_googleErrorCode == -8)
@@ -302,7 +302,7 @@ namespace CalraTro
                     return (false, null, null, "user_intervention", "Please check the phone for instruction");
                 }
 
-                if ((int)_googleErrorCode == STD_INPUT_HANDLE)
+                if ((int)_googleErrorCode == -10)
                 {
                     return (false, null, null, "other_card", "Physical NFC card detected");
                 }
@@ -315,7 +315,7 @@ namespace CalraTro
             }
         }
 
-        private static (bool success, string oseResponseHex, List<object> records, string reason, string detail)
+        private static (bool success, string payload, List<object> records, string errorCode, string errorMessage)
             HandleGoogleStallV2(GoogleVas instance, Task task, double stallMs, bool exitedOnAbort, int abortWaitMs, PresenceSnapshot atStall, ReadCycle cycle, bool isRetry)
         {
             // Count stalls per cycle before any early return, so that no-retry outcomes are
@@ -342,27 +342,27 @@ namespace CalraTro
             var settled = SettledSnapshot(_presence, 200);
             // -1 means the card was not observed at the stall or after it, so the same-card
             // comparison cannot match.
-            var sameCard = atStall != null && atStall.Healthy && atStall.Present ? atStall.PresenceSeq : -1;
-            var nowPresent = settled != null && settled.Healthy ? settled.PresenceSeq : -1;
+            var stallSeq = atStall != null && atStall.Healthy && atStall.Present ? atStall.PresenceSeq : -1;
+            var nowSeq = settled != null && settled.Healthy ? settled.PresenceSeq : -1;
             // Retry only when the verdict says Retry. Being already in a retry, a cancelled read,
             // or a different or missing card all end here as a timeout.
-            var verdict = ReaderLogic.DecideGoogleStall(isRetry, ReadCancelled(cycle), sameCard, atStall?.Atr, StateOf(settled), nowPresent, settled?.Atr);
-            if (verdict != GoogleStallVerdict.Retry)
+            var verdict = ReaderLogic.DecideGoogleStall(isRetry, ReadCancelled(cycle), stallSeq, atStall?.Atr, StateOf(settled), nowSeq, settled?.Atr);
+            if (verdict != GoogleStallVerdict.RetrySamePhone)
             {
                 Console.Error.WriteLine(string.Format("[CLI] WARNING: Google Smart Tap stall: instance replaced (Dispose {0}ms), no retry ({1}); slot: {2}", disposeMs, verdict, DescribeSlot(settled)));
                 return (false, null, null, "timeout", string.Format("Google Smart Tap stalled ({0})", verdict));
             }
             // Wait up to 300ms for the slot to lose exclusive or unavailable ownership. The retry
             // still goes ahead if it does not, and that is logged as "still held".
-            var freedAfterMs = WaitForCardReleaseV2(_presence, 300);
+            var freedAfterMs = WaitForCardReleaseV2(_presence, V2_GOOGLE_RELEASE_WAIT_MS);
             var logAtr = cycle.Atr.Length > 0 ? cycle.Atr : (atStall?.Atr ?? "");
             Console.Error.WriteLine(string.Format("[CLI] WARNING: Google Smart Tap stall: instance replaced (Dispose {0}ms), same phone still on the reader, ", disposeMs) +
-                "card " + (freedAfterMs >= 0 ? string.Format("free after {0}ms", freedAfterMs) : string.Format("still held after {0}ms", 300)) +
+                "card " + (freedAfterMs >= 0 ? string.Format("free after {0}ms", freedAfterMs) : string.Format("still held after {0}ms", V2_GOOGLE_RELEASE_WAIT_MS)) +
                 $", retrying once without Apple VAS - trying Google Smart Tap (ATR: {logAtr})");
-            // 2026-07-14 (v1.9.5): the retry gets its own full protocol budget from the first
+            // The retry gets its own full protocol budget from the first
             // stall — stall detection (in the 4s watchdog window), instance replacement, card
             // release, then up to 8s in the retry's own GetData.
-            cycle.GoogleRetryUntilUtc = ReaderLogic.GoogleRetryDeadline(DateTime.UtcNow, _googleWatchdogMs, 1000, cycle.CardDetectedUtc, V2_TRANSACTION_BUDGET_MS, 2500);
+            cycle.GoogleRetryUntilUtc = ReaderLogic.GoogleRetryDeadline(DateTime.UtcNow, _googleWatchdogMs, V2_GOOGLE_STALL_HANDLING_MS, cycle.CardDetectedUtc, V2_TRANSACTION_BUDGET_MS, V2_GOOGLE_RETRY_MAX_EXTRA_MS);
             // An empty oseResponseHex and isRetry=true. A second stall in the retry cannot lead to
             // another retry.
             return TryReadGoogleSmartTap("", cycle, true);
@@ -383,19 +383,19 @@ namespace CalraTro
             var disposeAt = DateTime.UtcNow;
             var disposeTask = Task.Run(() =>
             {
-                try { ((IDisposable)instance)?.Dispose(); }
+                try { instance?.Dispose(); }
                 catch (Exception ex) { Console.Error.WriteLine("[CLI] Google Smart Tap stall: Dispose exception (non-fatal): " + ex.Message); }
             });
-            var settled = SafeWait(disposeTask, 300);
+            var settled = SafeWait(disposeTask, V2_GOOGLE_STALL_DISPOSE_WAIT_MS);
             disposeMs = (int)(DateTime.UtcNow - disposeAt).TotalMilliseconds;
-            // 2026-07-14 (v1.9.6 fix): the captured `task` being the tracked one does not
+            // The captured `task` being the tracked one does not
             // mean settled. Keep the dispose task tracked while it is still running so the
             // next poll waits for it instead of queuing a concurrent Smart Tap transaction.
             if (ReferenceEquals(_lastGoogleTask, task)) _lastGoogleTask = settled ? null : disposeTask;
             return settled;
         }
 
-        // 2026-07-14 (v1.9.5): wait bounded for the slot to leave the unavailable state and
+        // Wait bounded for the slot to leave the unavailable state and
         // exclusive ownership, then report how long it took (-1 if it did not or the
         // slot is not observable).
         private static int WaitForCardReleaseV2(PresenceMonitor monitor, int maxMs)
@@ -426,7 +426,7 @@ namespace CalraTro
                 state, s.Exclusive ? ", held exclusively" : "", s.InUse ? ", in use" : "", s.PresenceSeq);
         }
 
-        // 2026-07-14: remembers AndroidPay-SELECT evidence from a Google Smart Tap exchange,
+        // Remembers AndroidPay-SELECT evidence from a Google Smart Tap exchange,
         // so that while the same presence stays, the next reads skip Apple VAS.
         private static void NoteAndroidOse(string oseHex, string source)
         {
@@ -440,7 +440,7 @@ namespace CalraTro
                 LogDebug(string.Format("[CLI] {0}: the wallet answered AndroidPay — while presence #{1} stays, reads skip Apple VAS", source, snap.PresenceSeq));
         }
 
-        // 2026-07-14: GoogleVas.ErrorCode is a small observed set — map each code to a
+        // GoogleVas.ErrorCode is a small observed set — map each code to a
         // one-line suggestion for the service log so the next capture shows what to try.
         private static void LogGoogleFailureDetail(GoogleVasAPI.GoogleVas.ErrorCode code)
         {
@@ -453,13 +453,13 @@ namespace CalraTro
                 case -3: hint = "RF link lost mid-exchange (phone moved)"; break;
                 default: hint = ""; break;
             }
-            var stamp = (_googleOseResponse ?? "");
+            var oseTail = (_googleOseResponse ?? "");
             // Cap the OSE response at 160 characters, so one log line stays readable.
-            if (stamp.Length > 160) stamp = stamp.Substring(0, 160) + "…";
+            if (oseTail.Length > 160) oseTail = oseTail.Substring(0, 160) + "…";
             Console.Error.WriteLine(string.Format(
                 "[CLI] WARNING: Google Smart Tap {0}: status='{1}' collectorId={2} ", code, _googleStatus, _googleCollectorId) +
                 string.Format("ltpkCollectorId={0} ltpkVersion={1} ", _googleStoredCollectorIdForLtpk, _googleStoredLtpkVersion) +
-                "oseResponse=" + (stamp.Length > 0 ? stamp : "-") +
+                "oseResponse=" + (oseTail.Length > 0 ? oseTail : "-") +
                 (hint.Length > 0 ? " — " + hint : ""));
         }
         private static void HandleAbort()
@@ -470,7 +470,7 @@ namespace CalraTro
 
             _readPassAborted = true;
 
-            // 2026-07-14 (v1.9.2): an abort landing during the first Apple poll could set
+            // An abort landing during the first Apple poll could set
             // only the global flag while the consuming GetData loop's per-cycle token was
             // still clear. Set the pass's own token too.
             try { _currentCycle?.Abort.Set(); } catch { }

@@ -55,7 +55,7 @@ namespace CalraTro
         // Self-healing reader recreation
         private const int CONSECUTIVE_FAILURES_BEFORE_RECREATE = 2;
 
-        private static List<(string, BigInteger)> _appleHostSlots;
+        private static List<(string PassId, BigInteger PrivateKey)> _appleHostSlots;
         private static string _appleHostSlotsFor;
 
         [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError = true)]
@@ -131,7 +131,7 @@ namespace CalraTro
             }
             if (fixGoogle)
             {
-                try { ((IDisposable)_googleVas)?.Dispose(); } 
+                try { _googleVas?.Dispose(); } 
                 catch (Exception ex) { Console.Error.WriteLine($"[CLI] ForceVasRecreation: Google Dispose exception: {ex.Message}"); }
             }
 
@@ -283,7 +283,7 @@ namespace CalraTro
                 try
                 {
                     _googleVas.Abort();
-                    ((IDisposable)_googleVas)?.Dispose();
+                    _googleVas?.Dispose();
                 }
                 catch { }
                 _googleVas = null;
@@ -300,7 +300,7 @@ namespace CalraTro
                 if (_googleStoredLtpkBytes != null && !_googleLtpkWrittenToHardware && _ltpkRewrite.MayWrite)
                 {
                     Console.Error.WriteLine(_ltpkRewrite.Pending
-                        ? $"[CLI] GetGoogleVas - writing LTPK to reader hardware NVM (LTPK self-heal attempt {_ltpkRewrite.Attempts + 1}/{3})"
+                        ? $"[CLI] GetGoogleVas - writing LTPK to reader hardware NVM (LTPK self-heal attempt {_ltpkRewrite.Attempts + 1}/{LtpkRewrite.MaxAttempts})"
                         : $"[CLI] GetGoogleVas - writing LTPK to reader hardware NVM (first write for current credentials)");
                     // The attempt is counted before the write, so a write that throws still uses
                     // up one attempt.
@@ -545,7 +545,7 @@ namespace CalraTro
                     if (at != null && !at.IsCompleted) at.Wait(400);
                 } catch { }
                 try { _appleVas?.Disconnect(); } catch { }
-                try { ((IDisposable)_googleVas)?.Dispose(); } catch { }
+                try { _googleVas?.Dispose(); } catch { }
                 try { _feedbackVas?.Disconnect(); } catch { }
                 try { _emulationVas?.Disconnect(); } catch { }
                 // The short sleep gives the stream writes and reader release time to finish before
@@ -885,7 +885,7 @@ namespace CalraTro
                 secondsSinceReader = secondsSinceReader,
                 lastCardReadAt = ReaderLogic.IsoUtcOrNull(_lastCardReadUtc),
                 lastPresenceAt = ReaderLogic.IsoUtcOrNull(lastP),
-                cardPresent = (ps != null && ps.Healthy) ? (bool?)ps.Present : (bool?)null,
+                cardPresent = (ps != null && ps.Healthy) ? (bool?)ps.Present : null,
                 parked = _parked.Parked,
                 legacyTiming = _legacyTiming,
                 vasIdleSeconds = (int)idleSeconds,

@@ -23,7 +23,7 @@ namespace CalraTro
             bool appleDone, googleDone;
             // Success and Gentle drain for the short success cap; every other kind waits up to
             // 1000ms so the later recreation decisions see finished tasks where possible.
-            DrainVasTasksV2(kind == CleanupKind.Success || kind == CleanupKind.Gentle ? V2_SUCCESS_DRAIN_MS : 1000,
+            DrainVasTasksV2(kind == CleanupKind.Success || kind == CleanupKind.Gentle ? V2_SUCCESS_DRAIN_MS : V2_OTHER_DRAIN_MS,
                 kind.ToString().ToLowerInvariant(), out appleDone, out googleDone);
 
             // Success and Gentle never disconnect or recreate: the instances are kept alive for
@@ -45,7 +45,7 @@ namespace CalraTro
             if (kind == CleanupKind.Protocol)
             {
                 // An RF dropout (the phone left the field) is a plain retry in the same instance.
-                PresenceSnapshot s1 = SettledSnapshot(monitor, 300);
+                PresenceSnapshot s1 = SettledSnapshot(monitor, V2_SETTLE_AFTER_MS);
                 // An untracked poll (UNAVAILABLE/MUTE, state 0) says nothing about radio loss.
                 bool rfSignalTracked = StateOf(s0) != WatchdogConfig.CARD_STATE_UNKNOWN
                     && StateOf(s1) != WatchdogConfig.CARD_STATE_UNKNOWN;
@@ -58,7 +58,7 @@ namespace CalraTro
                 }
                 // Two protocol failures in a row over the same protocol recreate the instance, unless it was just recreated.
                 int failureCount; if (protocolType == "apple") failureCount = ++_consecutiveAppleProtocolFailures; else failureCount = ++_consecutiveGoogleProtocolFailures;
-                bool twoInARow = failureCount >= 2;
+                bool twoInARow = failureCount >= CONSECUTIVE_FAILURES_BEFORE_RECREATE;
                 bool vasRecentlyRecreated = VasRecentlyRecreated();
                 // The recently-recreated check stops back-to-back recreations when failures keep
                 // coming right after a fresh instance.
@@ -69,7 +69,7 @@ namespace CalraTro
                     // the count to grow, so the next failure tries again.
                     if (protocolType == "apple") _consecutiveAppleProtocolFailures = 0; else _consecutiveGoogleProtocolFailures = 0;
                 } else {
-                    Console.Error.WriteLine($"[CLI] VAS protocol failure ({protocolType}, #{failureCount}) — NOT recreating (threshold={2}, tooSoon={vasRecentlyRecreated}); retrying with existing instance");
+                    Console.Error.WriteLine($"[CLI] VAS protocol failure ({protocolType}, #{failureCount}) — NOT recreating (threshold={CONSECUTIVE_FAILURES_BEFORE_RECREATE}, tooSoon={vasRecentlyRecreated}); retrying with existing instance");
                 }
                 return;
             }
@@ -103,7 +103,7 @@ namespace CalraTro
             appleDone = a == null || a.IsCompleted || SafeWait(a, remaining);
             double drainMs = (DateTime.Now - drainStart).TotalMilliseconds;
             if (!appleDone || !googleDone)
-                Console.Error.WriteLine($"[CLI] WARNING: Background VAS tasks still running after {drainMs:F0}ms ({why} drain, cap {(maxMs)}ms; apple={(appleDone ? "done" : "running")}, google={(googleDone ? "done" : "running")}) — the next poll aborts them again and waits ≤{1000}ms for them before its own read");
+                Console.Error.WriteLine($"[CLI] WARNING: Background VAS tasks still running after {drainMs:F0}ms ({why} drain, cap {(maxMs)}ms; apple={(appleDone ? "done" : "running")}, google={(googleDone ? "done" : "running")}) — the next poll aborts them again and waits ≤{V2_PREREAD_BARRIER_MS}ms for them before its own read");
             else if (drainMs >= 5) LogDebug($"[CLI] Background VAS tasks finished in {drainMs:F0}ms ({why} drain)");
         }
 
@@ -116,8 +116,7 @@ namespace CalraTro
             // whole so the next call starts from scratch.
             if (_gateContext == IntPtr.Zero || string.IsNullOrEmpty(_gateReader)) {
                 _gateReader = ResolvePiccReaderName();
-                // Scope value 2 is SCARD_SCOPE_SYSTEM.
-                r.Rc = PcscInterop.SCardEstablishContext(2u, IntPtr.Zero, IntPtr.Zero, out _gateContext); // SCARD_SCOPE_SYSTEM
+                r.Rc = PcscInterop.SCardEstablishContext(PcscInterop.SCARD_SCOPE_SYSTEM, IntPtr.Zero, IntPtr.Zero, out _gateContext);
                 if (r.Rc != 0 || string.IsNullOrEmpty(_gateReader)) {
                     DropGateContext();
                     return r;
@@ -126,7 +125,7 @@ namespace CalraTro
             IntPtr hCard; uint proto;
             // Share mode 2 is shared and protocol mask 3 accepts T=0 or T=1, so this connection
             // coexists with other readers of the same card.
-            r.Rc = PcscInterop.SCardConnect(_gateContext, _gateReader, 2u, 3u, // shared, T=0 | T=1
+            r.Rc = PcscInterop.SCardConnect(_gateContext, _gateReader, PcscInterop.SCARD_SHARE_SHARED, PcscInterop.SCARD_PROTOCOL_T0 | PcscInterop.SCARD_PROTOCOL_T1,
                 out hCard, out proto);
             if (r.Rc != 0) {
                 r.ConnectFailed = true;
@@ -159,7 +158,7 @@ namespace CalraTro
             } finally {
                 // The card handle is always released, including on the early return above; the
                 // context itself is kept for the next call.
-                PcscInterop.SCardDisconnect(hCard, 0);
+                PcscInterop.SCardDisconnect(hCard, PcscInterop.SCARD_LEAVE_CARD);
             }
             return r;
         }
@@ -171,7 +170,7 @@ namespace CalraTro
             if (_isEmulationMode) return;
             // At most one check per minute; the timestamp is set inside the lock, so a skipped
             // attempt does not consume the minute.
-            if ((DateTime.UtcNow - _pollingCheckUtc).TotalMilliseconds < 60000) return;
+            if ((DateTime.UtcNow - _pollingCheckUtc).TotalMilliseconds < POLLING_CHECK_INTERVAL_MS) return;
             PresenceSnapshot snap = monitor?.Snapshot();
             // Only runs with a healthy monitor, an empty reader and a tracked state, so the Escape
             // calls never compete with a card read.
@@ -362,25 +361,25 @@ namespace CalraTro
                 if (_gateContext == IntPtr.Zero || string.IsNullOrEmpty(_gateReader))
                 {
                     _gateReader = ResolvePiccReaderName();
-                    outcome.Rc = PcscInterop.SCardEstablishContext(2u, IntPtr.Zero, IntPtr.Zero, out _gateContext);
+                    outcome.Rc = PcscInterop.SCardEstablishContext(PcscInterop.SCARD_SCOPE_SYSTEM, IntPtr.Zero, IntPtr.Zero, out _gateContext);
                     if (outcome.Rc != 0 || string.IsNullOrEmpty(_gateReader)) { DropGateContext(); outcome.Dropped = true; return outcome; }
                 }
                 IntPtr hCard; uint proto;
-                outcome.Rc = PcscInterop.SCardConnect(_gateContext, _gateReader, 2u, 3u, out hCard, out proto);
+                outcome.Rc = PcscInterop.SCardConnect(_gateContext, _gateReader, PcscInterop.SCARD_SHARE_SHARED, PcscInterop.SCARD_PROTOCOL_T0 | PcscInterop.SCARD_PROTOCOL_T1, out hCard, out proto);
                 if (outcome.Rc != 0) {
                     if (ReaderLogic.GateContextIsStale(outcome.Rc)) DropGateContext();
                     outcome.Dropped = true; outcome.ConnectFailed = true; return outcome;
                 }
                 try {
-                    byte[] os = PcscInterop.Transmit(hCard, proto, ReaderLogic.SelectOseApdu, out outcome.Rc);
-                    if (os == null) { outcome.Dropped = true; return outcome; }
-                    string oseHex = BitConverter.ToString(os).Replace("-", "");
+                    byte[] selectResponse = PcscInterop.Transmit(hCard, proto, ReaderLogic.SelectOseApdu, out outcome.Rc);
+                    if (selectResponse == null) { outcome.Dropped = true; return outcome; }
+                    string oseHex = BitConverter.ToString(selectResponse).Replace("-", "");
                     for (int i = 0; i < slots.Count; i++) {
                         // The second argument marks the last slot's request, so only the final GET
                         // VAS DATA of a round carries that flag.
-                        byte[] x = PcscInterop.Transmit(hCard, proto, AppleVasHost.BuildGetVasDataApdu(slots[i].PassId, i == slots.Count - 1), out outcome.Rc);
-                        if (x == null) { outcome.Dropped = true; return outcome; }
-                        sw = AppleVasHost.StatusWord(x);
+                        byte[] vasResponse = PcscInterop.Transmit(hCard, proto, AppleVasHost.BuildGetVasDataApdu(slots[i].PassId, i == slots.Count - 1), out outcome.Rc);
+                        if (vasResponse == null) { outcome.Dropped = true; return outcome; }
+                        sw = AppleVasHost.StatusWord(vasResponse);
                         // Status word 6984 is treated as the phone asking the user to act; it ends
                         // the read at once as user intervention.
                         if (sw == "6984") {
@@ -398,18 +397,18 @@ namespace CalraTro
                             Console.Error.WriteLine("[CLI] WARNING: Apple VAS (host): the iPhone rejected GET VAS DATA (SW " + sw + ") — reading it through AppleVas.dll instead");
                             return outcome; // DLL path
                         }
-                        byte[] cryptogram = AppleVasHost.FindCryptogram(x);
+                        byte[] cryptogram = AppleVasHost.FindCryptogram(vasResponse);
                         if (cryptogram != null) {
                             double vMs = (DateTime.UtcNow - osStart).TotalMilliseconds;
                             cycle.AppleCallbackUtc = DateTime.UtcNow; cycle.AppleMs = vMs;
                             // Any cryptogram counts as presence, even one that then fails to
                             // decrypt.
                             _lastPresenceUtc = DateTime.UtcNow;
-                            if (AppleVasHost.TryDecrypt(cryptogram, slots[i].PassId, slots[i].PrivateKey, out string json, out long pid)) {
+                            if (AppleVasHost.TryDecrypt(cryptogram, slots[i].PassId, slots[i].PrivateKey, out string json, out long timestamp)) {
                                 cycle.AppleCode = CSAppleVas.ErrorCode.VasNoError; cycle.Path = "apple";
                                 Console.Error.WriteLine($"[CLI] Apple VAS callback fired in {vMs:F0}ms, result=VasNoError, host read (pass type {i + 1}, round {round})");
                                 outcome.Result = ReadPassInternalResult.Success(new {
-                                    status = "ok", platform = "apple", response = json, passTypeId = pid, walletStrap2DetectOSE = oseHex
+                                    status = "ok", platform = "apple", response = json, passTypeId = timestamp, walletStrap2DetectOSE = oseHex
                                 });
                                 return outcome;
                             }
@@ -418,7 +417,7 @@ namespace CalraTro
                             return outcome; // DLL path
                         }
                     }
-                } finally { PcscInterop.SCardDisconnect(hCard, 0); }
+                } finally { PcscInterop.SCardDisconnect(hCard, PcscInterop.SCARD_LEAVE_CARD); }
                 // Rounds are spaced 150ms apart; no sleep follows the last one.
                 if (round < maxRounds) Thread.Sleep(150);
             }
@@ -470,7 +469,7 @@ namespace CalraTro
         {
             if (s == null) return;
             if (_parked.ObserveFailure(s.PresenceSeq, s.Atr, DateTime.UtcNow, s.LastArrivalUtc)) {
-                _parkedRecheckUtc = DateTime.UtcNow.AddMilliseconds(30000);
+                _parkedRecheckUtc = DateTime.UtcNow.AddMilliseconds(V2_PARKED_RECHECK_MS);
                 _parkedReportPending = true;
                 Console.Error.WriteLine($"[CLI] WARNING: card_parked — a card or phone (ATR: {(s.Atr.Length > 0 ? s.Atr : "none")}{(s.Mute ? ", MUTE" : "")}) has sat on the reader for {(DateTime.UtcNow - s.LastArrivalUtc).TotalSeconds:F0}s through {_parked.Streak} polls without answering PC/SC; waiting for it to be removed");
             }
@@ -499,7 +498,7 @@ namespace CalraTro
                 return GoogleSequenceResult(TryReadGoogleSmartTap("", cycle, false), knownAndroidAtr, cycle)
                     ?? ReadPassInternalResult.Error("no_pass", "No mobile wallet pass detected");
             }
-            (bool appleOk, string appleJson, long passTypeId, string appleError, string appleMessage) = TryReadAppleVas(ref oseHex, ref atr, cycle, appleSilentMs);
+            (bool appleOk, string appleJson, long timestamp, string appleError, string appleMessage) = TryReadAppleVas(ref oseHex, ref atr, cycle, appleSilentMs);
             if (ReadCancelled(cycle))
                 return ReadPassInternalResult.Error("timeout", "Operation aborted by timeout watchdog");
             // apple_silent is passed up unchanged so ReadIphoneWithRetryV2 can decide on its
@@ -509,7 +508,7 @@ namespace CalraTro
             if (appleOk) {
                 if (cycle != null) cycle.Path = "apple";
                 return ReadPassInternalResult.Success(new {
-                    status = "ok", platform = "apple", response = appleJson, passTypeId = passTypeId, walletStrap2DetectOSE = oseHex
+                    status = "ok", platform = "apple", response = appleJson, passTypeId = timestamp, walletStrap2DetectOSE = oseHex
                 });
             }
             if (appleError == "user_intervention") {
@@ -538,23 +537,23 @@ namespace CalraTro
         }
 
         // Maps a Google Smart Tap outcome to a read result; null when Google found nothing to report.
-        private static ReadPassInternalResult GoogleSequenceResult((bool, string, List<object>, string, string) googleResult, string atr, ReadCycle cycle)
+        private static ReadPassInternalResult GoogleSequenceResult((bool success, string payload, List<object> records, string errorCode, string errorMessage) googleResult, string atr, ReadCycle cycle)
         {
             if (ReadCancelled(cycle))
                 return ReadPassInternalResult.Error("timeout", "Operation aborted by timeout watchdog");
-            if (googleResult.Item1) {
+            if (googleResult.success) {
                 if (cycle != null) cycle.Path = "google";
                 return ReadPassInternalResult.Success(new {
-                    status = "ok", platform = "google", response = googleResult.Item2, passes = googleResult.Item3
+                    status = "ok", platform = "google", response = googleResult.payload, passes = googleResult.records
                 });
             }
-            if (googleResult.Item4 == "user_intervention") {
+            if (googleResult.errorCode == "user_intervention") {
                 return ReadPassInternalResult.UserIntervention(new {
                     status = "ok", platform = "google", result = "user_intervention",
                     message = "Please check the phone for instruction"
                 });
             }
-            if (googleResult.Item4 == "other_card" || googleResult.Item4 == "not_configured") {
+            if (googleResult.errorCode == "other_card" || googleResult.errorCode == "not_configured") {
                 // With no ATR there is nothing to fall back to, so the Google error itself is
                 // reported.
                 if (!string.IsNullOrEmpty(atr)) {
@@ -564,8 +563,8 @@ namespace CalraTro
                     return ReadPhysicalCard(atr, cycle, null);
                 }
             }
-            if (!string.IsNullOrEmpty(googleResult.Item4))
-                return ReadPassInternalResult.Error(googleResult.Item4, googleResult.Item5 ?? "Google SmartTap error");
+            if (!string.IsNullOrEmpty(googleResult.errorCode))
+                return ReadPassInternalResult.Error(googleResult.errorCode, googleResult.errorMessage ?? "Google SmartTap error");
             // Null lets callers supply their own no-pass result.
             return null;
         }

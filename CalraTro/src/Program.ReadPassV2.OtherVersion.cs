@@ -14,12 +14,12 @@ namespace CalraTro
             // gets at least V2_GOOGLE_WATCHDOG_MS before a "no card" answer.
             int timeout = Math.Max(requestedTimeout, V2_GOOGLE_WATCHDOG_MS); // Google protocol time needs a sane floor; Apple is bounded by its card-level failure confirmation
             var cycle = new ReadCycle();
-            DateTime dl = cycle.ReceivedUtc.AddMilliseconds(timeout);
+            DateTime fallbackDeadlineUtc = cycle.ReceivedUtc.AddMilliseconds(timeout);
             _currentCycle = cycle;
             _readPassAborted = false;
-            // The watchdog bound runs one second past the deadline and is moved each time dl grows
+            // The watchdog bound runs one second past the deadline and is moved each time fallbackDeadlineUtc grows
             // (card arrival, detection, Google retry), so it always follows the current deadline.
-            _readPassExpectedEndUtc = dl.AddMilliseconds(1000);    // responsive arming bound; tightened to budget+1s at detection
+            _readPassExpectedEndUtc = fallbackDeadlineUtc.AddMilliseconds(V2_LATE_RESULT_WAIT_MS);    // responsive arming bound; tightened to budget+1s at detection
             bool responded = false;
             ReadPassInternalResult result = null;
             PresenceMonitor presence = null;
@@ -59,7 +59,7 @@ namespace CalraTro
                 {
                     // The parked wait ends at whichever comes first, the recheck time or the poll
                     // deadline, so a parked item never holds a poll past its own timeout.
-                    DateTime recheckUntil = _parkedRecheckUtc < dl ? _parkedRecheckUtc : dl;
+                    DateTime recheckUntil = _parkedRecheckUtc < fallbackDeadlineUtc ? _parkedRecheckUtc : fallbackDeadlineUtc;
                     PresenceWait parkedWait = WaitWhileSamePresence(presence, cycle, _parked.PresenceId, _parked.Atr, recheckUntil);
                     // Unavailable is treated like removal: once presence can no longer be seen,
                     // the park cannot be confirmed, so reads resume rather than stay blocked.
@@ -73,7 +73,7 @@ namespace CalraTro
                         // Reaching this point means the wait timed out. If the recheck time has
                         // come and poll time is left, exactly one read attempt is allowed;
                         // otherwise the poll ends without touching the reader.
-                        if (parkedWait == PresenceWait.Aborted || DateTime.UtcNow >= dl)
+                        if (parkedWait == PresenceWait.Aborted || DateTime.UtcNow >= fallbackDeadlineUtc)
                         {
                             result = ReadPassInternalResult.Error("timeout", "parked item still on the reader");
                             Reply(ResultPayload());
@@ -81,7 +81,7 @@ namespace CalraTro
                         }
                         // The next recheck is pushed 30s out, so a parked item gets at most one
                         // read attempt per 30s.
-                        _parkedRecheckUtc = DateTime.UtcNow.AddMilliseconds(30000);
+                        _parkedRecheckUtc = DateTime.UtcNow.AddMilliseconds(V2_PARKED_RECHECK_MS);
                         parkedRecheck = true;
                         Console.Error.WriteLine($"[CLI] Parked item still on the reader after {(DateTime.UtcNow - _parked.SinceUtc).TotalSeconds:F0}s — one read attempt to re-check");
                     }
@@ -90,7 +90,7 @@ namespace CalraTro
                 // Removal hold after a successful read: the same item is not read again until it leaves or the hold expires.
                 if (_awaitRemovalActive)
                 {
-                    DateTime holdUntil = _awaitRemovalUntilUtc < dl ? _awaitRemovalUntilUtc : dl;
+                    DateTime holdUntil = _awaitRemovalUntilUtc < fallbackDeadlineUtc ? _awaitRemovalUntilUtc : fallbackDeadlineUtc;
                     PresenceWait removal = DateTime.UtcNow < holdUntil
                         ? WaitWhileSamePresence(presence, cycle, _awaitRemovalPresenceId, _awaitRemovalAtr, holdUntil)
                         : PresenceWait.TimedOut;
@@ -116,7 +116,7 @@ namespace CalraTro
                 if (_presenceGate) CheckReaderPollingV2(presence);
                 if (_presenceGate && _readerPollsForGate)
                 {
-                    var wait0 = WaitForCardV2(presence, cycle, dl, out snapshot);
+                    var wait0 = WaitForCardV2(presence, cycle, fallbackDeadlineUtc, out snapshot);
                     if (wait0 == CardWait.Unreachable)
                     {
                         ObserveUnreachableItemV2(snapshot);
@@ -137,7 +137,7 @@ namespace CalraTro
                         _ungatedLogUtc = DateTime.UtcNow;
                         Console.Error.WriteLine("[CLI] WARNING: Presence gate: PC/SC presence not observable — this poll lets the VAS DLL wait for the card (logged at most once a minute)");
                     }
-                    if (wait0 == CardWait.Arrived)
+                    if (wait0 == CardWait.Present)
                     {
                         cycle.Gated = true;
                         cycle.CardArrivalUtc = snapshot.LastArrivalUtc;
@@ -147,15 +147,15 @@ namespace CalraTro
                         // The deadline only ever grows. A card arriving late in the poll gets a
                         // full V2_TRANSACTION_BUDGET_MS from now, while an early card keeps the
                         // original poll deadline.
-                        if (extended > dl) dl = extended;
-                        _readPassExpectedEndUtc = dl.AddMilliseconds(1000);
+                        if (extended > fallbackDeadlineUtc) fallbackDeadlineUtc = extended;
+                        _readPassExpectedEndUtc = fallbackDeadlineUtc.AddMilliseconds(V2_LATE_RESULT_WAIT_MS);
                     }
                 }
 
                 // Milliseconds left after the presence waits. Below 100 there is too little time
                 // for a read, so the poll answers timeout without taking the reader.
-                int legacy = (int)(dl - DateTime.UtcNow).TotalMilliseconds;
-                if (legacy < 100)
+                int remainingMs = (int)(fallbackDeadlineUtc - DateTime.UtcNow).TotalMilliseconds;
+                if (remainingMs < 100)
                 {
                     result = ReadPassInternalResult.Error("timeout", "poll budget spent waiting");
                     Reply(ResultPayload());
@@ -164,13 +164,13 @@ namespace CalraTro
                 // The wait for the semaphore is capped at 2500ms and at the time left. If it
                 // fails, the finally below is never entered, so the semaphore is not released for
                 // a lock this poll never held.
-                if (!_readerSemaphore.Wait(Math.Min(2500, legacy)))
+                if (!_readerSemaphore.Wait(Math.Min(V2_SEMAPHORE_WAIT_MS, remainingMs)))
                 { Reply(new { status = "error", error = "reader_busy", message = "Reader is busy with another operation", retry_after_ms = V2_SUCCESS_DRAIN_MS }); return; }
 
                 PresenceSnapshot s0 = null, sEnd = null;
                 Task<ReadPassInternalResult> readTask = null; // assigned below; visible to the post-response teardown wait
                 var finish = CleanupKind.Other;
-                string finishDetail = null;
+                string protocolType = null;
                 bool readerFree = true; // false while an earlier read task may still be using the reader
                 try
                 {
@@ -190,7 +190,7 @@ namespace CalraTro
                     }
                     // readerFree is cleared so the cleanup does not disconnect or recreate the
                     // reader while an earlier read task may still be using it.
-                    if (!AwaitStaleReadWorkV2(dl))
+                    if (!AwaitStaleReadWorkV2(fallbackDeadlineUtc))
                     { result = ReadPassInternalResult.Error("timeout", "previous read still running"); finish = CleanupKind.Timeout; readerFree = false; Reply(ResultPayload()); return; }
 
                     if (cycle.Gated)
@@ -218,8 +218,8 @@ namespace CalraTro
                         // measured from 4000ms.
                         cycle.CardDetectedUtc = now < pollEnd ? now : pollEnd;
                         DateTime stretched = cycle.CardDetectedUtc.AddMilliseconds(V2_TRANSACTION_BUDGET_MS);
-                        if (stretched > dl) dl = stretched;
-                        _readPassExpectedEndUtc = dl.AddMilliseconds(1000);
+                        if (stretched > fallbackDeadlineUtc) fallbackDeadlineUtc = stretched;
+                        _readPassExpectedEndUtc = fallbackDeadlineUtc.AddMilliseconds(V2_LATE_RESULT_WAIT_MS);
                         cycle.WaitOpenedUtc = now;
                         var gatedAtr = snapshot.Atr;
                         var gatedSeq = snapshot.PresenceSeq;
@@ -235,7 +235,7 @@ namespace CalraTro
                         // The ungated path waits up to 200ms for a non-transient state after the
                         // feedback and LED reset, so the fast-path checks do not see the moment
                         // just after teardown.
-                        s0 = SettledSnapshot(presence, 200);
+                        s0 = SettledSnapshot(presence, V2_SETTLE_START_MS);
                         string fastPathAtr = null, knownAndroidAtr = null;
                         if (s0 != null && s0.Healthy && s0.Present) cycle.CardArrivalUtc = s0.LastArrivalUtc;
                         if (s0 != null && ReaderLogic.TakesStorageFastPath(StateOf(s0), s0.Mute, s0.Atr))
@@ -266,9 +266,9 @@ namespace CalraTro
                             // early.
                             if (live.Healthy && live.Present && live.LastArrivalUtc >= cycle.WaitOpenedUtc) cycle.CardDetectedUtc = live.LastArrivalUtc;
                         }
-                        var eff = ReaderLogic.ComputeReadDeadline(dl, cycle.CardDetectedUtc, V2_TRANSACTION_BUDGET_MS, cycle.GoogleRetryUntilUtc);
-                        _readPassExpectedEndUtc = eff.AddMilliseconds(1000);
-                        if (DateTime.UtcNow >= eff || cycle.IsAborted) break; // watchdog: effective deadline reached
+                        var passDeadlineUtc = ReaderLogic.ComputeReadDeadline(fallbackDeadlineUtc, cycle.CardDetectedUtc, V2_TRANSACTION_BUDGET_MS, cycle.GoogleRetryUntilUtc);
+                        _readPassExpectedEndUtc = passDeadlineUtc.AddMilliseconds(V2_LATE_RESULT_WAIT_MS);
+                        if (DateTime.UtcNow >= passDeadlineUtc || cycle.IsAborted) break; // watchdog: effective deadline reached
                     }
                     if (!readTask.IsCompleted)
                     {
@@ -287,7 +287,7 @@ namespace CalraTro
                         try { _appleVas?.Abort(); } catch { }
                         try { _googleVas?.Abort(); } catch { }
                         // A real result may land right after the budget is spent: recover it.
-                        if (SafeWait(readTask, 1000))
+                        if (SafeWait(readTask, V2_LATE_RESULT_WAIT_MS))
                         {
                             var lateResult = ReadTaskResult(readTask);
                             if (lateResult != null && ReaderLogic.ShouldAcceptLateResult(lateResult.IsSuccess, lateResult.ErrorCode, lateResult.ErrorMessage))
@@ -322,7 +322,7 @@ namespace CalraTro
                     }
                     // The cleanup type is decided here, before the reply, so the finally block
                     // tears down according to the actual outcome.
-                    finish = ReaderLogic.CleanupKindFor(result.IsSuccess, result.IsUserIntervention, result.ErrorCode, result.ErrorMessage, out finishDetail);
+                    finish = ReaderLogic.CleanupKindFor(result.IsSuccess, result.IsUserIntervention, result.ErrorCode, result.ErrorMessage, out protocolType);
                     if (result.IsSuccess)
                     {
                         // A user-intervention success sends no feedback and leaves the protocol
@@ -367,7 +367,7 @@ namespace CalraTro
 
                     try
                     {
-                        CleanupAfterReadV2(finish, finishDetail, s0, presence, readerFree);
+                        CleanupAfterReadV2(finish, protocolType, s0, presence, readerFree);
                     }
                     catch (Exception te) { Console.Error.WriteLine($"[CLI] Post-read cleanup EXCEPTION: {te.Message}"); }
                     // Queued feedback is played only when no task may still be using the reader;
@@ -429,7 +429,7 @@ namespace CalraTro
             var start = DateTime.UtcNow;
             // How long this barrier may wait, given whether the read task is busy, the cycle
             // deadline, and the 3000/1000/200ms limits.
-            int budget = ReaderLogic.StaleBarrierBudgetMs(readBusy, start, cycleDeadlineUtc, 3000, 1000, 200);
+            int budget = ReaderLogic.StaleBarrierBudgetMs(readBusy, start, cycleDeadlineUtc, V2_STALE_READ_WAIT_MS, V2_PREREAD_BARRIER_MS, 200);
             // The three waits below share one budget, each taking what the previous waits left, so
             // together they never exceed budget.
             int Left() => Math.Max(0, budget - (int)(DateTime.UtcNow - start).TotalMilliseconds);
@@ -579,18 +579,18 @@ namespace CalraTro
             if (monitor == null || result == null) return;
             // Waits up to 300ms for a settled snapshot, so a card being lifted does not look
             // Unavailable and keep the removal hold from being armed.
-            var now = SettledSnapshot(monitor, 300); SlotState sNow = StateOf(now), sStart = StateOf(s0);
+            var settled = SettledSnapshot(monitor, V2_SETTLE_AFTER_MS); SlotState sNow = StateOf(settled), sStart = StateOf(s0);
             int seq0 = s0 != null ? s0.PresenceSeq : -1;
             // A user-intervention success does not count as a success here, so it neither arms the
             // removal hold nor feeds the LTPK self-heal as a success.
             bool success = result.IsSuccess && !result.IsUserIntervention;
             int seqEnd = sEnd != null && sEnd.Healthy ? sEnd.PresenceSeq : -1;
-            if (ReaderLogic.ShouldArmRemovalHold(success, sNow, now.PresenceSeq, seqEnd))
+            if (ReaderLogic.ShouldArmRemovalHold(success, sNow, settled.PresenceSeq, seqEnd))
             {
                 _awaitRemovalActive = true;
-                _awaitRemovalPresenceId = now.PresenceSeq;
-                _awaitRemovalAtr = now.Atr;
-                _awaitRemovalUntilUtc = DateTime.UtcNow.AddMilliseconds(5000);
+                _awaitRemovalPresenceId = settled.PresenceSeq;
+                _awaitRemovalAtr = settled.Atr;
+                _awaitRemovalUntilUtc = DateTime.UtcNow.AddMilliseconds(V2_REMOVAL_HOLD_MS);
             }
             else if (success)
             {
@@ -601,18 +601,18 @@ namespace CalraTro
             {
                 var outcome = AppleOutcomeOf(cycle);
                 if (ReaderLogic.IsFailedConnectObservation(
-                        sStart, seq0, s0 != null ? s0.Atr : null, sNow, now.PresenceSeq, now.Atr,
+                        sStart, seq0, s0 != null ? s0.Atr : null, sNow, settled.PresenceSeq, settled.Atr,
                         result.ErrorCode, cycle.SuppressedReadFailure, cycle.GoogleReachedCard, outcome, cycle.DeadlineHit))
                 {
                     // Returns true only on the observation that turns the streak into a park, so
                     // the warning and the 30s recheck are set once per park.
-                    if (_parked.ObserveFailure(now.PresenceSeq, now.Atr, DateTime.UtcNow, now.LastArrivalUtc))
+                    if (_parked.ObserveFailure(settled.PresenceSeq, settled.Atr, DateTime.UtcNow, settled.LastArrivalUtc))
                     {
-                        _parkedRecheckUtc = DateTime.UtcNow.AddMilliseconds(30000);
+                        _parkedRecheckUtc = DateTime.UtcNow.AddMilliseconds(V2_PARKED_RECHECK_MS);
                         _parkedReportPending = true;
-                        Console.Error.WriteLine($"[CLI] WARNING: card_parked — a card or phone (ATR: {now.Atr}) has sat on the reader for {(DateTime.UtcNow - now.LastArrivalUtc).TotalSeconds:F0}s through {_parked.Streak} read attempts that could not reach it; waiting for it to be removed instead of reconnecting");
+                        Console.Error.WriteLine($"[CLI] WARNING: card_parked — a card or phone (ATR: {settled.Atr}) has sat on the reader for {(DateTime.UtcNow - settled.LastArrivalUtc).TotalSeconds:F0}s through {_parked.Streak} read attempts that could not reach it; waiting for it to be removed instead of reconnecting");
                     }
-                    else if (!_parked.Parked) LogDebug($"[CLI] Read attempt could not reach the item on the reader ({result.ErrorCode}), streak {_parked.Streak}/3, on the reader {(DateTime.UtcNow - now.LastArrivalUtc).TotalSeconds:F0}s (parked needs ≥10s)");
+                    else if (!_parked.Parked) LogDebug($"[CLI] Read attempt could not reach the item on the reader ({result.ErrorCode}), streak {_parked.Streak}/3, on the reader {(DateTime.UtcNow - settled.LastArrivalUtc).TotalSeconds:F0}s (parked needs ≥10s)");
                 }
                 else if (outcome == AppleOutcome.ReachedCard || cycle.GoogleReachedCard) _parked.ObserveHealthy();
             }
@@ -622,7 +622,7 @@ namespace CalraTro
             if (_ltpkSelfHeal.Armed)
             {
                 GoogleOutcome googleOutcome = ReaderLogic.GoogleOutcomeOf(cycle.GoogleReachedCard, cycle.Path, success, result.ErrorCode, result.ErrorMessage);
-                bool heldStill = ReaderLogic.PhoneStayedInField(sStart, seq0, sNow, now.PresenceSeq);
+                bool heldStill = ReaderLogic.PhoneStayedInField(sStart, seq0, sNow, settled.PresenceSeq);
                 if (_ltpkSelfHeal.Observe(googleOutcome, heldStill))
                 {
                     RunLtpkSelfHeal();
@@ -665,11 +665,11 @@ namespace CalraTro
             if (!_ltpkRewrite.Pending || _googleStoredLtpkBytes == null) return;
             if (!_googleLtpkWrittenToHardware)
             {
-                bool reviewed = _ltpkRewrite.TakeAttemptSinceReview();
+                bool attemptTaken = _ltpkRewrite.TakeAttemptSinceReview();
                 // Any existing Google instance is recreated before each try so the write runs on a
                 // new instance.
                 if (_googleVas != null) ForceVasRecreation("google", 1000);
-                if (!reviewed)
+                if (!attemptTaken)
                 {
                     GetGoogleVas();
                     _ltpkRewrite.TakeAttemptSinceReview();
@@ -678,7 +678,7 @@ namespace CalraTro
                     if (!_googleLtpkWrittenToHardware)
                     {
                         try { _googleVas?.Abort(); } catch { }
-                        try { (_googleVas as IDisposable)?.Dispose(); } catch { }
+                        try { _googleVas?.Dispose(); } catch { }
                         _googleVas = null;
                     }
                 }

@@ -58,10 +58,9 @@ namespace CalraTro
                 while (index < 4096u && SetupDiEnumDeviceInfo(deviceSet, index, ref info))
                 {
                     buffer.Clear();
-                    int required;
                     // An ID longer than the 512-character buffer makes the call fail, and that
                     // device is skipped rather than added cut short.
-                    if (SetupDiGetDeviceInstanceId(deviceSet, ref info, buffer, buffer.Capacity, out required))
+                    if (SetupDiGetDeviceInstanceId(deviceSet, ref info, buffer, buffer.Capacity, out _))
                         ids.Add(buffer.ToString());
                     index++;
                 }
